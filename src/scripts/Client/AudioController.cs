@@ -1,0 +1,4 @@
+namespace GaldaLix.Client
+{
+    public enum SoundCat : byte { None, Step, Shot, Gather, Build, Vehicle, Animal, Predator }
+}

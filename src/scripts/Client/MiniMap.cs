@@ -1,0 +1,8 @@
+namespace GaldaLix.Client
+{
+    public enum MapGlyph
+    {
+        Arrow, Pin, Grave, Bag, Warehouse, Ruin, Museum, Dot,
+        Count
+    }
+}

@@ -1,0 +1,4 @@
+namespace GaldaLix.Client
+{
+    public enum ReloadStyle { Magazine, Belt, Breech, Tube, Rocket, Crossbow }
+}
