@@ -4,9 +4,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using GaldaLix.Shared;
-using Controls;
+using GaldaLix.Client;
 using UnityEngine;
-using Button = Controls.Button;
+using Button = GaldaLix.Client.Controls.Button;
 
 namespace GaldaLix.Client {
 

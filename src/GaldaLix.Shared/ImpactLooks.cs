@@ -54,7 +54,7 @@ namespace GaldaLix.Shared
                 && (s == SurfaceKind.Dirt || s == SurfaceKind.Sand || s == SurfaceKind.Grass))
                 return SurfaceKind.Water;
             if (s == SurfaceKind.Metal && vehicleNear) return SurfaceKind.Vehicle;
-            return s == SurfaceKind.Unknown ? ground : s;
+            return s == SurfaceKind.Dirt ? ground : s;
         }
 
         /// <summary>Below the high tier counts are halved, rounding up, and never drop below

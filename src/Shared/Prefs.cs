@@ -8,30 +8,25 @@ namespace GaldaLix.Shared
     /// <summary>How movement is controlled on a touch screen.</summary>
     public enum MoveScheme
     {
-        /// <summary>Four direction buttons.</summary>
-        DpadButtons = 0,
+        /// <summary>A thumb stick gathered under the finger where the drag begins.</summary>
+        FloatingStick = 0,
         /// <summary>A thumb stick that stays put, like the hotbar and ADS buttons.</summary>
         FixedStick = 1,
-        /// <summary>A thumb stick gathered under the finger where the drag begins.</summary>
-        FloatingStick = 2,
-    }
-
-    public enum GyroMode
-    {
-        Off = 0,
-        Ads = 1,
-        Always = 2,
+        /// <summary>Four direction buttons.</summary>
+        Buttons = 2,
     }
 
     /// <summary>Microphone behaviour.</summary>
     public enum MicMode
     {
-        /// <summary>Always on.</summary>
-        AlwaysOpen = 0,
+        /// <summary>A press transmits until release.</summary>
+        PushToTalk = 0,
+        Hold = PushToTalk,
         /// <summary>A touch turns it on or off.</summary>
         Toggle = 1,
-        /// <summary>A press transmits until release.</summary>
-        PushToTalk = 2,
+        /// <summary>Always on.</summary>
+        Open = 2,
+        Off = 3,
     }
 
     /// <summary>

@@ -25,12 +25,5 @@ namespace GaldaLix.Shared
 
     public enum WreckSize : byte { Car, Lorry, Bus }
 
-    public enum WreckModel : byte
-    {
-        Code, Jeep, Armoured, Ambulance, Kung,
-        Sedan1, Sedan2, Crashed, Zil, Bus, Van, Fiat, Burnt, Police,
-        Count
-    }
-
     public enum VoiceChannel : byte { Proximity, Team, Clan }
 }

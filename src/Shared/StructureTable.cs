@@ -299,7 +299,7 @@ namespace GaldaLix.Shared
 
         // Takes part in the stability graph: not a deployable.
         public static bool InGraph(Structure s)
-            => s.Kind != StructureKind.Hull && !StructureDefs.IsDeployable(s.Kind);
+            => s.Kind != StructureKind.WreckCar && !StructureDefs.IsDeployable(s.Kind);
 
         // --- stability -------------------------------------------------------
 

@@ -35,7 +35,7 @@ namespace GaldaLix.Client
         public static float AlongFor(HoldClass c, bool support) => support
             ? c == HoldClass.Handgun ? 0.88f : c == HoldClass.LongGun ? 0.92f : 0.82f
             : c is HoldClass.OneHand or HoldClass.TwoHandTool or HoldClass.Spear ? 0.88f
-            : c is HoldClass.Bow or HoldClass.Crossbow ? 0.8f : 0.82f;
+            : c is HoldClass.Bow ? 0.8f : 0.82f;
 
         public GripTarget MainTarget => _main;
         public GripTarget SupportTarget => _support;
@@ -62,7 +62,7 @@ namespace GaldaLix.Client
         public static float HaftSlide(ItemId item) => item switch
         {
             ItemId.Pickaxe or ItemId.MetalPickaxe => 0.035f,
-            ItemId.FireAxe or ItemId.IceAxe => 0.05f,
+            ItemId.HeavyAxe or ItemId.StoneCrusher => 0.05f,
             _ => 0f,
         };
 
@@ -135,7 +135,7 @@ namespace GaldaLix.Client
             if (h != null && _main.Surface == null && Enabled && st.Distance <= Range && GripSurface.For(item) is { } sf)
             { _support.Surface = _main.Surface = sf; _support.Space = _main.Space = GripSurface.SpaceOf(h, item); }
 
-            if (!Enabled || st.Down || h == null || st.Hold == HoldClass.None || _main.Surface == null || _main.Space == null ||
+            if (!Enabled || st.Down || h == null || st.Hold == HoldClass.Unarmed || _main.Surface == null || _main.Space == null ||
                 st.Distance > Range)
             { _wMain = _wSup = 0f; return; }
 

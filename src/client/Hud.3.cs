@@ -311,7 +311,7 @@ namespace GaldaLix.Client
                 }
                 if (!carry && hit.Solid.Kind == SolidKind.Node && c.Nodes.TryGetValue(hit.Solid.EntityId, out NodeSpawn ns) && ns.Kind == NodeKind.Bush) {
                     none.Kind = TargetKind.Bush; none.Id = ns.Id; none.Aimed = true; none.Dist = hit.Distance;
-                    none.Verb = "Собрать"; none.Name = "Куст"; none.Icon = Icons.Item(ItemId.Berry); return none;
+                    none.Verb = "Собрать"; none.Name = "Куст"; none.Icon = Icons.Item(ItemId.Berries); return none;
                 }
             }
             if (carry) return none;
@@ -322,7 +322,7 @@ namespace GaldaLix.Client
                 ItemStack held = c.Inv.Slots[_root.HotbarSlot];
                 bool bottle = held.Item == ItemId.WaterBottle;
                 none.Kind = TargetKind.Water; none.Id = 0; none.Aimed = true; none.Dist = waterDist;
-                none.Icon = Icons.Item(ItemId.Water);
+                none.Icon = Icons.Item(ItemId.WaterBottle);
                 if (!fresh) { none.Key = ""; none.Verb = "Морская вода"; none.Name = "солёная, пить нельзя"; }
                 else if (bottle) {
                     none.Verb = held.Ammo < 5 ? "Наполнить флягу" : "Попить";

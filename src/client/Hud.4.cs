@@ -62,7 +62,7 @@ namespace GaldaLix.Client
             {
                 Vector2 s = pr.ToScreen(m.Place.X, m.Place.Z);
                 if (mini ? (s - clip.center).magnitude > clip.width * 0.5f - 8f * _u : !clip.Contains(s)) continue;
-                MapGlyph glyph = m.Place.Kind == MonumentKind.Tower ? MapGlyph.Tower : MapGlyph.Monument;
+                MapGlyph glyph = m.Place.Kind == MonumentKind.Warehouse ? MapGlyph.Warehouse : MapGlyph.Museum;
                 Round(new Rect(s.x - size * 0.5f * 1.4f, s.y - size * 0.5f * 1.4f, size * 1.4f, size * 1.4f), new Color(0.08f, 0.09f, 0.1f, 0.72f), size * 0.5f * 1.4f);
                 MapIcons.Draw(s, size, glyph, new Color(1f, 0.86f, 0.55f));
                 if (!mini) Shadowed(new Rect(s.x - 80f * _u, s.y + size * 0.5f * 1.5f, 160f * _u, 22f * _u), m.Name, _mapLabel, 1f);
@@ -397,7 +397,7 @@ namespace GaldaLix.Client
             Blueprints known = client.Blueprints;
             int scrap = client.Inv.CountOf(ItemId.Scrap);
             float sgw = headH;
-            Icons.Draw(new Rect(x, titleY, sgw, sgw), ItemId.UnknownScrap, 1f);
+            Icons.Draw(new Rect(x, titleY, sgw, sgw), ItemId.Scrap, 1f);
             FitLabel(new Rect(x + sgw + 6f * _u, titleY, w - CloseBtnW - 16f * _u - sgw - 6f * _u, headH), ResearchTitle(scrap, known), _heading, true, 0.75f);
             float gap = 6f * _u;
             float drawerH = bottom - y;

@@ -39,7 +39,7 @@ namespace GaldaLix.Client
             Rect iconRect = new Rect(x, y, icon, icon);
             Round(iconRect, look == TechLook.Open ? TechOpenFill : look == TechLook.Avail ? TechAvailFill : TechLockFill, 14f * _u);
             Ring(iconRect, look == TechLook.Open ? GoodCol : look == TechLook.Avail ? Accent : new Color(1f, 1f, 1f, 0.14f), Mathf.Max(1.5f, 2f * _u), 14f * _u);
-            Icons.Icon ic = node.Kind == TechKind.Branch ? Icons.Structure(StructureKind.Workbench1)
+            Icons.Icon ic = node.Kind == TechKind.Root ? Icons.Structure(StructureKind.Workbench1)
                 : node.Kind == TechKind.Piece ? Icons.Structure(node.Piece)
                 : Icons.Item(Items.Recipes[node.Recipe].Result);
             Icons.Draw(new Rect(iconRect.x + 8f * _u, iconRect.y + 8f * _u, icon - 16f * _u, icon - 16f * _u), ic, look == TechLook.Locked ? 0.4f : 1f);
@@ -96,7 +96,7 @@ namespace GaldaLix.Client
                         _techPick = nx.Id;
                         CentreOn(nx);
                     }
-                    Icons.Icon ni = nx.Kind == TechKind.Branch ? Icons.Structure(StructureKind.Workbench1)
+                    Icons.Icon ni = nx.Kind == TechKind.Root ? Icons.Structure(StructureKind.Workbench1)
                         : nx.Kind == TechKind.Piece ? Icons.Structure(nx.Piece)
                         : Icons.Item(Items.Recipes[nx.Recipe].Result);
                     Icons.Draw(new Rect(tile.x + 4f * _u, tile.y + 4f * _u, tileH - 8f * _u, tileH - 8f * _u), ni, nl == TechLook.Locked ? 0.45f : 1f);
@@ -124,7 +124,7 @@ namespace GaldaLix.Client
                         ShowCraft(Items.Recipes[node.Recipe]);
                     }
                 }
-                else if (node.Kind == TechKind.Branch)
+                else if (node.Kind == TechKind.Root)
                     Btn(btn, "Ветка открыта", false, true);
                 else
                     Btn(btn, "Открыто: в меню строительства", false, true);
@@ -179,7 +179,7 @@ namespace GaldaLix.Client
             foreach (int id in n.Children)
                 list.Add(TechTree.Get(id));
             foreach (TechNode t in TechTree.All)
-                if (t.Kind == TechKind.Branch && t.Parent == n.Id)
+                if (t.Kind == TechKind.Root && t.Parent == n.Id)
                     list.Add(t);
             return list;
         }
@@ -212,7 +212,7 @@ namespace GaldaLix.Client
             StringBuilder sb = _sb;
             sb.Length = 0;
             sb.Append("<b>").Append(n.Name).Append("</b>\n");
-            sb.Append("<color=#e0a850>").Append(n.Kind == TechKind.Branch ? "Ветка верстака " + TechTree.TierName(n.Tier)
+            sb.Append("<color=#e0a850>").Append(n.Kind == TechKind.Root ? "Ветка верстака " + TechTree.TierName(n.Tier)
                 : n.Kind == TechKind.Piece ? "Постройка"
                 : "Рецепт · " + Items.CategoryName(Items.Recipes[n.Recipe].Category)).Append("</color>\n");
             AppendTechState(sb, n, known, scrap);

@@ -295,7 +295,7 @@ namespace GaldaLix.Client
                     case "pickcraft":  // "pickcraft <ItemId>", the page's Craft button
                         var it2 = (ItemId)Enum.Parse(typeof(ItemId), p[1]);
                         var rec2 = System.Linq.Enumerable.FirstOrDefault(
-                            Items.Recipes, r2 => r2.Station == Station.None && r2.Output.Item == it2);
+                            Items.Recipes, r2 => r2.Tier <= 0 && r2.Result == it2);
                         if (rec2 == null) break;
                         _root.GetComponent<Hud>().PickCraft(rec2.Id);
                         break;
@@ -326,7 +326,7 @@ namespace GaldaLix.Client
                     {
                         var item = (ItemId)Enum.Parse(typeof(ItemId), p[1]);
                         var recipe = Array.Find(Items.Recipes,
-                            r => r.Station == Station.None && r.Output.Item == item);
+                            r => r.Tier <= 0 && r.Result == item);
                         if (recipe == null) break;
                         _root.Client.SendCraft(recipe.Id);
                         break;

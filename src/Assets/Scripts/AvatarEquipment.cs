@@ -37,7 +37,7 @@ namespace GaldaLix.Client
 
         public static readonly Dictionary<ItemId, GearDef> Defs = new Dictionary<ItemId, GearDef>
         {
-            [ItemId.WoodenHelmet] = new GearDef
+            [ItemId.WoodHelmet] = new GearDef
             {
                 Slot = ArmorSlot.Head,
                 Hide = RHair,
@@ -47,7 +47,7 @@ namespace GaldaLix.Client
                     new GearPart { Anchor = GearAnchor.Head, Shape = GearShape.Ring, Surface = GearSurface.Leather, Offset = new Vector3(0f, 0.36f, -0.05f), Size = new Vector3(1.21f, 0.2f, 1.25f) },
                 },
             },
-            [ItemId.Visor] = new GearDef
+            [ItemId.MetalHelmet] = new GearDef
             {
                 Slot = ArmorSlot.Head,
                 Hide = RHair,
@@ -59,7 +59,7 @@ namespace GaldaLix.Client
                     new GearPart { Anchor = GearAnchor.Head, Shape = GearShape.Box, Surface = GearSurface.Steel, Offset = new Vector3(0f, -0.12f, 1.2f), Size = new Vector3(0.12f, 0.75f, 0.06f), Euler = new Vector3(-8f, 0f, 0f) },
                 },
             },
-            [ItemId.WoodenArmor] = new GearDef
+            [ItemId.WoodChest] = new GearDef
             {
                 Slot = ArmorSlot.Body,
                 Hide = RTops | RTorso,
@@ -79,7 +79,7 @@ namespace GaldaLix.Client
                     new GearPart { Anchor = GearAnchor.Chest, Shape = GearShape.Box, Surface = GearSurface.Leather, Offset = new Vector3(0.55f, 0.95f, 0f), Size = new Vector3(0.14f, 0.06f, 2.25f) },
                 },
             },
-            [ItemId.IronArmor] = new GearDef
+            [ItemId.MetalChest] = new GearDef
             {
                 Slot = ArmorSlot.Body,
                 Hide = RTops | RTorso,
@@ -105,7 +105,7 @@ namespace GaldaLix.Client
                     new GearPart { Anchor = GearAnchor.Head, Shape = GearShape.Ring, Surface = GearSurface.Hide, Offset = new Vector3(0f, 0.3f, -0.06f), Size = new Vector3(1.19f, 0.22f, 1.24f) },
                 },
             },
-            [ItemId.BoneArmor] = new GearDef
+            [ItemId.BoneChest] = new GearDef
             {
                 Slot = ArmorSlot.Body,
                 Hide = RTops | RTorso,
@@ -121,7 +121,7 @@ namespace GaldaLix.Client
                     new GearPart { Anchor = GearAnchor.Chest, Shape = GearShape.Box, Surface = GearSurface.Bone, Offset = new Vector3(0f, 0f, -1.06f), Size = new Vector3(1.1f, 0.9f, 0.08f) },
                 },
             },
-            [ItemId.HideShirt] = new GearDef
+            [ItemId.HideVest] = new GearDef
             {
                 Slot = ArmorSlot.Body,
                 Hide = RTops | RTorso,
@@ -145,7 +145,7 @@ namespace GaldaLix.Client
                     new GearPart { Anchor = GearAnchor.Hips, Shape = GearShape.Ring, Surface = GearSurface.Leather, Offset = new Vector3(0f, 0.55f, 0f), Size = new Vector3(1.12f, 0.16f, 1.18f) },
                 },
             },
-            [ItemId.WoodenPants] = new GearDef
+            [ItemId.FiberPants] = new GearDef
             {
                 Slot = ArmorSlot.Legs,
                 Hide = RBottoms | RLowerLeg | RUpperLeg | RHips,
@@ -172,7 +172,7 @@ namespace GaldaLix.Client
                 ShellTint = new Color(1.25f, 1.1f, 1f),
                 Wrap = new WearShell { Thick = 0.006f, TipThick = 0.007f, CuffThick = 0.016f, Cuff = 0.17f, Sole = 0.018f, Tile = 0.25f },
             },
-            [ItemId.ClothBoots] = new GearDef
+            [ItemId.MilitaryBoots] = new GearDef
             {
                 Slot = ArmorSlot.Feet,
                 Hide = RShoes | RFoot,
@@ -195,7 +195,7 @@ namespace GaldaLix.Client
                 ShellTint = new Color(1.1f, 0.95f, 0.85f),
                 Wrap = new WearShell { Hands = true, Thick = 0.0022f, TipThick = 0.0016f, CuffThick = 0.0045f, Cuff = 0.035f, Tile = 0.15f },
             },
-            [ItemId.ClothGloves] = new GearDef
+            [ItemId.TacticalGloves] = new GearDef
             {
                 Slot = ArmorSlot.Hands,
                 Hide = RHand,
@@ -308,7 +308,7 @@ namespace GaldaLix.Client
         {
             if (_visorAdded) return;
             _visorAdded = true;
-            if (!Defs.TryGetValue(ItemId.Visor, out var vizor)) return;
+            if (!Defs.TryGetValue(ItemId.MetalHelmet, out var vizor)) return;
             var part = VisorPart();
             if (part == null) return; // model missing on this build: keep the baked head box
             var parts = new List<GearPart>();

@@ -32,7 +32,7 @@ namespace GaldaLix.Client
                     RockSurface.Snap(surface,hit,guess,out hit,out scarN);
                 }
             }
-            if(Gathering.Fit(GatherToolOf(tool),v.Kind)==ToolFit.Ineffective){
+            if(Gathering.Fit(GatherToolOf(tool),v.Kind)==ToolFit.None){
                 _weapons.Fx.Impact(v.Kind==NodeKind.Tree?FxKind.BulletWood:FxKind.BulletStone,hit,hit-Cam.transform.position,scarN);
                 v.Shake=Mathf.Max(v.Shake,0.5f);
                 v.ShakeAmp=Mathf.Max(v.ShakeAmp*v.Shake,v.Kind==NodeKind.Tree?0.3f:0.08f);
@@ -301,8 +301,7 @@ namespace GaldaLix.Client
                 case FxKind.HitNode:case FxKind.HitStructure:case FxKind.HitPlayer:case FxKind.HitAnimal:
                 case FxKind.Harvest:
                     body.Avatar.OnStrikeContact();break;
-                case FxKind.Eat:case FxKind.Bandage:case FxKind.Syringe:case FxKind.Medkit:
-                case FxKind.Heal:case FxKind.Drink:body.Avatar.OnUse(kind);break;
+                case FxKind.Eat:case FxKind.Heal:case FxKind.Drink:body.Avatar.OnUse(kind);break;
             }
         }
         private void FlinchNear(float x,float y,float z,bool head=false,bool heavy=false,float radius=1f)

@@ -252,7 +252,7 @@ namespace GaldaLix.Client
         {
             if (kind == FxKind.ArrowStick)
             {
-                _fx.Impact(FxKind.ImpactEffect, at, at - eye, default);
+                _fx.Impact(FxKind.ArrowStick, at, at - eye, default);
                 return true;
             }
             // A bow shot needs nothing drawn here.

@@ -19,7 +19,7 @@ public static class ShowcaseLayout
     public static Exhibit ByNumber(int n) => n < 1 || n > Exhibits.Count ? null : Exhibits[n - 1];
 
     public static Exhibit ByNodeId(int id) =>
-        id > NodeIdBase && ByNumber(id - NodeIdBase) is { Type: ExhibitType.Resource } e ? e : null;
+        id > NodeIdBase && ByNumber(id - NodeIdBase) is { Type: ExhibitType.Node } e ? e : null;
 
     private static List<Exhibit> Make()
     {
@@ -42,26 +42,26 @@ public static class ShowcaseLayout
         int per = 13;
         int gridX = 0;
         for (int i = 0; i < Conifers; i++, gridX++)
-            Add(ExhibitType.Resource, $"Хвойное дерево {i + 1}", $"ресурс: дерево (ель/сосна), вариант модели {i + 1}",
+            Add(ExhibitType.Node, $"Хвойное дерево {i + 1}", $"ресурс: дерево (ель/сосна), вариант модели {i + 1}",
                 0, i, Row(per, 6.5f, gridX), -40, 4.5f);
         for (int i = 0; i < Birches; i++, gridX++)
-            Add(ExhibitType.Resource, $"Берёза {i + 1}", $"ресурс: дерево (берёза), вариант {i + 1}",
+            Add(ExhibitType.Node, $"Берёза {i + 1}", $"ресурс: дерево (берёза), вариант {i + 1}",
                 0, i, Row(per, 6.5f, gridX), -40, 4.5f, 180, true);
         for (int i = 0; i < Bushes; i++, gridX++)
-            Add(ExhibitType.Resource, $"Куст с ягодами {i + 1}", $"ресурс: куст (ягоды, ткань), вариант {i + 1}",
+            Add(ExhibitType.Node, $"Куст с ягодами {i + 1}", $"ресурс: куст (ягоды, ткань), вариант {i + 1}",
                 3, i, Row(per, 6.5f, gridX), -40, 2.6f);
 
         group = "Камни и руда";
         per = 10;
         int gridS = 0;
         for (int i = 0; i < Stones; i++, gridS++)
-            Add(ExhibitType.Resource, $"Камень {i + 1}", $"ресурс: камень, вариант {i + 1}",
+            Add(ExhibitType.Node, $"Камень {i + 1}", $"ресурс: камень, вариант {i + 1}",
                 1, i, Row(per, 6f, gridS), -31, 3.2f);
         for (int i = 0; i < MetalRocks; i++, gridS++)
-            Add(ExhibitType.Resource, $"Железная руда {i + 1}", $"ресурс: металлическая руда, вариант {i + 1}",
+            Add(ExhibitType.Node, $"Железная руда {i + 1}", $"ресурс: металлическая руда, вариант {i + 1}",
                 2, i, Row(per, 6f, gridS), -31, 3.2f);
         for (int i = 0; i < SulfurRocks; i++, gridS++)
-            Add(ExhibitType.Resource, $"Серная руда {i + 1}", $"ресурс: сера, вариант {i + 1}",
+            Add(ExhibitType.Node, $"Серная руда {i + 1}", $"ресурс: сера, вариант {i + 1}",
                 4, i, Row(per, 6f, gridS), -31, 3.2f);
 
         group = "Валуны (декорации)";
@@ -86,18 +86,18 @@ public static class ShowcaseLayout
         group = "Лут и декор вокруг лута";
         var lootGroup = new (StructureKind, string)[]
         {
-            (StructureKind.LootBarrel, "лут: бочка, разбивается"),
-            (StructureKind.OilBarrel, "лут: бочка с горючим"),
-            (StructureKind.TrashCrate, "лут: ящик с хламом"),
+            (StructureKind.Barrel, "лут: бочка, разбивается"),
+            (StructureKind.FuelBarrel, "лут: бочка с горючим"),
+            (StructureKind.Crate, "лут: ящик с хламом"),
             (StructureKind.FoodCrate, "лут: ящик с едой"),
             (StructureKind.MilitaryCrate, "лут: военный ящик"),
             (StructureKind.Recycler, "переработчик (монументы)"),
-            (StructureKind.Pickup, "выброшенная вещь / лут из бочки"),
+            (StructureKind.ItemSack, "выброшенная вещь / лут из бочки"),
             (StructureKind.Pallet, "декор: поддон под лутом"),
-            (StructureKind.Barrel, "декор: железная бочка"),
-            (StructureKind.EmptyCrates, "декор: стопка пустых ящиков"),
-            (StructureKind.Tire, "декор: покрышки"),
-            (StructureKind.SheetMetal, "декор: листы железа"),
+            (StructureKind.ScrapDrum, "декор: железная бочка"),
+            (StructureKind.CrateStack, "декор: стопка пустых ящиков"),
+            (StructureKind.TireStack, "декор: покрышки"),
+            (StructureKind.ScrapSheets, "декор: листы железа"),
         };
         for (int i = 0; i < lootGroup.Length; i++)
             Add(ExhibitType.Structure, StructureDefs.Name(lootGroup[i].Item1), lootGroup[i].Item2,
@@ -106,19 +106,19 @@ public static class ShowcaseLayout
         group = "Размещаемое и транспорт";
         var placeable = new (StructureKind, string)[]
         {
-            (StructureKind.Storage, "хранилище"),
-            (StructureKind.LargeStorage, "большое хранилище"),
+            (StructureKind.Box, "хранилище"),
+            (StructureKind.LargeBox, "большое хранилище"),
             (StructureKind.Smelter, "плавка руды"),
-            (StructureKind.Workbench, "крафт, изучение"),
-            (StructureKind.Spawn, "точка возрождения"),
-            (StructureKind.ToolCabinet, "шкаф: права на постройку"),
+            (StructureKind.Workbench1, "крафт, изучение"),
+            (StructureKind.Bag, "точка возрождения"),
+            (StructureKind.Cupboard, "шкаф: права на постройку"),
         };
         for (int i = 0; i < placeable.Length; i++)
             Add(ExhibitType.Structure, StructureDefs.Name(placeable[i].Item1), "размещаемое: " + placeable[i].Item2,
                 (byte)placeable[i].Item1, 0, -40 + i * 5, 1f, 2.6f);
         Add(ExhibitType.Vehicle, "Багги", "транспорт: багги", 1, 0, 8f, 1f, 3.5f, 90);
         Add(ExhibitType.Vehicle, "Стрекоза", "транспорт: миникоптер", 2, 0, 22f, 1f, 4f, 90);
-        Add(ExhibitType.Structure, "Рюкзак", "рюкзак с вещами погибшего", (byte)StructureKind.Bag, 0, 34f, 1f, 2.4f);
+        Add(ExhibitType.Structure, "Рюкзак", "рюкзак с вещами погибшего", (byte)StructureKind.LootBag, 0, 34f, 1f, 2.4f);
 
         group = "Животные и люди";
         Add(ExhibitType.Animal, "Кабан", "реалистичная модель (Rip Vertices, Asset Store): idle, шаг, бег, атака, удар, смерть",
@@ -145,7 +145,7 @@ public static class ShowcaseLayout
             for (int s = 0; s < samples.Length; s++)
             {
                 var sample = samples[s];
-                Add(ExhibitType.Build, SampleName(sample) + " (" + GradeLabel(grades[g]).ToLowerInvariant() + ")",
+                Add(ExhibitType.Building, SampleName(sample) + " (" + GradeLabel(grades[g]).ToLowerInvariant() + ")",
                     "образец постройки: " + SampleName(sample).ToLowerInvariant(),
                     (byte)sample, (byte)grades[g], -41f + s * 7.5f, 16f + g * 7f,
                     sample == BuildSample.Floor || sample == BuildSample.Roof || StairsSample(sample) ? 7.2f : 5f);
@@ -177,7 +177,7 @@ public static class ShowcaseLayout
             string origin = set.IsReal
                 ? "реалистичная модель, автор: " + set.Credit + " (CC BY 4.0)"
                 : "самодельная модель";
-            Add(ExhibitType.Weapon, Items.Get(id).Name, origin + (parts.Count > 0 ? ", детали: " + string.Join(", ", parts) : ""), (byte)id, 0,
+            Add(ExhibitType.Item, Items.Get(id).Name, origin + (parts.Count > 0 ? ", детали: " + string.Join(", ", parts) : ""), (byte)id, 0,
                 Row(DiyRow.Length, DiySpacing, i), DiyTableZ, 1.55f, 180f, false, true);
         }
 
@@ -203,7 +203,7 @@ public static class ShowcaseLayout
                     Row(col, 7f, i), WreckRowZ, shape.Height + 1.2f);
             }
             Add(ExhibitType.Vehicle, "Ржавый пикап", "№220: чинится деталями, ездит на горючем, кузов на 12 мест",
-                (int)VehicleKind.Pickup, 0, Row(col, 7f, col - 1), WreckRowZ, 3.3f);
+                (int)VehicleKind.Truck, 0, Row(col, 7f, col - 1), WreckRowZ, 3.3f);
             return list;
         }
     }

@@ -292,7 +292,7 @@ public sealed class ThreatMarks:IDisposable
         if(state==AnimalState.Chase || state==AnimalState.Attack) return true;
         if(state!=AnimalState.Alert && state!=AnimalState.Flee) return false;
         return cause==NoticeCause.Sight
-            || cause==NoticeCause.Sound
+            || cause==NoticeCause.Shot
             || (predator && cause==NoticeCause.Hearing);
     }
 

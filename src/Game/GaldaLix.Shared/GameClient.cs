@@ -860,7 +860,7 @@ namespace GaldaLix.Shared
             if (!PredictShoves || c.Other == null || !c.Resolved ||
                 c.Other.Kind != SolidKind.Vehicle || c.Impulse.LengthSq < 1) return;
             if (!Vehicles.TryGetValue(-c.Other.EntityId, out var other) || other.Id == v.Id ||
-                (other.Flags & (int)VehicleFlags.Knocked) != 0) return;
+                (other.Flags & (int)VehicleFlags.Driven) != 0) return;
             VehicleImpacts.Struck(other.State, other.Def, new Vec3(-c.Impulse.X, 0, -c.Impulse.Z),
                 c.Point, out var dv, out var spin);
             if (!_shoved.TryGetValue(other.Id, out var place)) _shoved[other.Id] = place = new Shoved();

@@ -393,7 +393,7 @@ namespace GaldaLix.Client
                     if (!on)
                         ProgressBar(new Rect(r.x + 14 * _u, r.yMax + 4 * _u, r.width - 28 * _u,
                             Mathf.Max(2f, 4 * _u)), c.SprintLock.Charge, Accent);
-                    else if (!c.LeftActive && scheme == MoveScheme.Floating)
+                    else if (!c.LeftActive && scheme == MoveScheme.FloatingStick)
                     {
                         // Arrow hint under the chip while no stick is held.
                         float ai = 22f * _u;

@@ -241,24 +241,24 @@ namespace GaldaLix.Client
             float h = TabH * _u;
             if (recycler)
             {
-                Icons.Draw(new Rect(x, y2, h, h), ItemId.ComponentBox);
-                Icons.Draw(new Rect(x + h, y2, h, h), ItemId.Fragments);
+                Icons.Draw(new Rect(x, y2, h, h), ItemId.Gear);
+                Icons.Draw(new Rect(x + h, y2, h, h), ItemId.Scrap);
                 GUI.Label(new Rect(x + h * 2 + 6 * _u, y2, w, h), "Компоненты → обломки и металлолом", _note);
                 y2 += h + 6 * _u;
                 GUI.Label(new Rect(x, y2, w, h), "Инструменты, оружие и броня — половина рецепта", _note);
             }
             else
             {
-                Icons.Draw(new Rect(x, y2, h, h), ItemId.CrudeOre);
+                Icons.Draw(new Rect(x, y2, h, h), ItemId.MetalOre);
                 Icons.Draw(new Rect(x + h, y2, h, h), ItemId.Scrap);
                 GUI.Label(new Rect(x + h * 2 + 6 * _u, y2, w, h), "Руда → металлолом, серная руда → сера", _note);
                 y2 += h + 6 * _u;
                 Icons.Draw(new Rect(x, y2, h, h), ItemId.Scrap);
-                Icons.Draw(new Rect(x + h, y2, h, h), ItemId.SteelPlate);
+                Icons.Draw(new Rect(x + h, y2, h, h), ItemId.Steel);
                 GUI.Label(new Rect(x + h * 2 + 6 * _u, y2, w, h), "4 металлолома + уголь → сталь (медленно)", _note);
                 y2 += h + 6 * _u;
-                Icons.Draw(new Rect(x, y2, h, h), ItemId.RoastedMeat);
-                Icons.Draw(new Rect(x + h, y2, h, h), ItemId.BakedPotato);
+                Icons.Draw(new Rect(x, y2, h, h), ItemId.CookedMeat);
+                Icons.Draw(new Rect(x + h, y2, h, h), ItemId.BakedTuber);
                 GUI.Label(new Rect(x + h * 2 + 6 * _u, y2, w, h), "Мясо и клубни готовятся здесь же", _note);
             }
         }
@@ -283,7 +283,7 @@ namespace GaldaLix.Client
             y2 += 22 * _u;
             float h = TabH * _u;
             Icons.Draw(new Rect(x, y2, h, h), ItemId.LockedCrate);
-            Icons.Draw(new Rect(x + h, y2, h, h), ItemId.BasicFuel);
+            Icons.Draw(new Rect(x + h, y2, h, h), ItemId.BlueFuel);
             GUI.Label(new Rect(x + h * 2 + 6 * _u, y2, w - h * 2, h),
                       "Запертый ящик — слева, " + p.FuelPerRun + " канистры синего топлива — справа", _note);
             y2 += h + 6 * _u;

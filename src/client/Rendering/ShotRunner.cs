@@ -71,7 +71,7 @@ public sealed partial class ShotRunner : MonoBehaviour {
             case "bench": { var w = c.Structures.All.Values.Where(s => Crafting.IsWorkbench(s.Kind)).OrderBy(s => Dist(s.X, s.Z, pivot: true)).FirstOrDefault(); if (w == null) { Log("no workbench"); break; } Frame(view, new Vector3(w.X, w.Y + 0.9f, w.Z), arg(2), arg(3), arg(4) + 180f + (w.Edge & 3) * 90f); break; }
             case "struct":
                 var skind = (StructureKind)Enum.Parse(typeof(StructureKind), p[2]);
-                var ss = c.Structures.All.Values.Where(s => s.Kind == skind).OrderBy(s => Dist(s.X, s.Z, pivot: s.Kind != StructureKind.WoodPillar)).ToList();
+                var ss = c.Structures.All.Values.Where(s => s.Kind == skind).OrderBy(s => Dist(s.X, s.Z, pivot: s.Kind != StructureKind.WreckCar)).ToList();
                 if (ss.Count == 0) {
                     Log("no structure " + skind);
                     break;

@@ -214,7 +214,7 @@ public sealed partial class Hud : MonoBehaviour {
 			("/к ",ChatChannel.Clan),("/c ",ChatChannel.Clan),("/с ",ChatChannel.Clan),
 			("/клан ",ChatChannel.Clan),
 			("/т ",ChatChannel.Team),("/t ",ChatChannel.Team),("/команда ",ChatChannel.Team),
-			("/о ",ChatChannel.All),("/g ",ChatChannel.All),("/общий ",ChatChannel.All),
+			("/о ",ChatChannel.Global),("/g ",ChatChannel.Global),("/общий ",ChatChannel.Global),
 		};
 		foreach ((string p, ChatChannel c) in prefixes)
 			if (low.StartsWith(p,StringComparison.Ordinal)) {

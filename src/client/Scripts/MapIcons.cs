@@ -4,7 +4,6 @@ namespace GaldaLix.Client
 {
     // The map's own glyphs, baked once from signed distance functions into small
     // textures and drawn as a single tinted quad each.
-    public enum MapGlyph { Circle, Arrow, Pin, Grave, Bag, Warehouse, Ruin, Museum }
 
     public static class MapIcons
     {

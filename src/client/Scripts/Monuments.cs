@@ -294,6 +294,8 @@ namespace GaldaLix.Client
                 case MonFeatureKind.Debris: Debris(f); break;
                 case MonFeatureKind.BoxPile: BoxPile(f); break;
                 case MonFeatureKind.WallLamp: WallLamp(f); break;
+                case MonFeatureKind.Car: Car(f); break;
+                case MonFeatureKind.Truck: Truck(f); break;
             }
         }
 

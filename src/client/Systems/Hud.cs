@@ -78,7 +78,7 @@ namespace GaldaLix.Client
                 Round(tag, afford ? new Color(0.13f, 0.24f, 0.11f, 0.97f) : new Color(0.3f, 0.1f, 0.07f, 0.97f), h * 0.5f);
                 Ring(tag, afford ? new Color(GoodCol.r, GoodCol.g, GoodCol.b, 0.7f) : new Color(BadCol.r, BadCol.g, BadCol.b, 0.6f),
                     Mathf.Max(1f, _u), h * 0.5f);
-                Icons.Draw(new Rect(tag.x + h * 0.1f, tag.y, h, h), ItemId.Bones, 1f);
+                Icons.Draw(new Rect(tag.x + h * 0.1f, tag.y, h, h), ItemId.Bone, 1f);
                 _badge.alignment = TextAnchor.MiddleLeft;
                 _badge.normal.textColor = afford ? new Color(0.8f, 1f, 0.7f) : new Color(1f, 0.7f, 0.6f);
                 GUI.Label(new Rect(tag.x + h * 1.1f, tag.y, w - h, h), t2, _badge);
@@ -232,7 +232,7 @@ namespace GaldaLix.Client
             var pill = new Rect(x, bar.y + 8f * _u, pillW, bh);
             Round(pill, new Color(0.17f, 0.13f, 0.05f, 0.9f), bh * 0.5f);
             Ring(pill, new Color(Accent.r, Accent.g, Accent.b, 0.5f), Mathf.Max(1f, _u), bh * 0.5f);
-            Icons.Draw(new Rect(pill.x + 4f * _u, pill.y, bh, bh), ItemId.Bones, 1f);
+            Icons.Draw(new Rect(pill.x + 4f * _u, pill.y, bh, bh), ItemId.Bone, 1f);
             Shadowed(new Rect(pill.x + bh + 10f * _u, pill.y, pillW - bh, bh), "<b>" + costStr + "</b>", _label, 1f);
 
             // tier tabs with a per-tier progress bar

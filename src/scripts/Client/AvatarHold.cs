@@ -914,7 +914,7 @@ namespace GaldaLix.Client
             float compact = Mathf.Clamp01((st.Speed - 3.5f) / 2.5f) * (1f - st.Aim);
             Vector3 mainPole = qr * V(0.55f, -0.8f, -0.25f);
             Vector3 supportPole = qr * V(-0.55f, -0.8f, -0.25f);
-            bool holding = holder != null && spec.Class != HoldClass.None;
+            bool holding = holder != null && spec.Class != HoldClass.Unarmed;
             Vector3 grip = Vector3.zero;
             Quaternion itemRot = Quaternion.identity;
             Vector3 thrustAnchor = Vector3.zero;
@@ -1353,7 +1353,7 @@ namespace GaldaLix.Client
             _carryAim = st.Aim;
 
             // Never let the grips run behind the chest's front plane.
-            if (FrontGuard && holding && st.Stow < 0.001f && spec.Class != HoldClass.None)
+            if (FrontGuard && holding && st.Stow < 0.001f && spec.Class != HoldClass.Unarmed)
             {
                 float needFront = (spec.Class == HoldClass.LongGun || spec.Class == HoldClass.Handgun
                     ? MinFrontOfChest

@@ -2,7 +2,7 @@ namespace GaldaLix.Client
 {
     public enum MapGlyph
     {
-        Arrow, Pin, Grave, Bag, Warehouse, Ruin, Museum, Dot,
+        Arrow, Pin, Grave, Bag, Warehouse, Ruin, Museum, Dot, Monument, Tower,
         Count
     }
 }

@@ -61,8 +61,6 @@ namespace GaldaLix.Shared
 
     public enum ChatChannel : byte { Global, Clan, Team, System }
 
-    public enum ClientState { Idle, Connecting, InWorld, Failed }
-
     public enum GroupOp : byte
     {
         TeamCreate, TeamInvite, TeamAccept, TeamDecline, TeamLeave, TeamKick, TeamPromote,

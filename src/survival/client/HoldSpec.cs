@@ -33,7 +33,7 @@ public struct HoldSpec {
         if (WeaponModels.Has(item) && (Weapons.IsFirearm(item) || item == ItemId.Crossbow)) {
             WeaponRig rig = WeaponModels.Get(item).Rig;
             bool handgun = GripFit.IsHandgun(rig);
-            spec.Class = handgun ? HoldClass.Pistol : HoldClass.Rifle;
+            spec.Class = handgun ? HoldClass.Handgun : HoldClass.LongGun;
             spec.Axis = GripDefs.MainAxis(item, rig.GripAxis.normalized);
             spec.Grip = GripDefs.MainShift(item);
             spec.Knuckle = Vector3.forward;

@@ -15,8 +15,8 @@ public static class HeldItems
             return false;
         }
         ItemUse use = Items.Get(id).Use;
-        return (use >= ItemUse.Weapon && use <= ItemUse.Deployable)
-            || use == ItemUse.Medical || use == ItemUse.Food;
+        return (use >= ItemUse.Melee && use <= ItemUse.Explosive)
+            || use == ItemUse.Heal || use == ItemUse.Food;
     }
 
     /// <summary>The item to show in hand for a stored selection — nothing when what

@@ -20,11 +20,11 @@ namespace GaldaLix.Client
         static (Texture2D a, Texture2D n, Texture2D m) _logs, _planks, _shingles, _beam;
         static bool _baked;
 
-        public static bool IsCabin(BuildGrade g) => Default == BuildSkin.Auto && (g == BuildGrade.None || g == BuildGrade.Wood);
+        public static bool IsCabin(BuildGrade g) => Default == BuildSkin.Auto && (g == BuildGrade.Straw || g == BuildGrade.Wood);
 
         public static Set Get(BuildGrade g, Material template)
         {
-            if (g == BuildGrade.None) return _straw ??= Make(template, true);
+            if (g == BuildGrade.Straw) return _straw ??= Make(template, true);
             return _wood ??= Make(template, false);
         }
         /// Есть ли фотоматериалы домов.

@@ -958,9 +958,9 @@ namespace GaldaLix.Client
             if (s.Kind == SolidKind.Monument)
             {
                 var mm = (MonMat)s.Tag;
-                if (mm >= MonMat.WallMetal && mm <= MonMat.Glass) return "metal";
-                if ((mm >= MonMat.WallStone && mm <= MonMat.Sand) || mm == MonMat.Rubble) return "stone";
-                if (mm == MonMat.Wood || mm == MonMat.Bone) return "wood";
+                if (mm == MonMat.Wood || mm == MonMat.Cardboard) return "wood";
+                if (mm >= MonMat.Cladding && mm <= MonMat.Glass) return "metal";
+                if (mm <= MonMat.Asphalt || mm == MonMat.Plaster) return "stone";
                 return "stone";
             }
             if (s.Kind == SolidKind.Prop)

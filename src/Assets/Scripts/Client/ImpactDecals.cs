@@ -152,7 +152,7 @@ public static class ImpactSurfaces {
 			if (!StructureDefs.IsGraded(st.Kind))
 				return st.Kind == StructureKind.Barrel || st.Kind == StructureKind.FuelBarrel
 					? SurfaceKind.Metal : SurfaceKind.Wood;
-			return st.Grade == BuildGrade.Twig || st.Grade == BuildGrade.Wood ? SurfaceKind.Wood
+			return st.Grade == BuildGrade.Straw || st.Grade == BuildGrade.Wood ? SurfaceKind.Wood
 				: st.Grade == BuildGrade.Stone ? SurfaceKind.Stone : SurfaceKind.Metal;
 		}
 		case SolidKind.Vehicle:

@@ -364,7 +364,7 @@ namespace GaldaLix.Client
             }
             Dust(v.Pos + Vector3.up * 0.35f, 5, 1.6f);
             Dust(v.Pos + Vector3.up * Mathf.Max(0.4f, shellTop * 0.6f), 3, 1.1f);
-            _weapons.Fx.Impact(FxKind.Fall, v.Pos + Vector3.up * Mathf.Max(0.3f, shellTop * 0.5f),
+            _weapons.Fx.Impact(FxKind.BulletStone, v.Pos + Vector3.up * Mathf.Max(0.3f, shellTop * 0.5f),
                 Vector3.down, default);
             ShakeCamera(v.Pos.x, v.Pos.y + 0.5f, v.Pos.z, 0.45f, 9f);
 

@@ -248,7 +248,7 @@ namespace GaldaLix.Client
             _swingItem = item; _swingStrikes = strikes;
             _swingRange = range; _swingStruck = false; _swingConnected = false;
             _hitStop = 0f;
-            _swingBack = style is not SwingStyle.Saw and not SwingStyle.None
+            _swingBack = style is not SwingStyle.Saw and not SwingStyle.Punch
                 && style is not SwingStyle.Thrust
                 && SwingSequence.Backhand(SwingSequence.Begin(_client.MyId, Time.timeAsDouble, length));
             _vm.SwingStarted();

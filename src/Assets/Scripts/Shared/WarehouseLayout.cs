@@ -177,7 +177,7 @@ namespace GaldaLix.Shared
                 foreach (var (x0, x1) in new[] { (-17f, -5.5f), (-3.5f, 8f) })
                 {
                     b.Box(x0, x1, F, F + 4.2f, cz - 1.1f, cz + 1.1f, MonMat.Steel, hidden: true);
-                    b.Feature(MonFeatureKind.Shelving, x0, x1, F, F + 4.2f, cz - 1.1f, cz + 1.1f, 0, row * 2 + (x0 < -10 ? 0 : 1), MonMat.Steel);
+                    b.Feature(MonFeatureKind.Rack, x0, x1, F, F + 4.2f, cz - 1.1f, cz + 1.1f, 0, row * 2 + (x0 < -10 ? 0 : 1), MonMat.Steel);
                 }
             }
             /// поддоны в корпусе
@@ -450,13 +450,13 @@ namespace GaldaLix.Shared
                 b.Feature(MonFeatureKind.Barrier, x - xh, x + xh, 0, 0.82f, z - zh, z + zh, alongX ? 1 : 0, (int)(x * 7 + z), MonMat.Steel);
             }
 
-            /// <summary>Горизонтальная цистерна на опорах.</summary>
+            /// <summary>Брошенная легковушка (грузовик — Gantry ниже).</summary>
             void Tank(float cx, float cz, bool alongX, MonMat paint, int seed)
             {
                 float h = 2.2f, r = 0.88f;
                 float ax0 = cx - (alongX ? h : r), ax1 = cx + (alongX ? h : r);
                 float az0 = cz - (alongX ? r : h), az1 = cz + (alongX ? r : h);
-                b.Feature(MonFeatureKind.Tank, ax0, ax1, 0, 1.42f, az0, az1, alongX ? 1 : 0, seed, paint);
+                b.Feature(MonFeatureKind.Car, ax0, ax1, 0, 1.42f, az0, az1, alongX ? 1 : 0, seed, paint);
             }
 
             void Gantry(float cx, float cz, bool alongX, MonMat paint, int seed)
@@ -464,7 +464,7 @@ namespace GaldaLix.Shared
                 float h = CatwalkH, r = 1.25f;
                 float ax0 = cx - (alongX ? h : r), ax1 = cx + (alongX ? h : r);
                 float az0 = cz - (alongX ? r : h), az1 = cz + (alongX ? r : h);
-                b.Feature(MonFeatureKind.Gantry, ax0, ax1, 0, 2.6f, az0, az1, alongX ? 1 : 0, seed, paint);
+                b.Feature(MonFeatureKind.Truck, ax0, ax1, 0, 2.6f, az0, az1, alongX ? 1 : 0, seed, paint);
             }
 
             void Pile(MonFeatureKind k, float x0, float x1, float h, float z0, float z1, MonMat mat,

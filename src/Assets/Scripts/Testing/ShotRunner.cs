@@ -347,7 +347,7 @@ namespace GaldaLix.Client
                 var gear = av.Gear;
                 var spec = gear.HeldSpec;
                 var it = gear.HeldObject != null ? gear.HeldObject.transform : null;
-                if (it == null || spec.Class == HoldClass.None) continue;
+                if (it == null || spec.Class == HoldClass.Unarmed) continue;
                 held++;
                 var hand = spec.LeftMain ? gear.LeftHand : gear.RightHand;
                 var other = spec.LeftMain ? gear.RightHand : gear.LeftHand;

@@ -301,7 +301,7 @@ namespace GaldaLix.Client
                         UnityEngine.Random.Range(1.3f, 2.0f), Ground(v));
                 }
                 Dust(v.Pos + Vector3.up * (chipRise * 0.75f), 4, 1.2f);
-                _weapons.Fx.Impact(FxKind.Metal, v.Pos + Vector3.up * (chipRise * 0.7f), Vector3.down);
+                _weapons.Fx.Impact(FxKind.BulletMetal, v.Pos + Vector3.up * (chipRise * 0.7f), Vector3.down);
                 ShakeCamera(v.Pos.x, v.Pos.y + 1f, v.Pos.z, 0.25f, 8f);
                 v.Shake = 1f; v.ShakeAmp = Mathf.Max(v.ShakeAmp, 1.2f);
                 _pendingCracks.Add(v);

@@ -134,7 +134,7 @@ namespace GaldaLix.Shared
         public readonly System.Collections.Generic.List<int> Children = new System.Collections.Generic.List<int>();
 
         // Открыт сразу: корневой узел без стоимости.
-        public bool AlwaysOpen => Kind == TechKind.Tier && Parent < 0 && Cost == 0;
+        public bool AlwaysOpen => Kind == TechKind.Root && Parent < 0 && Cost == 0;
 
         public string Name => Kind switch
         {

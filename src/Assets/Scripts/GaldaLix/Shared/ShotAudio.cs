@@ -154,7 +154,7 @@ namespace GaldaLix.Shared
                 Volume = 0.28f, Delay = 0.05f, Pitch = 1f, Range = 1f });
             if (HasMech(key))
                 into.Add(new ShotCue { Layer = ShotLayer.Mech, Group = SoundBank.Mech(key),
-                    Volume = view == ShotView.First ? 0.22f : 0.16f, Pitch = 1f, Range = 1f });
+                    Volume = view == ShotView.FirstPerson ? 0.22f : 0.16f, Pitch = 1f, Range = 1f });
             float at = CasingDelay;
             if (BoltAction(key))
             {

@@ -186,7 +186,6 @@ namespace GaldaLix.Client
         float _devicesAt = -10f;
         readonly StatAnim[] _stats = { new StatAnim(), new StatAnim(), new StatAnim() };
         enum TechLook { Open, Avail, Locked }
-        enum ToastTone { Info, Good, Bad }
 
         readonly List<ToastCard> _toastCards = new List<ToastCard>();
         int _techTier = 1, _techPick = -1, _techHover = -1;
@@ -471,15 +470,6 @@ namespace GaldaLix.Client
             public float LossFlash;
             public float Shown = -1f;
             public float Ghost = -1f;
-        }
-
-        sealed class ToastCard
-        {
-            public string Text;
-            public ToastTone Tone;
-            public float At;
-            public float BumpAt;
-            public int Times;
         }
 
         struct OvenFly
