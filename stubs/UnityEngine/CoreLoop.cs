@@ -196,13 +196,19 @@ namespace UnityEngine
             return !Application.QuitRequested;
         }
 
+        // The application's loop. A frame is 1/60 s of game time and, as on a display, no less of real
+        // time, so that the game's clock keeps pace with the servers and sockets it talks to.
+        // Step alone (tests) is not paced.
         public static void Run(int maxFrames)
         {
             int frames = 0;
+            var clock = System.Diagnostics.Stopwatch.StartNew();
             while (!Application.QuitRequested && (maxFrames <= 0 || frames < maxFrames))
             {
                 Step();
                 frames++;
+                double ahead = frames * Time.FrameSeconds - clock.Elapsed.TotalSeconds;
+                if (ahead > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(ahead));
             }
             // The end of the application: every object goes, OnDestroy included, and the preferences are kept.
             WriteScreenshots();

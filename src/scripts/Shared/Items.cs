@@ -13,6 +13,8 @@ namespace GaldaLix.Shared
         HoloSight, Scope, HeavyAxe, StoneCrusher, DrumSmg, PipeShotgun, Chainsaw, WheelSet, EnginePart, CarBattery,
         Turret, FootWraps, LeatherBoots, MilitaryBoots, HandWraps, LeatherGloves, TacticalGloves, BlueFuel, LockedCrate, FlareGun,
         Flare, GarageDoor,
+        // Gear that only the recycler's table names: it breaks down to parts.
+        SteelKnife, SteelDagger, ForestBow, RopeBow, Revolver, TornCoat, BanditMask, RaiderCloak, MetalMask, MetalVest, Cuirass, IronHammer,
         Count
     }
 
