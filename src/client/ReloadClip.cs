@@ -622,9 +622,9 @@ namespace GaldaLix.Client
                 return Vector3.Lerp(mid, tip, f);
             }
             float gap = 0.05f;
-            var gL = OnSlack(-gap) - e, gR = OnSlack(gap) - e;
-            var thumbL = new Vector3(1f, 0.15f, 0.10f), thumbR = new Vector3(-1f, 0.15f, 0.10f);
-            var elbowL = new Vector3(-0.5f, -0.4f, -0.8f), elbowR = new Vector3(0.5f, -0.4f, -0.8f);
+            Vector3 gL = OnSlack(-gap) - e, gR = OnSlack(gap) - e;
+            Vector3 thumbL = new Vector3(1f, 0.15f, 0.10f), thumbR = new Vector3(-1f, 0.15f, 0.10f);
+            Vector3 elbowL = new Vector3(-0.5f, -0.4f, -0.8f), elbowR = new Vector3(0.5f, -0.4f, -0.8f);
 
             LRest(0f);
             RRest(0.05f);

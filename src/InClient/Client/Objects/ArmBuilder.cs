@@ -292,9 +292,9 @@ namespace GaldaLix.Client
                 seed = seed - t * Vector3.Dot(seed, t);
                 if (seed.sqrMagnitude < 1e-6f) seed = Vector3.Cross(t, Vector3.right);
                 seed.Normalize();
-                var b = Vector3.Cross(t, seed);
+                var bi = Vector3.Cross(t, seed);
                 var col = SkinTone;
-                _rings.Add(new Ring { C = _path[i], A = seed, B = b, Ra = cum[i], Rb = cum[i] * 0.94f, Square = 2.1f, V = _pathS[i], W = 1f, Col = col, Alpha = 255 });
+                _rings.Add(new Ring { C = _path[i], A = seed, B = bi, Ra = cum[i], Rb = cum[i] * 0.94f, Square = 2.1f, V = _pathS[i], W = 1f, Col = col, Alpha = 255 });
             }
             int start = V.Count;
             Tube(sides, null, false);
