@@ -67,6 +67,8 @@ namespace UnityEngine
         public static string productName { get { return "GaldaLix"; } }
         public static bool isPlaying { get { return true; } }
         public static bool isFocused { get { return true; } }
+        // A desktop: no phone or tablet here.
+        public static bool isMobilePlatform { get { return false; } }
         public static int targetFrameRate { get; set; } = -1;
 
         public static string persistentDataPath

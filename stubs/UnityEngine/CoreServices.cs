@@ -241,6 +241,7 @@ namespace UnityEngine
     {
         // No graphics device: Unity reports this name when it runs without one.
         public static string graphicsDeviceName { get { return "Null Device"; } }
+        public static bool supportsGyroscope { get { return false; } }
 
         public static string deviceModel
         {
@@ -272,6 +273,13 @@ namespace UnityEngine
         public static int height { get { return 720; } }
         public static float dpi { get { return 96f; } }
         public static Rect safeArea { get { return new Rect(0f, 0f, width, height); } }
+        public static ScreenOrientation orientation { get { return ScreenOrientation.LandscapeLeft; } }
+    }
+
+    public enum ScreenOrientation
+    {
+        LandscapeLeft = 3,
+        LandscapeRight = 4
     }
 
     public static class ScreenCapture

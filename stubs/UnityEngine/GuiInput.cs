@@ -9,6 +9,7 @@ namespace UnityEngine
         public static Vector3 mousePosition => Vector3.zero;
         public static Vector2 mouseScrollDelta => Vector2.zero;
         public static int touchCount => 0;
+        public static Gyroscope gyro { get; } = new Gyroscope();
 
         public static float GetAxisRaw(string axisName)
         {
@@ -36,6 +37,13 @@ namespace UnityEngine
         }
     }
 
+    // No gyroscope: it stays at rest.
+    public sealed class Gyroscope
+    {
+        public bool enabled { get; set; }
+        public Vector3 rotationRateUnbiased => Vector3.zero;
+    }
+
     public struct Touch
     {
         public int fingerId { get; set; }
@@ -46,6 +54,8 @@ namespace UnityEngine
     public enum TouchPhase
     {
         Began = 0,
+        Moved = 1,
+        Stationary = 2,
         Ended = 3,
         Canceled = 4,
     }

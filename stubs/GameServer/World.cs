@@ -1,0 +1,289 @@
+// Stand-in for the game's server: the world it holds, made by the shared world code the same way
+// GameClient.ReadWelcome rebuilds it, so both sides collide against the same solids.
+using System;
+using System.Collections.Generic;
+using GaldaLix.Shared;
+using LiteNetLib.Utils;
+
+namespace GaldaLix.GameServer
+{
+    public sealed class Node
+    {
+        public NodeSpawn Spawn;
+        public Solid Solid;
+        public float Hp;
+        public bool Alive = true;
+        public double RespawnAt;
+        // The weak spot shown on it, if any: its sequence number and surface point.
+        public int SpotSeq;
+        public float SpotAngle, SpotHeight;
+    }
+
+    public sealed class Animal
+    {
+        public int Id;
+        public AnimalKind Kind;
+        public float X, Y, Z, Yaw, Hp;
+        public AnimalState State;
+        public bool Male;
+        public float ToX, ToZ, Wait;
+        public double GoneAt;
+        public int Harvests;
+        public Solid[] Solids;
+        public bool SolidsIn;
+        public bool Dead => State == AnimalState.Dead;
+    }
+
+    public sealed class World
+    {
+        public const int AnimalCount = 24;
+        public const float AnimalHp = 100f;
+
+        public readonly int Seed;
+        public readonly HeightField Field;
+        public readonly CollisionWorld Collision;
+        public readonly StructureTable Structures;
+        public readonly Dictionary<int, Node> Nodes = new Dictionary<int, Node>();
+        public readonly List<MonumentLayout> Monuments = new List<MonumentLayout>();
+        /// <summary>The stock of every structure that holds one, by structure id.</summary>
+        public readonly Dictionary<int, Inventory> Stocks = new Dictionary<int, Inventory>();
+        public readonly Dictionary<int, OvenState> Ovens = new Dictionary<int, OvenState>();
+        public readonly Dictionary<int, Animal> Animals = new Dictionary<int, Animal>();
+        public readonly Random Rng;
+        int _nextStructure = 1, _nextAnimal = 1;
+
+        public World(int seed)
+        {
+            Seed = seed;
+            Rng = new Random(seed);
+            Field = new HeightField(seed);
+            // The placement is found on the untouched field, then everything is built in the
+            // order the client follows: ruins and scenery, nodes, structures, monuments.
+            var place = Shared.Monuments.FindWarehouseSite(Field);
+            var layout = Shared.Monuments.Build(in place);
+            Collision = new CollisionWorld(Field);
+            Ruins.AddSolids(Field, Collision);
+            Scenery.AddSolids(Field, Collision);
+            Structures = new StructureTable(Collision);
+            foreach (var n in WorldGen.GenerateNodes(Field))
+            {
+                // Nodes under the monument's levelled ground would float or sink.
+                if (layout.Contains(n.X, n.Z, Shared.Monuments.Blend + 4f)) continue;
+                var node = new Node { Spawn = n, Hp = WorldGen.NodeHp(n.Kind), Solid = Build.MakeNodeSolid(n) };
+                Nodes[n.Id] = node;
+                Collision.Add(node.Solid);
+            }
+            Shared.Monuments.Flatten(Field, layout);
+            Ruins.RemoveUnder(Field, Collision, layout);
+            Scenery.RemoveUnder(Field, Collision, layout);
+            foreach (var solid in layout.MakeSolids(-1)) Collision.Add(solid);
+            Monuments.Add(layout);
+
+            foreach (var p in LootSpots.Generate(Field))
+                if (!layout.Contains(p.X, p.Z, 6f)) AddLoot(p.Kind, p.X, p.Y, p.Z, p.Facing);
+            foreach (var c in layout.Loot)
+                AddLoot(c.Military ? StructureKind.MilitaryCrate : StructureKind.Crate, c.X, c.Y, c.Z, c.Facing);
+            foreach (var p in layout.Pickups) AddLoot(p.Kind, p.X, p.Y, p.Z, p.Facing);
+            foreach (var s in layout.Smelters)
+            {
+                var st = Add(StructureKind.Smelter, s.X, s.Y, s.Z, s.Facing, 0);
+                st.Variant = s.Profile;
+                Stocks[st.Id] = new Inventory(SmelterRules.Slots);
+            }
+            for (int i = 0; i < AnimalCount; i++) SpawnAnimal((AnimalKind)(i % 4), null);
+        }
+
+        public Structure Add(StructureKind kind, float x, float y, float z, byte edge, int owner) =>
+            Add(new Structure { Kind = kind, Cx = Build.CellOf(x), Cz = Build.CellOf(z), Edge = edge, X = x, Y = y, Z = z, Owner = owner });
+
+        /// <summary>Adds a placed structure: a new id, full hit points, and a stock if it holds one.</summary>
+        public Structure Add(Structure s)
+        {
+            s.Id = _nextStructure++;
+            s.Hp = StructureDefs.MaxHp(s.Kind, s.Grade);
+            Structures.Add(s);
+            int slots = Crafting.ContainerSlots(s.Kind);
+            if (slots > 0) Stocks[s.Id] = new Inventory(slots);
+            if (Crafting.IsOven(s.Kind)) Ovens[s.Id] = new OvenState();
+            return s;
+        }
+
+        void AddLoot(StructureKind kind, float x, float y, float z, byte facing)
+        {
+            var s = Add(kind, x, y, z, facing, 0);
+            if (!Loot.IsWorldLoot(kind)) return;
+            var stock = new Inventory(12);
+            foreach (var stack in StockFor(kind)) stock.AddStack(stack);
+            Stocks[s.Id] = stock;
+        }
+
+        /// <summary>No shared table holds barrel and crate loot: the plainest finds for each.</summary>
+        List<ItemStack> StockFor(StructureKind kind)
+        {
+            if (kind == StructureKind.MilitaryCrate) return Airdrops.Table.Roll(Rng);
+            if (kind == StructureKind.Crate) return MonumentLoot.Guard.Roll(Rng);
+            var list = new List<ItemStack> { new ItemStack { Item = ItemId.Scrap, Count = Rng.Next(2, 6) } };
+            if (kind == StructureKind.FuelBarrel) list.Add(new ItemStack { Item = ItemId.LowGradeFuel, Count = Rng.Next(5, 15) });
+            else if (kind == StructureKind.FoodCrate) list.Add(new ItemStack { Item = ItemId.CannedFood, Count = Rng.Next(1, 3) });
+            else list.Add(new ItemStack { Item = ItemId.MetalFragments, Count = Rng.Next(5, 20) });
+            return list;
+        }
+
+        public List<Structure> Remove(int id)
+        {
+            var fell = Structures.Remove(id);
+            Stocks.Remove(id);
+            Ovens.Remove(id);
+            return fell;
+        }
+
+        public float GroundAt(float x, float z) => Collision.GroundHeight(x, z, 500f);
+
+        /// <summary>A dry spot with room to stand, away from the monument.</summary>
+        public void FindSpawn(Random rng, out float x, out float y, out float z)
+        {
+            for (int i = 0; i < 4000; i++)
+            {
+                x = (float)(rng.NextDouble() * 2 - 1) * 250f;
+                z = (float)(rng.NextDouble() * 2 - 1) * 250f;
+                float h = Field.Sample(x, z);
+                if (h < 2f || h > 25f || FreshWater.PondAt(Field.Ponds, x, z, 2f) >= 0) continue;
+                float px = x, pz = z;
+                if (Monuments.Exists(m => m.Contains(px, pz, 10f))) continue;
+                y = GroundAt(x, z);
+                if (y < 1.5f || !Collision.FitsPlayer(x, y, z)) continue;
+                return;
+            }
+            x = 0f; z = 0f; y = GroundAt(0f, 0f);
+        }
+
+        public void WriteNodes(NetDataWriter w)
+        {
+            w.Put(Nodes.Count);
+            foreach (var n in Nodes.Values)
+            {
+                w.Put(n.Spawn.Id);
+                w.Put((byte)n.Spawn.Kind);
+                w.Put(n.Spawn.X);
+                w.Put(n.Spawn.Y);
+                w.Put(n.Spawn.Z);
+                w.Put(n.Alive);
+            }
+        }
+
+        public void WriteStructures(NetDataWriter w, double now)
+        {
+            w.Put(Structures.All.Count);
+            foreach (var s in Structures.All.Values) GameClient.WriteStructure(w, s, EditLeft(s, now));
+        }
+
+        public static float EditLeft(Structure s, double now) => (float)Math.Max(0, s.EditUntil - now);
+
+        public void WriteMonuments(NetDataWriter w)
+        {
+            w.Put((byte)Monuments.Count);
+            foreach (var m in Monuments) MonumentLayout.Write(w, in m.Place);
+        }
+
+        /// <summary>Rebuilds a node's solid for a new layer, as the client does.</summary>
+        public void SetLayer(Node n, byte layer)
+        {
+            if (n.Spawn.Layer == layer) return;
+            n.Spawn.Layer = layer;
+            if (n.Alive) Collision.Remove(n.Solid);
+            n.Solid = Build.MakeNodeSolid(n.Spawn);
+            if (n.Alive) Collision.Add(n.Solid);
+        }
+
+        public void SetAlive(Node n, bool alive)
+        {
+            if (n.Alive == alive) return;
+            n.Alive = alive;
+            n.SpotSeq = 0;
+            if (alive)
+            {
+                n.Hp = WorldGen.NodeHp(n.Spawn.Kind);
+                n.Spawn.Layer = 0;
+                n.Solid = Build.MakeNodeSolid(n.Spawn);
+                Collision.Add(n.Solid);
+            }
+            else Collision.Remove(n.Solid);
+        }
+
+        public Animal SpawnAnimal(AnimalKind kind, Player near)
+        {
+            float x, y, z;
+            if (near != null)
+            {
+                Aim.Direction(near.Yaw, 0f, out float dx, out _, out float dz);
+                x = near.Motor.X + dx * 6f;
+                z = near.Motor.Z + dz * 6f;
+                y = GroundAt(x, z);
+            }
+            else FindSpawn(Rng, out x, out y, out z);
+            var a = new Animal
+            {
+                Id = _nextAnimal++, Kind = kind, X = x, Y = y, Z = z, ToX = x, ToZ = z,
+                Yaw = (float)Rng.NextDouble() * 360f, Hp = AnimalHp, Male = Rng.Next(2) == 0,
+                Solids = Shared.Animals.MakeSolids(kind, 0)
+            };
+            a.Solids = Shared.Animals.MakeSolids(kind, a.Id);
+            Animals[a.Id] = a;
+            return a;
+        }
+
+        /// <summary>Living animals wander between nearby points at a walk; the dead lie until
+        /// harvested or left too long, and others are born to keep the count.</summary>
+        public void StepAnimals(float dt, double now)
+        {
+            List<int> gone = null;
+            foreach (var a in Animals.Values)
+            {
+                if (a.Dead)
+                {
+                    if (now >= a.GoneAt) (gone ??= new List<int>()).Add(a.Id);
+                    continue;
+                }
+                float dx = a.ToX - a.X, dz = a.ToZ - a.Z, d = MathF.Sqrt(dx * dx + dz * dz);
+                if (d < 0.5f)
+                {
+                    a.State = AnimalState.Graze;
+                    a.Wait -= dt;
+                    if (a.Wait > 0f) continue;
+                    a.Wait = 3f + (float)Rng.NextDouble() * 6f;
+                    float tx = a.X + (float)(Rng.NextDouble() * 2 - 1) * 15f, tz = a.Z + (float)(Rng.NextDouble() * 2 - 1) * 15f;
+                    if (Field.Sample(tx, tz) > 1.5f && Math.Abs(tx) < 380f && Math.Abs(tz) < 380f) { a.ToX = tx; a.ToZ = tz; }
+                    continue;
+                }
+                a.State = AnimalState.Wander;
+                float step = Math.Min(d, Shared.Animals.Get(a.Kind).WalkSpeed * dt);
+                a.X += dx / d * step;
+                a.Z += dz / d * step;
+                a.Yaw = MathF.Atan2(dx, dz) * 180f / MathF.PI;
+                a.Y = Field.Sample(a.X, a.Z);
+                Shared.Animals.PlaceSolids(Collision, a.Solids, a.SolidsIn, a.Kind, a.X, a.Y, a.Z, a.Yaw);
+                a.SolidsIn = true;
+            }
+            if (gone == null) return;
+            foreach (var id in gone)
+            {
+                var a = Animals[id];
+                Animals.Remove(id);
+                if (a.SolidsIn) Shared.Animals.RemoveSolids(Collision, a.Solids);
+                SpawnAnimal(a.Kind, null);
+            }
+        }
+
+        public void Kill(Animal a, double now)
+        {
+            a.State = AnimalState.Dead;
+            a.Hp = 0f;
+            a.GoneAt = now + 300;
+            if (a.SolidsIn) Shared.Animals.RemoveSolids(Collision, a.Solids);
+            a.SolidsIn = false;
+        }
+
+        public byte AnimalFlags(Animal a) => (byte)((a.Male ? Shared.AnimalFlags.Male : 0)
+            | (a.Dead ? Shared.AnimalFlags.Dead : 0) | (a.Hp < AnimalHp && !a.Dead ? Shared.AnimalFlags.Hurt : 0));
+    }
+}
