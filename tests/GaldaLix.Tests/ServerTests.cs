@@ -9,22 +9,22 @@ using Xunit;
 namespace GaldaLix.Tests
 {
     // The project's own GameClient against the stand-in for the game's server, both pumped here.
-    public class ServerTests : IDisposable
+    public abstract class ServerHarness : IDisposable
     {
-        readonly Server _server = new Server();
-        readonly GameClient _client = new GameClient();
+        protected readonly Server _server = new Server();
+        protected readonly GameClient _client = new GameClient();
         readonly Stopwatch _clock = Stopwatch.StartNew();
         double _last;
 
-        public ServerTests() => Assert.True(_server.Start(0));
+        protected ServerHarness() => Assert.True(_server.Start(0));
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             _client.Dispose();
             _server.Dispose();
         }
 
-        bool Pump(Func<bool> done, double seconds = 10, params GameClient[] more)
+        protected bool Pump(Func<bool> done, double seconds = 10, params GameClient[] more)
         {
             var until = _clock.Elapsed.TotalSeconds + seconds;
             while (_clock.Elapsed.TotalSeconds < until)
@@ -40,11 +40,15 @@ namespace GaldaLix.Tests
             return false;
         }
 
-        void Enter(GameClient c, string name)
+        protected void Enter(GameClient c, string name)
         {
             c.Connect("127.0.0.1", _server.Port, "", name);
             Assert.True(Pump(() => c.State == ClientState.InWorld && c.Inv.CountOf(ItemId.Rock) == 1, 20, c), c.Error);
         }
+    }
+
+    public class ServerTests : ServerHarness
+    {
 
         static Recipe RecipeFor(ItemId item) => Items.Recipes.First(r => r.Result == item && r.Tier <= 0);
 
