@@ -80,9 +80,10 @@ namespace GaldaLix.Client
         }
 
         /// <param name="paint">(ring, along 0..1, angle, vertex) → colour.</param>
-        public void Tube(IList<Ring> rings, int seg, Paint paint, int sub = 0, float vScale = 2.5f, float uScale = 1f, bool round = false)
+        // z: texture repeats per metre along the tube, y: around it; loop: round off near-zero end rings.
+        public void Tube(IList<Ring> rings, int seg, Paint paint, int sub = 0, float z = 2.5f, float y = 1f, bool loop = false)
         {
-            if (round) rings = Rounded(rings);
+            if (loop) rings = Rounded(rings);
             int n = rings.Count;
             int v0 = _v.Count;
             float run = 0f;
@@ -107,7 +108,7 @@ namespace GaldaLix.Client
                     float ca = Mathf.Cos(a), sa = Mathf.Sin(a);
                     Vector3 p = ring.C + right * (ca * ring.W) + nUp * (sa * ring.H * (sa < 0f ? ring.Belly : 1f));
                     _v.Add(p);
-                    _uv.Add(new Vector2(s / (float)seg * uScale, run * vScale));
+                    _uv.Add(new Vector2(s / (float)seg * y, run * z));
                     _c.Add(Lin(paint(r, n > 1 ? r / (float)(n - 1) : 0f, a, p)));
                 }
                 _seams.Add((v0 + r * (seg + 1), v0 + r * (seg + 1) + seg));

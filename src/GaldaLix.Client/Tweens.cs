@@ -38,12 +38,12 @@ public sealed class Tweens
 
     /// <summary>Play a normalized (0..1) motion of `duration` seconds on t.</summary>
     public void Play(Kind kind, Transform t, float duration,
-        Vector3 from = default, Vector3 to = default, bool disableAtEnd = false)
+        Vector3 from = default, Vector3 to = default, bool chip = false)
     {
         if (t == null) return;
         Tween tw = Take(t);
         tw.Kind = kind; tw.T = t; tw.Duration = Mathf.Max(0.01f, duration);
-        tw.Time = 0f; tw.Active = true; tw.From = from; tw.To = to; tw.DisableAtEnd = disableAtEnd;
+        tw.Time = 0f; tw.Active = true; tw.From = from; tw.To = to; tw.DisableAtEnd = chip; // a pooled chip hides when it lands
         tw.BaseScale = kind is Kind.Pulse or Kind.PopIn or Kind.Grow ? Vector3.one : t.localScale;
         Apply(tw, 0f);
     }

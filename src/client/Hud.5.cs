@@ -468,7 +468,7 @@ namespace GaldaLix.Client
         }
 
         // Иконка слота: заряженный вариант, если он есть, иначе обычная.
-        bool DrawItemIcon(Rect ir, ItemStack stack, int ownSlot, float alpha)
+        bool DrawItemIcon(Rect ir, ItemStack stack, int ownSlot, float alpha = 1f)
         {
             if (SlotBadges.ShowsLoadedIcon(stack.Item)
                 && Icons.Draw(ir, Icons.Item(stack.Item, ShownLoaded(stack, ownSlot)), alpha))

@@ -20,6 +20,8 @@ namespace GaldaLix.Client
     /// </summary>
     public sealed partial class ShotRunner : MonoBehaviour
     {
+        // The run's start: connect (the address TryStart chose), or say why not and quit; then the settings
+        // the pictures are taken with.
         private IEnumerator Run()
         {
             yield return null;
@@ -36,10 +38,14 @@ namespace GaldaLix.Client
             QualitySettings.vSyncCount = 0;
             Application.targetFrameRate = Settings.IsMobile ? 60 : -1;
             yield return new WaitForSeconds(2f);
-            foreach (var raw in _lines)
+        }
+
+        // One line of the roll through the command switch; RunOne hands it every line its own piece doesn't take.
+        private IEnumerator Run(string raw)
+        {
             {
                 var line = raw.Trim();
-                if (line.Length == 0 || line.StartsWith("#")) continue;
+                if (line.Length == 0 || line.StartsWith("#")) yield break;
                 var p = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                 var view = _root.View;
                 if (_probe != null) _probe.Command(line);
@@ -542,7 +548,7 @@ namespace GaldaLix.Client
                     {
                         var kind = (StructureKind)Enum.Parse(typeof(StructureKind), p[1]);
                         var me = _root.Client;
-                        Aim.Direction(me.Yaw, 0, out var ax, out _, out var az);
+                        Shared.Aim.Direction(me.Yaw, 0, out var ax, out _, out var az);
                         var hx = me.RenderX + ax * Num(2, ref p);
                         var hz = me.RenderZ + az * Num(2, ref p);
                         if (me.OpenContainer != null) me.SendCloseContainer();
@@ -677,7 +683,7 @@ namespace GaldaLix.Client
                             var me0 = new Vector3(cm.RenderX, cm.RenderY, cm.RenderZ);
                             var node = System.Linq.Enumerable.Skip(System.Linq.Enumerable.OrderBy(
                                 System.Linq.Enumerable.Where(cm.Nodes.Values,
-                                    n => n.Kind == kind && n.Live),
+                                    n => n.Kind == kind && cm.IsNodeAlive(n.Id)),
                                 n => (n.X - me0.x) * (n.X - me0.x) + (n.Z - me0.z) * (n.Z - me0.z)),
                                 int.Parse(p[3])).FirstOrDefault();
                             float reach = Num(4, ref p);
@@ -845,7 +851,6 @@ namespace GaldaLix.Client
                         break;
                 }
             }
-            Application.Quit();
         }
     }
 }

@@ -217,6 +217,8 @@ namespace UnityEngine
             foreach (var go in Object.LiveOf<GameObject>())
                 if (!go._destroyed && (object)go.transform.parent == null) Object.DestroyNow(go);
             PlayerPrefs.Save();
+            // The run is over; a next one in the same process (the tests) starts as a fresh launch does.
+            Application.QuitRequested = false;
         }
 
         static void Call(Action<MonoBehaviour> message, MonoBehaviour mb)

@@ -28,8 +28,9 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, Object> Builtin = new Dictionary<string, Object>();
 
-        // There are no asset files: every load finds nothing.
-        public static T Load<T>(string path) where T : Object { return null; }
+        // There are no asset files: every load finds nothing, except a shader, which the stand-in holds by
+        // name for any name (as Shader.Find does), without its source.
+        public static T Load<T>(string path) where T : Object { return typeof(T) == typeof(Shader) ? Shader.Find(path) as T : null; }
 
         public static T[] LoadAll<T>(string path) where T : Object { return new T[0]; }
 

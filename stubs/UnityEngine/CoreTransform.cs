@@ -110,6 +110,13 @@ namespace UnityEngine
             return Children[index];
         }
 
+        // True for the transform itself and anything under it.
+        public bool IsChildOf(Transform parent)
+        {
+            for (var t = this; t != null; t = t.parent) if (t == parent) return true;
+            return false;
+        }
+
         // A path of child names, "a/b", each looked up among direct children only.
         public Transform Find(string n)
         {

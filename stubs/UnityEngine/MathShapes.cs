@@ -119,8 +119,8 @@ namespace UnityEngine
             m_Direction = direction.normalized;
         }
 
-        internal Vector3 origin { get { return m_Origin; } }
-        internal Vector3 direction { get { return m_Direction; } }
+        public Vector3 origin { get { return m_Origin; } }
+        public Vector3 direction { get { return m_Direction; } }
 
         public override string ToString()
         {

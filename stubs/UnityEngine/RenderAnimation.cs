@@ -190,6 +190,21 @@ namespace UnityEngine
     {
         public Avatar avatar { get; set; }
         public AnimatorCullingMode cullingMode { get; set; } = AnimatorCullingMode.AlwaysAnimate;
+        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public bool applyRootMotion { get; set; }
+
+        // Parameters keep their values; no controller plays here, so none of them moves a bone.
+        readonly Dictionary<string, float> _floats = new Dictionary<string, float>();
+        readonly Dictionary<string, int> _ints = new Dictionary<string, int>();
+        readonly Dictionary<string, bool> _bools = new Dictionary<string, bool>();
+        public void SetFloat(string name, float value) => _floats[name] = value;
+        public float GetFloat(string name) => _floats.TryGetValue(name, out var v) ? v : 0f;
+        public void SetInteger(string name, int value) => _ints[name] = value;
+        public int GetInteger(string name) => _ints.TryGetValue(name, out var v) ? v : 0;
+        public void SetBool(string name, bool value) => _bools[name] = value;
+        public bool GetBool(string name) => _bools.TryGetValue(name, out var v) && v;
+        public void SetTrigger(string name) => _bools[name] = true;
+        public void ResetTrigger(string name) => _bools[name] = false;
 
         public bool isHuman => avatar != null && avatar.IsHuman;
 

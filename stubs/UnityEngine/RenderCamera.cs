@@ -73,6 +73,9 @@ namespace UnityEngine
         public bool layerCullSpherical { get; set; }
         public RenderTexture targetTexture { get; set; }
 
+        // Draws nothing, as no camera of the stand-in does.
+        public void Render() { }
+
         public float[] layerCullDistances
         {
             get => (float[])_layerCullDistances.Clone();

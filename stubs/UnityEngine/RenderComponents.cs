@@ -132,6 +132,7 @@ namespace UnityEngine
         public Transform rootBone { get; set; }
         public SkinQuality quality { get; set; } = SkinQuality.Auto;
         public bool updateWhenOffscreen { get; set; }
+        public bool forceMatrixRecalculationPerRender { get; set; }
 
         public Mesh sharedMesh
         {

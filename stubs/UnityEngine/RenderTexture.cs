@@ -112,6 +112,14 @@ namespace UnityEngine
             _pixels[y * _width + x] = Stored(color);
         }
 
+        // Nothing is drawn on the stand-in, so what is read from any target is clear.
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            for (int y = 0; y < (int)source.height && destY + y < _height; y++)
+                for (int x = 0; x < (int)source.width && destX + x < _width; x++)
+                    _pixels[(destY + y) * _width + destX + x] = Stored(new Color(0f, 0f, 0f, 0f));
+        }
+
         public void SetPixels(Color[] colors, int miplevel = 0)
         {
             if (colors == null) throw new ArgumentNullException(nameof(colors));
@@ -199,6 +207,9 @@ namespace UnityEngine
         internal RenderTextureFormat Format;
 
         public int antiAliasing { get; set; } = 1;
+
+        // The target ReadPixels reads; null is the screen.
+        public static RenderTexture active { get; set; }
 
         public bool Create()
         {

@@ -339,7 +339,7 @@ namespace GaldaLix.Client
             if (m.HasProperty("_MaskMap")) m.SetTexture("_MaskMap", mask != null ? mask : Texture2D.whiteTexture);
             if (m.HasProperty("_EmissionColor")) m.SetColor("_EmissionColor", Color.black);
             // Normal map only above low quality.
-            if (normal != null && MobileQuality.Current != MobileQuality.Level.Low)
+            if (normal != null && MobileQuality.Current != MobileQuality.Tier.Low)
             { m.SetTexture("_BumpMap", normal); m.SetFloat("_BumpScale", 1f); }
             else if (m.HasProperty("_BumpMap")) { m.SetTexture("_BumpMap", null); m.SetFloat("_BumpScale", 0f); }
             if (m.HasProperty("_Veins")) m.SetFloat("_Veins", 0f);

@@ -209,7 +209,7 @@ namespace GaldaLix.Client
             var at=go.transform.position-Cam.transform.position;bool near=at.sqrMagnitude<90f*90f;
             if(!_ready||!near||Loot.IsDropBag(k)||Loot.IsDecor(k)||k==StructureKind.Bag||Loot.IsCrate(k)||k==StructureKind.Recycler||Wrecks.IsWreck(k)){
                 if(_ready&&near){
-                    _tweens.Play(Tweens.Kind.Despawn,go.transform,0.25f,default,default,chip:false);
+                    _tweens.Play(Tweens.Kind.Shrink,go.transform,0.25f,default,default,chip:false);
                     Destroy(go,0.26f);
                 }
                 else Destroy(go);return;
@@ -332,10 +332,10 @@ namespace GaldaLix.Client
         {
             if(!_ownShotFlash)return;_ownShotFlash=false;
             if(!ThirdPerson)return;
-            var m=RemoteMuzzle(_client.MyId);if(!m.Has)return;
+            var m=RemoteMuzzle(_client.MyId);if(!m.visible)return;
             var cls=GunLooks.ClassOf(_tpHeld);
-            _weapons.Fx.MuzzleFlash(m.Pos,m.Aim,m.Spread,silenced:false,loudness:0,cls);
-            _weapons.Fx.EjectRemote(cls,m.Pos,m.Aim);
+            _weapons.Fx.MuzzleFlash(m.muzzle,m.forward,m.flash,false,0f,cls);
+            _weapons.Fx.EjectRemote(cls,m.muzzle,m.forward);
         }
         private RemotePlayer SelfProxy(RemotePlayer p)
         {

@@ -294,6 +294,28 @@ namespace GaldaLix.Client
                     return Mathf.Min(Mathf.Min(Arrow(x, y, 0, 0, 0, 0.84f, 0.26f), Arrow(x, y, 0, 0, 0, -0.84f, 0.26f)), Mathf.Min(Arrow(x, y, 0, 0, 0.84f, 0, 0.26f), Arrow(x, y, 0, 0, -0.84f, 0, 0.26f)));
                 case HudIcon.Reset:
                     return ArcArrow(-x, y, 0, 0, 0.62f, 120f, 390f, true);
+                case HudIcon.Melee:
+                {
+                    // A hammer: a handle and a head across its top.
+                    float handle = Line(x, y, -0.5f, -0.78f, 0.22f, 0.22f);
+                    float rx = (x - 0.3f) * 0.7071f - (y - 0.3f) * 0.7071f, ry = (x - 0.3f) * 0.7071f + (y - 0.3f) * 0.7071f;
+                    return Mathf.Min(handle, BoxOutline(rx, ry, 0, 0, 0.5f, 0.2f, 0.06f));
+                }
+                case HudIcon.Destroy:
+                    // The build house, struck through: leave build mode.
+                    return Mathf.Min(Distance(HudIcon.Build, x * 1.15f, y * 1.15f), Line(x, y, -0.8f, 0.8f, 0.8f, -0.8f));
+                case HudIcon.Ladder:
+                {
+                    float rails = Mathf.Min(Line(x, y, -0.42f, -0.86f, -0.42f, 0.86f), Line(x, y, 0.42f, -0.86f, 0.42f, 0.86f));
+                    for (int i = 0; i < 4; i++) rails = Mathf.Min(rails, Line(x, y, -0.42f, -0.6f + i * 0.4f, 0.42f, -0.6f + i * 0.4f));
+                    return rails;
+                }
+                case HudIcon.Tap:
+                    return Mathf.Min(Dot(x, y, 0, 0, 0.2f), Ring(x, y, 0, 0, 0.56f));
+                case HudIcon.RotateLeft:
+                    return ArcArrow(x, y, 0, -0.2f, 0.66f, 20f, 160f, true);
+                case HudIcon.RotateRight:
+                    return ArcArrow(-x, y, 0, -0.2f, 0.66f, 20f, 160f, true);
             }
             return 1f;
         }

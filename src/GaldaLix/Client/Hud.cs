@@ -36,7 +36,7 @@ namespace GaldaLix.Client
         bool _rollPress;
         bool _rollDragged;
         Vector2 _rollPressAt;
-        readonly List<Credits.Line> _rollLines = new List<Credits.Line>();
+        List<Credits.Line> _rollLines = new List<Credits.Line>();
         float[] _rollY;
         float[] _rollH;
         float _rollTotal;

@@ -45,6 +45,8 @@ namespace GaldaLix.Shared
 
         public ClientState State { get; private set; }
         public string Error { get; private set; } = "";
+        // The name this client joined with.
+        public string Name => _name ?? "";
         public int MyId { get; private set; }
         public int PingMs => _peer?.Ping ?? 0;
 

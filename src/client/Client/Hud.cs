@@ -41,7 +41,7 @@ namespace GaldaLix.Client
             var t = _target;
             if (!t.Aimed || t.Kind == TargetKind.None || t.Kind == TargetKind.Vehicle) { _promptRect = Hidden; return false; }
             bool tap = Settings.TouchMode &&
-                       PromptRules.PromptTappable(UseKind(in t), aimed: true, touchMode: true);
+                       PromptRules.PromptTappable(UseKind(in t), aimed: true, pointerAvailable: true);
             float cap = (tap ? 60 : 50) * _u, ico = (tap ? 52 : 46) * _u, gap = 8 * _u, keyW = 30 * _u;
             var verb = new Vector2(TextW(_promptVerb, t.Verb), 0);
             var name = new Vector2(TextW(_promptName, t.Name ?? ""), 0);

@@ -390,10 +390,10 @@ namespace GaldaLix.Client
             bool right = _vm.RightFingers(out Vector3 rp);
             Transform slide = gun.Find("Slide");
             CrossbowParts.StringState state =
-                cock >= 0.18f && cock < 0.47f && left ? CrossbowParts.StringState.Drawn :
+                cock >= 0.18f && cock < 0.47f && left ? CrossbowParts.StringState.Pulled :
                 slide != null && !slide.gameObject.activeSelf
-                    ? CrossbowParts.StringState.Snapped
-                    : CrossbowParts.StringState.Rest;
+                    ? CrossbowParts.StringState.Slack
+                    : CrossbowParts.StringState.Spanned;
             CrossbowParts.String(gun, state, lp, right ? (Vector3?)rp : null);
         }
 

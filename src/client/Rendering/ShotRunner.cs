@@ -116,7 +116,7 @@ public sealed partial class ShotRunner : MonoBehaviour {
                 var kind = (NodeKind)Enum.Parse(typeof(NodeKind), p[2]);
                 var me = new Vector3(c.RenderX, c.RenderY, c.RenderZ);
                 var ns = c.Nodes.Values.Where(x => x.Kind == kind && Dist(x.X, x.Z, pivot: false) > 3f).OrderBy(x => Dist(x.X, x.Z, pivot: false)).Skip(int.Parse(p[3])).FirstOrDefault();
-                if (ns == null) {
+                if (ns.Id == 0) {
                     Log("no node " + kind);
                     break;
                 }

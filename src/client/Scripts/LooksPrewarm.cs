@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using GaldaLix.Shared;
 using UnityEngine;
 
@@ -17,8 +16,8 @@ namespace GaldaLix.Client
                 return;
             _done = true;
 
-            int[] mat = art.GradeMain;
-            var sw = Stopwatch.StartNew();
+            Material[] mat = art.GradeMain;
+            var sw = System.Diagnostics.Stopwatch.StartNew();
 
             BuildingSkins.Get(BuildGrade.Straw, mat[0]);
             BuildingSkins.Get(BuildGrade.Wood, mat[1]);

@@ -125,9 +125,9 @@ namespace GaldaLix.Client
             switch (p.Act)
             {
                 case ViewPoses.Act.Stab:
-                case ViewPoses.Act.Swing:
+                case ViewPoses.Act.Slash:
                 case ViewPoses.Act.Chop:
-                case ViewPoses.Act.Hammer:
+                case ViewPoses.Act.Tap:
                     return FidgetClass.Melee;
                 case ViewPoses.Act.Shoot:
                     return FidgetClass.None;

@@ -4,5 +4,6 @@ namespace GaldaLix.Client
     {
         Cabin = 0,
         Planks = 1,
+        Auto = Cabin,   // the default look: cabin logs for straw and wood, set grades above them
     }
 }

@@ -193,7 +193,7 @@ namespace GaldaLix.Client
             m.SetFloat("_OcclusionStrength", 1f);
             m.SetColor("_EmissionColor", Color.black);
             var bump = Resources.Load<Texture2D>("Explosives/c4_normal");
-            if (bump != null && MobileQuality.Current != MobileQuality.Level.Low)
+            if (bump != null && MobileQuality.Current != MobileQuality.Tier.Low)
             {
                 m.SetTexture("_BumpMap", bump);
                 m.SetFloat("_BumpScale", 1f);

@@ -67,9 +67,9 @@ public sealed class GunFidgetPlayer {
 	/// <summary>Can this fidget happen with what this weapon has and does?</summary>
 	public bool Fits(IdleFidgets.Fidget f, bool loaded, bool slideHeld) {
 		switch (f.Kind) {
-		case IdleFidgets.FidgetKind.MagCheck: return ((A.HasMag && !A.HasCylinder && Rig.Style == ReloadStyle.Mag) && Mag.gameObject.activeSelf) && loaded;
+		case IdleFidgets.FidgetKind.MagCheck: return ((A.HasMag && !A.HasCylinder && Rig.Style == ReloadStyle.Magazine) && Mag.gameObject.activeSelf) && loaded;
 		case IdleFidgets.FidgetKind.Chamber:
-			if (A.Handgun) return A.HasSlide && !slideHeld && !A.HasCylinder && Rig.Style == ReloadStyle.Mag && Rig.SlideTravel.sqrMagnitude > 1e-6f;
+			if (A.Handgun) return A.HasSlide && !slideHeld && !A.HasCylinder && Rig.Style == ReloadStyle.Magazine && Rig.SlideTravel.sqrMagnitude > 1e-6f;
 			if (Rig.Style == ReloadStyle.Belt) return A.HasCover;
 			return A.HasSlide && Rig.SlideTravel.sqrMagnitude > 1e-6f && Rig.Style == ReloadStyle.Tube;
 		case IdleFidgets.FidgetKind.Breech: return A.HasSlide && Rig.SlideTravel.sqrMagnitude > 1e-6f && Rig.Style == ReloadStyle.Breech;

@@ -45,6 +45,14 @@ namespace GaldaLix.Client
         Move = 40,
         Check = 41,
         Reset = 42,
-        Count = 43,
+        Melee = 43,
+        Destroy = 44,
+        Ladder = 45,
+        Tap = 46,
+        RotateLeft = 47,
+        RotateRight = 48,
+        _Count = 49,
+        // The mic glyph stands for an open mic.
+        MicOn = Mic,
     }
 }

@@ -30,7 +30,7 @@ namespace GaldaLix.Client
             w = Vector3.Cross(dir, u).normalized;
         }
 
-        public VMesh Tube(Vector3 a, Vector3 b, float r, int sides = 10, bool caps = true)
+        public VMesh Tube(Vector3 a, Vector3 b, float r, int sides = 10, bool capped = true)
         {
             var axis = b - a;
             float len = axis.magnitude;
@@ -52,7 +52,7 @@ namespace GaldaLix.Client
                 int p = i0 + i * 2;
                 Quad(p, p + 1, p + 3, p + 2);
             }
-            if (caps) { Disc(a, -ax, r, sides); Disc(b, ax, r, sides); }
+            if (capped) { Disc(a, -ax, r, sides); Disc(b, ax, r, sides); }
             return this;
         }
 

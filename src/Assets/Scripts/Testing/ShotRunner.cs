@@ -127,7 +127,8 @@ namespace GaldaLix.Client
             {
                 float fov = Shader.GetGlobalFloat("_CinderViewModelFov");
                 if (fov < 0.01f) fov = 1f;
-                var vp = cam.WorldToViewportPoint(rig.B(HandRig.Id(HandRig.Hand, 2)));
+                // The index fingertip (finger 0, its last joint): what a pointing grab touches with.
+                var vp = cam.WorldToViewportPoint(rig.B(HandRig.Id(0, 2)));
                 hand = new Vector2((vp.x - 0.5f) * fov + 0.5f, (vp.y - 0.5f) * fov + 0.5f);
             }
             var ray = cam.ViewportPointToRay(new Vector3(hand.x, hand.y, 0f));

@@ -21,7 +21,7 @@ namespace GaldaLix.Client
             if (_hq)
                 Shader.EnableKeyword("CINDER_HQ");
             else Shader.DisableKeyword("CINDER_HQ");
-            if (MobileQuality.Apply() == MobileQuality.Tier.Full) NodeDrawDistance = 110f;
+            if (MobileQuality.Apply() == MobileQuality.Tier.High) NodeDrawDistance = 110f;
             var lit = Resources.Load<Shader>("CinderLit");
             var ghostShader = Resources.Load<Shader>("CinderTransparent");
 
@@ -251,7 +251,7 @@ namespace GaldaLix.Client
             go.SetActive(alive);
             _nodes[n.Id] = v;
             _nodeList.Add(v); // the frame loop samples this, not the dictionary
-            if (!alive) SetStump(v, stump: true);
+            if (!alive) SetStump(v, on: true);
         }
 
         /// <summary>The eased sinking progress of a node.</summary>

@@ -50,16 +50,17 @@ namespace GaldaLix.Client
                 (double)Delta(x.X, client.RenderX) * Delta(x.X, client.RenderX)
                 + (double)Delta(x.Z, client.RenderZ) * Delta(x.Z, client.RenderZ)) < watchDist).ToList();
             var structLines = new List<string>();
+            float yaw0 = _root.Controls.Yaw, pitch0 = _root.Controls.Pitch;
             foreach (var x in structs)
             {
                 float dpx = Delta(x.X, client.RenderX), dpz = Delta(x.Z, client.RenderZ);
-                client.Yaw = Mathf.Atan2(dpx, dpz) * Mathf.Rad2Deg;
-                client.Pitch = -Mathf.Atan2(x.Y + 1f - (client.RenderY + 1.7f),
+                _root.Controls.Yaw = Mathf.Atan2(dpx, dpz) * Mathf.Rad2Deg;
+                _root.Controls.Pitch = -Mathf.Atan2(x.Y + 1f - (client.RenderY + 1.7f),
                     (float)System.Math.Sqrt((double)dpx * dpx + (double)dpz * dpz)) * Mathf.Rad2Deg;
                 yield return new WaitForSeconds(0.7f);
                 structLines.Add($"{x.Kind} at {x.X:0.0} {x.Y:0.0} {x.Z:0.0}: pitch {client.Pitch:0}");
-                client.Yaw = _root.Controls.Yaw;
-                client.Pitch = _root.Controls.Pitch;
+                _root.Controls.Yaw = yaw0;
+                _root.Controls.Pitch = pitch0;
             }
             Log($"structs {client.Structures.All.Count}");
             foreach (var x in client.Structures.All.Values)
@@ -69,7 +70,7 @@ namespace GaldaLix.Client
 
         public static void TryStart(GameRoot root)
         {
-            var args = Environment.GetCommandLineArgs();
+            var args = GameRoot.CommandLine ?? Environment.GetCommandLineArgs();
             string Arg(string name)
             {
                 for (int i = 0; i + 1 < args.Length; i++)
@@ -94,7 +95,8 @@ namespace GaldaLix.Client
 
         IEnumerator Start()
         {
-            while (_root.Client.State != ClientState.InWorld) yield return null;
+            yield return Run();
+            if (!_root.InGame) yield break;
             yield return null;
             foreach (var raw in _lines)
             {
@@ -118,6 +120,7 @@ namespace GaldaLix.Client
                 }
             }
             Log("script finished");
+            Application.Quit();
         }
 
         IEnumerator Give(ItemId item, int count)
@@ -161,7 +164,7 @@ namespace GaldaLix.Client
         IEnumerator BuildWall(float dist)
         {
             var client = _root.Client;
-            Aim.Direction(client.Yaw, 0f, out float fx, out _, out float fz);
+            Shared.Aim.Direction(client.Yaw, 0f, out float fx, out _, out float fz);
             float px = client.RenderX + fx * dist, pz = client.RenderZ + fz * dist;
             client.SendBuild(StructureKind.Foundation, px, client.Field.Sample(px, pz), pz);
             yield return new WaitForSeconds(0.6f);
@@ -191,7 +194,7 @@ namespace GaldaLix.Client
                 client.SendAdminGive(ItemId.Wood, 5000);
                 yield return new WaitForSeconds(0.4f);
             }
-            Aim.Direction(client.Yaw, 0f, out float fx, out _, out float fz);
+            Shared.Aim.Direction(client.Yaw, 0f, out float fx, out _, out float fz);
             float px = client.RenderX + fx * dist, pz = client.RenderZ + fz * dist;
             client.SendBuild(StructureKind.Foundation, px, client.Field.Sample(px, pz), pz);
             yield return new WaitForSeconds(0.6f);
@@ -256,7 +259,7 @@ namespace GaldaLix.Client
                         yield return new WaitForSeconds(0.4f);
                     }
                     float dist = p.Length > 2 ? float.Parse(p[2], CultureInfo.InvariantCulture) : 2f;
-                    Aim.Direction(client.Yaw, 0f, out float fx, out _, out float fz);
+                    Shared.Aim.Direction(client.Yaw, 0f, out float fx, out _, out float fz);
                     float px = client.RenderX + fx * dist, pz = client.RenderZ + fz * dist;
                     float y = client.Field.Sample(px, pz);
                     var foundation = client.Structures.All.Values.FirstOrDefault(
@@ -288,7 +291,7 @@ namespace GaldaLix.Client
                     // move the stone into the open cupboard
                     int stoneSlot = Array.FindIndex(client.Inv.Slots, s => s.Item == ItemId.Stone);
                     if (stoneSlot >= 0 && client.OpenContainerId != 0)
-                        client.SendMoveItem(0, stoneSlot, client.OpenContainerId);
+                        client.SendMoveItem(0, stoneSlot, client.OpenContainerId, -1);
                     yield return new WaitForSeconds(1.5f);
                     break;
                 }
@@ -379,7 +382,7 @@ namespace GaldaLix.Client
         }
 
         /// <summary>Nearest point whose ground lies below the given depth, searched along 72 rays.</summary>
-        Vector2 DeepWater(float depth)
+        Vector2 DeepWater(float depth = 1.9f)
         {
             var client = _root.Client;
             var me = new Vector2(client.RenderX, client.RenderZ);

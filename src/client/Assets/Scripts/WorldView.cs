@@ -322,7 +322,7 @@ namespace GaldaLix.Client
             if (oven) fire.transform.localPosition = new Vector3(0f, 0.2f, 0.49f);
             if (_art != null && _art.Fire != null && !oven)
             {
-                var flame = NewRenderer("Flame", Models.Flame(), new[] { _art.Fire }, castShadow: false);
+                var flame = NewRenderer("Flame", Models.Flame(), new[] { _art.Fire }, shadows: false);
                 flame.transform.SetParent(fire.transform, false);
                 flame.transform.localScale = furnace ? new Vector3(0.6f, 0.4f, 0.25f) : Vector3.one;
             }

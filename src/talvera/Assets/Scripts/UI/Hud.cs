@@ -484,7 +484,7 @@ namespace GaldaLix.Client
 
         public enum EditGroupKind { None, Foot, Car, Copter }
 
-        enum Glyph { Heart, Food, Water, Head, Body, Legs, Flame, Lock, House, Crack, NoBuild, Feet, Hands, Count }
+        enum Glyph { Heart, Food, Water, Head, Body, Legs, Flame, Lock, House, Crack, NoBuild, Feet, Hands, Bag, Box, Count }
 
         public enum KeypadMode { None, Set, Enter, Manage }
 
@@ -494,7 +494,7 @@ namespace GaldaLix.Client
 
         enum Reticle { Dot, Fists, Blade, Tool, Spear, Bow, Crossbow, Pistol, Rifle, Shotgun, Rocket }
 
-        enum SlotLook { Normal, Picked, Active, Target }
+        enum SlotLook { Normal, Picked, Active, Target, Near, Selected }
 
         enum TargetKind { None, Structure, Vehicle, Carcass, Bush, Water, Stuck }
     }

@@ -1,0 +1,83 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using GaldaLix.Client;
+using GaldaLix.GameServer;
+using GaldaLix.Shared;
+using UnityEngine;
+using Xunit;
+
+namespace GaldaLix.Tests
+{
+    // The world view merging a settled base into shared meshes, and handing an area back when it changes.
+    public sealed class StructureBatcherTests : IDisposable
+    {
+        readonly Server _server = new Server();
+        readonly Thread _loop;
+        volatile bool _stop;
+        readonly GameRoot _root;
+
+        public StructureBatcherTests()
+        {
+            Assert.True(_server.Start(0));
+            _loop = new Thread(() => { while (!_stop) { lock (_server) _server.Update(); Thread.Sleep(2); } });
+            _loop.Start();
+            GameRoot.CommandLine = new string[0];
+            ServerList.Selected = ServerList.Known.Length;
+            ServerList.Custom = "127.0.0.1:" + _server.Port;
+            ServerList.Save();
+            _root = new GameObject("GameRoot").AddComponent<GameRoot>();
+            _root.Connect();
+            Assert.True(RunUntil(() => _root.InGame && _root.View != null, 30), _root.MenuMessage);
+        }
+
+        public void Dispose()
+        {
+            UnityEngine.Object.Destroy(_root.gameObject);
+            EngineHost.Step();
+            _stop = true;
+            _loop.Join();
+            _server.Dispose();
+        }
+
+        static bool RunUntil(Func<bool> done, double seconds)
+        {
+            var clock = Stopwatch.StartNew();
+            while (clock.Elapsed.TotalSeconds < seconds)
+            {
+                EngineHost.Step();
+                if (done()) return true;
+                Thread.Sleep(5);
+            }
+            return false;
+        }
+
+        Structure Mine(StructureKind k) => _root.Client.Structures.All.Values.FirstOrDefault(s => s.Kind == k && s.Owner == _root.Client.MyId);
+
+        bool IsMerged(Structure s)
+        {
+            var r = s != null ? _root.View.StructureObject(s.Id)?.GetComponent<MeshRenderer>() : null;
+            return r != null && !r.enabled && StructureBatcher.Merged.Contains(r);
+        }
+
+        [Fact]
+        public void ASettledBaseIsMergedAndAChangeHandsItsAreaBack()
+        {
+            var c = _root.Client;
+            c.SendAdminGive(ItemId.Wood, Admin.MaxGive);
+            Assert.True(RunUntil(() => c.Inv.CountOf(ItemId.Wood) >= Admin.MaxGive, 10));
+            c.SendBuild(StructureKind.Foundation, c.RenderX + 3f, c.RenderY, c.RenderZ);
+            Structure deck = null;
+            Assert.True(RunUntil(() => (deck = Mine(StructureKind.Foundation)) != null, 10), "the foundation was not built");
+            Assert.True(RunUntil(() => IsMerged(deck), 10), "the foundation was never merged");
+            var merged = _root.View.transform.Find("Merged structures");
+            Assert.Contains(merged.GetComponentsInChildren<MeshFilter>(true), f => f.sharedMesh.vertexCount > 0);
+
+            c.SendBuild(StructureKind.Wall, deck.X + 1.4f, deck.Y, deck.Z);
+            Assert.True(RunUntil(() => Mine(StructureKind.Wall) != null, 10), "the wall was not built");
+            Assert.False(IsMerged(deck));                                       // back to its own renderer at once
+            Assert.True(RunUntil(() => IsMerged(deck) && IsMerged(Mine(StructureKind.Wall)), 10), "the area was not merged again");
+        }
+    }
+}
