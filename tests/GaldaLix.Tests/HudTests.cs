@@ -56,6 +56,51 @@ namespace GaldaLix.Tests
         }
 
         [Fact]
+        public void AnOpenMicHearingSpeechShowsTheOwnOnAirMark()
+        {
+            // Two seconds of a loud tone as the microphone's sound.
+            string wav = Path.Combine(Path.GetTempPath(), "galdalix-mic-" + Guid.NewGuid().ToString("N") + ".wav");
+            using (var w = new BinaryWriter(File.Create(wav)))
+            {
+                int n = 32000;
+                w.Write("RIFF"u8.ToArray()); w.Write(36 + n * 2); w.Write("WAVEfmt "u8.ToArray());
+                w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(16000); w.Write(32000); w.Write((short)2); w.Write((short)16);
+                w.Write("data"u8.ToArray()); w.Write(n * 2);
+                for (int i = 0; i < n; i++) w.Write((short)(16000 * Math.Sin(2 * Math.PI * 300 * i / 16000.0)));
+            }
+            Environment.SetEnvironmentVariable("GALDALIX_MIC_WAV", wav);
+            MicMode was = Settings.Hud.Mic;
+            Settings.Hud.Mic = MicMode.Open;
+            using var server = new Server();
+            Assert.True(server.Start(0));
+            bool stop = false;
+            var loop = new Thread(() => { while (!Volatile.Read(ref stop)) { server.Update(); Thread.Sleep(2); } });
+            loop.Start();
+            try
+            {
+                var root = Start("127.0.0.1:" + server.Port);
+                root.Connect();
+                var clock = Stopwatch.StartNew();
+                bool onAir = false;
+                while (!onAir && clock.Elapsed.TotalSeconds < 30)
+                {
+                    onAir = Frame("voice").Any(l => l.Contains("В эфире"));
+                    Thread.Sleep(5);
+                }
+                Assert.True(onAir, root.MenuMessage);
+                End(root);
+            }
+            finally
+            {
+                Volatile.Write(ref stop, true);
+                loop.Join();
+                Settings.Hud.Mic = was;
+                Environment.SetEnvironmentVariable("GALDALIX_MIC_WAV", null);
+                File.Delete(wav);
+            }
+        }
+
+        [Fact]
         public void AnInWorldFrameShowsTheHotbarWithTheInventorysItemsAndCounts()
         {
             using var server = new Server();
