@@ -62,6 +62,27 @@ namespace GaldaLix.Tests
         }
 
         [Fact]
+        public void TheViewHoldsAnObjectPerNodeAndStructureAndDropsARemovedOne()
+        {
+            var c = _root.Client;
+            var view = _root.View.transform;
+            Assert.Equal(c.Nodes.Count, view.GetComponentsInChildren<Transform>(true).Count(t => t.parent == view && t.name == "Node"));
+            c.SendAdminGive(ItemId.Wood, Admin.MaxGive);
+            Assert.True(RunUntil(() => c.Inv.CountOf(ItemId.Wood) >= Admin.MaxGive, 10));
+            c.SendBuild(StructureKind.Foundation, c.RenderX + 3f, c.RenderY, c.RenderZ);
+            Structure deck = null;
+            Assert.True(RunUntil(() => (deck = Mine(StructureKind.Foundation)) != null, 10), "the foundation was not built");
+            Assert.All(c.Structures.All.Values, s => Assert.NotNull(_root.View.StructureObject(s.Id)));
+            // Looking down at the new deck, a demolish order removes it, and its object goes with it.
+            _root.Controls.Yaw = Mathf.Atan2(deck.X - c.RenderX, deck.Z - c.RenderZ) * Mathf.Rad2Deg;
+            _root.Controls.Pitch = 35f;
+            RunUntil(() => false, 0.3);
+            c.SendHammer(HammerOp.Demolish);
+            Assert.True(RunUntil(() => !c.Structures.All.ContainsKey(deck.Id), 10), "the foundation was not demolished");
+            Assert.Null(_root.View.StructureObject(deck.Id));
+        }
+
+        [Fact]
         public void ASettledBaseIsMergedAndAChangeHandsItsAreaBack()
         {
             var c = _root.Client;
