@@ -253,6 +253,8 @@ namespace GaldaLix.GameServer
                         World.FindSpawn(World.Rng, out float x, out _, out float z);
                         Teleport(p, x, z);
                     }
+                    else if (place == AdminPlace.Showcase && World.Monuments.Find(x => x.Place.Kind == MonumentKind.Showcase) is { } show)
+                        Teleport(p, show.ApproachX, show.ApproachZ);
                     else Toast(p, "На этом сервере такого места нет");
                     break;
                 }

@@ -61,6 +61,7 @@ namespace GaldaLix.GameServer
             // order the client follows: ruins and scenery, nodes, structures, monuments.
             var place = Shared.Monuments.FindWarehouseSite(Field);
             var layout = Shared.Monuments.Build(in place);
+            var showcase = Shared.Monuments.Build(ShowcaseLayout.FindSite(Field, new[] { layout }));
             Collision = new CollisionWorld(Field);
             Ruins.AddSolids(Field, Collision);
             Scenery.AddSolids(Field, Collision);
@@ -68,19 +69,24 @@ namespace GaldaLix.GameServer
             foreach (var n in WorldGen.GenerateNodes(Field))
             {
                 // Nodes under the monument's levelled ground would float or sink.
-                if (layout.Contains(n.X, n.Z, Shared.Monuments.Blend + 4f)) continue;
+                if (layout.Contains(n.X, n.Z, Shared.Monuments.Blend + 4f) || showcase.Contains(n.X, n.Z, Shared.Monuments.Blend + 4f)) continue;
                 var node = new Node { Spawn = n, Hp = WorldGen.NodeHp(n.Kind), Solid = Build.MakeNodeSolid(n) };
                 Nodes[n.Id] = node;
                 Collision.Add(node.Solid);
             }
-            Shared.Monuments.Flatten(Field, layout);
-            Ruins.RemoveUnder(Field, Collision, layout);
-            Scenery.RemoveUnder(Field, Collision, layout);
-            foreach (var solid in layout.MakeSolids(-1)) Collision.Add(solid);
-            Monuments.Add(layout);
+            // As GameClient.ReadMonuments builds them, in the order they are sent.
+            foreach (var m in new[] { layout, showcase })
+            {
+                Shared.Monuments.Flatten(Field, m);
+                Ruins.RemoveUnder(Field, Collision, m);
+                Scenery.RemoveUnder(Field, Collision, m);
+                foreach (var solid in m.MakeSolids(-1 - Monuments.Count)) Collision.Add(solid);
+                if (m.Place.Kind == MonumentKind.Showcase) ShowcaseLayout.AddFoliageSolids(in m.Place, Collision);
+                Monuments.Add(m);
+            }
 
             foreach (var p in LootSpots.Generate(Field))
-                if (!layout.Contains(p.X, p.Z, 6f)) AddLoot(p.Kind, p.X, p.Y, p.Z, p.Facing);
+                if (!layout.Contains(p.X, p.Z, 6f) && !showcase.Contains(p.X, p.Z, 6f)) AddLoot(p.Kind, p.X, p.Y, p.Z, p.Facing);
             foreach (var c in layout.Loot)
                 AddLoot(c.Military ? StructureKind.MilitaryCrate : StructureKind.Crate, c.X, c.Y, c.Z, c.Facing);
             foreach (var p in layout.Pickups) AddLoot(p.Kind, p.X, p.Y, p.Z, p.Facing);

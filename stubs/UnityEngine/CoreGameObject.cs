@@ -99,6 +99,8 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
             ComponentList.Add(c);
+            // A TextMesh draws through a MeshRenderer, which the engine adds with it.
+            if (c is TextMesh && FindComponent<MeshRenderer>() == null) AttachNew(typeof(MeshRenderer));
             if (c is MonoBehaviour mb) EngineHost.Track(mb);
             return c;
         }

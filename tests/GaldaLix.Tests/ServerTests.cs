@@ -57,7 +57,7 @@ namespace GaldaLix.Tests
         {
             Enter(_client, "Первый");
             Assert.NotEmpty(_client.Nodes);
-            Assert.Single(_client.Monuments);
+            Assert.Equal(new[] { MonumentKind.Warehouse, MonumentKind.Showcase }, _client.Monuments.Select(m => m.Place.Kind));
             Assert.Equal(_server.World.Field.Sample(10f, 20f), _client.Field.Sample(10f, 20f));
             // A bot, as ShotRunner connects its second character, comes to life near the first player.
             using var second = new GameClient { IsBot = true };

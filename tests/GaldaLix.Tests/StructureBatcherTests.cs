@@ -74,11 +74,16 @@ namespace GaldaLix.Tests
             Assert.True(RunUntil(() => (deck = Mine(StructureKind.Foundation)) != null, 10), "the foundation was not built");
             Assert.All(c.Structures.All.Values, s => Assert.NotNull(_root.View.StructureObject(s.Id)));
             // Looking down at the new deck, a demolish order removes it, and its object goes with it.
-            _root.Controls.Yaw = Mathf.Atan2(deck.X - c.RenderX, deck.Z - c.RenderZ) * Mathf.Rad2Deg;
-            _root.Controls.Pitch = 35f;
+            c.SendAdminTeleport(deck.X, deck.Z - 3f);
+            Assert.True(RunUntil(() => Mathf.Abs(c.RenderZ - (deck.Z - 3f)) < 0.3f && Mathf.Abs(c.RenderX - deck.X) < 0.3f, 10));
+            float dx = deck.X - c.RenderX, dz = deck.Z - c.RenderZ;
+            _root.Controls.Yaw = Mathf.Atan2(dx, dz) * Mathf.Rad2Deg;
+            _root.Controls.Pitch = Mathf.Atan2(c.RenderY + 1.5f - deck.Y, Mathf.Sqrt(dx * dx + dz * dz)) * Mathf.Rad2Deg;
+            string toast = null;
+            c.Toast += t => toast = t;
             RunUntil(() => false, 0.3);
             c.SendHammer(HammerOp.Demolish);
-            Assert.True(RunUntil(() => !c.Structures.All.ContainsKey(deck.Id), 10), "the foundation was not demolished");
+            Assert.True(RunUntil(() => !c.Structures.All.ContainsKey(deck.Id), 10), "the foundation was not demolished: " + toast);
             Assert.Null(_root.View.StructureObject(deck.Id));
         }
 
