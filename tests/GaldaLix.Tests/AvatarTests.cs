@@ -105,6 +105,9 @@ namespace GaldaLix.Tests
             Assert.True(Vector3.Distance(root.InverseTransformPoint(nock.position), rest) > 0.2f, "the string stayed at rest");
             Assert.True(vm.RightFingers(out var fingers));
             Assert.True(Vector3.Distance(nock.position, fingers) < ShotRunner.StringLimit);
+            // The own arms, built in code without a character library, reach both hands on the bow.
+            foreach (string arm in new[] { "Arm R", "Arm L" })
+                Assert.True(vm.transform.Find(arm) is { } t && t.gameObject.activeSelf && t.GetComponent<MeshFilter>().sharedMesh.vertexCount > 0, arm);
         }
     }
 }

@@ -67,6 +67,10 @@ namespace GaldaLix.Client
         int _character = -1, _look = -1;
         float _swingT = -1f, _useT = -1f, _shotT, _swayX, _swayY, _lastYaw, _lastPitch, _aim;
         bool _hasLast;
+        readonly ArmBuilder _arms = new ArmBuilder();
+        readonly GameObject[] _codeArms = new GameObject[2];
+        readonly ArmSpec[] _armSpecs = new ArmSpec[2];
+        Material _skin;
 
         public static ViewModel Create(Camera cam)
         {
@@ -365,8 +369,11 @@ namespace GaldaLix.Client
                 var vp = _cam.WorldToViewportPoint(_rig.TransformPoint(want.position));
                 InteractScreenHand = new Vector2(vp.x, vp.y);
             }
-            if (RealArms == null || !_visible) return;
             var gr = _pose.Right; var gl = _pose.Left;
+            // Without a character library the arms are built in code (ArmBuilder) onto the hands.
+            CodeArm(0, RealArms == null && _visible ? right : null, gr, ShoulderR);
+            CodeArm(1, RealArms == null && _visible ? left : null, gl, ShoulderL);
+            if (RealArms == null || !_visible) return;
             RealArms.Aim = _aim;
             // A scripted run may pin the elbows' neutral hint to compare clip-carried holds.
             RealArms.ElbowHintNeutral = ClipElbows ? ClipElbowNeutral : -1f;
@@ -376,6 +383,46 @@ namespace GaldaLix.Client
                 ViewArms.CurlFor(gr != null ? gr.Radius : 0.016f, gr != null && gr.Fist), ViewArms.CurlFor(gl != null ? gl.Radius : 0.016f, gl != null && gl.Fist),
                 gr != null && gr.IndexOut && TriggerPull < 0.5f,
                 gr != null ? gr.Radius : 0.016f, gl != null ? gl.Radius : 0.016f);
+        }
+
+        // One code-built arm on a hand (in the rig's space): the mesh is rebuilt only when its grip or the
+        // forearm's direction (in 5-degree steps) changes. The builder's grip runs along its Y, a Facing along Z.
+        void CodeArm(int side, Pose? hand, ViewPoses.Grip g, Vector3 shoulder)
+        {
+            var go = _codeArms[side];
+            if (hand == null) { if (go != null) go.SetActive(false); return; }
+            var h = hand.Value;
+            var rot = h.rotation * Quaternion.Euler(-90f, 0f, 0f);
+            var forearm = Quaternion.Inverse(rot) * ((g != null ? g.Elbow : shoulder + Vector3.down * 0.3f) - h.position);
+            var spec = new ArmSpec
+            {
+                Grip = g != null ? g.Radius : 0.017f, Left = side == 1, Fist = g == null || g.Fist,
+                IndexOut = side == 0 && g != null && g.IndexOut && TriggerPull < 0.5f,
+            };
+            var e = Quaternion.LookRotation(forearm).eulerAngles;
+            spec.Forearm = Quaternion.Euler(Mathf.Round(e.x / 5f) * 5f, Mathf.Round(e.y / 5f) * 5f, 0f) * Vector3.forward;
+            if (go == null)
+            {
+                go = _codeArms[side] = new GameObject(side == 0 ? "Arm R" : "Arm L");
+                go.transform.SetParent(_rig, false);
+                go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = go.name };
+                go.AddComponent<MeshRenderer>().sharedMaterial = _skin ??= new Material(Shader.Find("GaldaLix/Character")) { name = "Arms" };
+                Adopt(go);
+            }
+            go.SetActive(true);
+            go.transform.localPosition = h.position;
+            go.transform.localRotation = rot;
+            if (_armSpecs[side].Equals(spec)) return;
+            _armSpecs[side] = spec;
+            _arms.Build(spec);
+            var mesh = go.GetComponent<MeshFilter>().sharedMesh;
+            mesh.Clear();
+            mesh.SetVertices(_arms.V);
+            mesh.SetNormals(_arms.N);
+            mesh.SetUVs(0, _arms.UV);
+            mesh.SetColors(_arms.C);
+            mesh.SetTriangles(_arms.Tri, 0);
+            mesh.RecalculateBounds();
         }
 
         static Quaternion Facing(Vector3 axis) => Quaternion.LookRotation(axis, Mathf.Abs(axis.normalized.y) > 0.9f ? Vector3.forward : Vector3.up);
