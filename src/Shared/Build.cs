@@ -530,6 +530,116 @@ namespace GaldaLix.Shared
 
         static void Unrot(float yawDeg, float x, float z, out float lx, out float lz) => Rot(-yawDeg, x, z, out lx, out lz);
 
+        public const int MaxLevel = 8;
+
+        /// <summary>Where a piece goes for the point it is aimed at (s holds its kind, the point, its cell and
+        /// facing): decks snap to the grid, walls to the nearest side of the deck under the point, doors into
+        /// the nearest frame, the rest stands where it is put. The piece is fitted first and checked after, so a
+        /// ghost shows where a refused piece would go. Support is what holds it up (null on the ground).</summary>
+        public static BuildResult Fit(StructureTable table, HeightField field, Structure s, byte facing, out Structure support)
+        {
+            var kind = s.Kind;
+            float x = s.X, y = s.Y, z = s.Z;
+            float cx = (s.Cx + 0.5f) * Cell, cz = (s.Cz + 0.5f) * Cell;
+            support = null;
+            if (kind == StructureKind.Foundation || kind == StructureKind.TriFoundation)
+            {
+                field.Range(cx - Half, cz - Half, cx + Half, cz + Half, out float lo, out float hi);
+                s.X = cx;
+                s.Z = cz;
+                s.Y = hi + 0.2f;
+                // Beside another foundation the deck continues at its height.
+                for (int i = 0; i < 4; i++)
+                {
+                    var n = table.Deck(s.Cx + (i == 0 ? 1 : i == 1 ? -1 : 0), s.Cz + (i == 2 ? 1 : i == 3 ? -1 : 0), 0);
+                    if (n != null && Math.Abs(n.Y - s.Y) < 1.5f) { s.Y = n.Y; break; }
+                }
+                if (kind == StructureKind.TriFoundation) s.Edge = (byte)((facing & 3) * 3);
+                return table.Deck(s.Cx, s.Cz, 0) != null ? BuildResult.Occupied
+                    : lo < GameConfig.SeaLevel + 0.2f ? BuildResult.TooDeep
+                    : hi - lo > 2.5f ? BuildResult.TooSteep : BuildResult.Ok;
+            }
+            if (StructureDefs.IsDeck(kind))
+            {
+                // A floor or a roof goes one storey above the highest deck of its cell.
+                for (int level = 0; level < MaxLevel; level++) support = table.Deck(s.Cx, s.Cz, level) ?? support;
+                if (support == null) return BuildResult.NoSupport;
+                if (support.Level + 1 >= MaxLevel) return BuildResult.TooHigh;
+                s.Level = (byte)(support.Level + 1);
+                s.X = cx;
+                s.Z = cz;
+                s.Y = support.Y + WallHeight;
+                if (StructureDefs.IsTri(kind) || StructureDefs.IsPitched(kind)) s.Edge = (byte)((facing & 3) * 3);
+                return BuildResult.Ok;
+            }
+            if (StructureDefs.InOpening(kind))
+            {
+                var frameKind = StructureDefs.FrameOf(kind);
+                float near = 2.5f * 2.5f;
+                foreach (var f in table.All.Values)
+                {
+                    if (f.Kind != frameKind) continue;
+                    float dx = f.X - x, dz = f.Z - z, d = dx * dx + dz * dz;
+                    if (d < near && Math.Abs(f.Y - y) < WallHeight) { near = d; support = f; }
+                }
+                if (support == null) return StructureDefs.IsDoor(kind) ? BuildResult.NoDoorway : BuildResult.NoWindow;
+                s.Cx = support.Cx;
+                s.Cz = support.Cz;
+                s.Edge = support.Edge;
+                s.Level = support.Level;
+                s.X = support.X;
+                s.Y = support.Y;
+                s.Z = support.Z;
+                return table.Door(support.Cx, support.Cz, support.Edge, support.Level) != null ? BuildResult.Occupied : BuildResult.Ok;
+            }
+            support = DeckUnder(table, s.Cx, s.Cz, y);
+            if (StructureDefs.IsWallLike(kind))
+            {
+                if (support == null) return BuildResult.NoFoundation;
+                byte edge = (byte)((facing & 3) * 3);
+                float best = 0.2f;
+                for (byte e = 0; e < 12; e += 3)
+                {
+                    EdgeNormal(e, out float nx, out float nz);
+                    float along = (x - cx) * nx + (z - cz) * nz;
+                    if (along > best) { best = along; edge = e; }
+                }
+                EdgeNormal(edge, out float wx, out float wz);
+                s.Edge = edge;
+                s.Level = support.Level;
+                s.X = cx + wx * Half;
+                s.Z = cz + wz * Half;
+                s.Y = support.Y;
+                return table.Edge(s.Cx, s.Cz, edge, support.Level) != null
+                    || table.Edge(s.Cx + (int)MathF.Round(wx), s.Cz + (int)MathF.Round(wz), (byte)((edge + 6) % 12), support.Level) != null
+                    ? BuildResult.Occupied : BuildResult.Ok;
+            }
+            if (StructureDefs.IsStairs(kind))
+            {
+                if (support == null) return BuildResult.NoFoundation;
+                s.Level = support.Level;
+                s.X = cx;
+                s.Z = cz;
+                s.Y = support.Y;
+                return table.Stairs(s.Cx, s.Cz, support.Level) != null ? BuildResult.Occupied : BuildResult.Ok;
+            }
+            // A deployable stands where it is put, on clear ground or a deck.
+            if (support != null) s.Level = support.Level;
+            return BuildResult.Ok;
+        }
+
+        /// <summary>The deck of a cell whose top is nearest below a height.</summary>
+        public static Structure DeckUnder(StructureTable table, int cx, int cz, float y)
+        {
+            Structure best = null;
+            for (int level = 0; level < MaxLevel; level++)
+            {
+                var d = table.Deck(cx, cz, level);
+                if (d != null && d.Y <= y + 0.6f && (best == null || d.Y > best.Y)) best = d;
+            }
+            return best;
+        }
+
         public static string ResultText(BuildResult r)
         {
             switch (r)

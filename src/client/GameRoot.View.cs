@@ -12,8 +12,6 @@ namespace GaldaLix.Client
     /// </summary>
     public sealed partial class GameRoot
     {
-        const int MaxLevel = 8;
-
         public WorldView View { get; private set; }
 
         public bool HasGhost { get; private set; }
@@ -54,98 +52,16 @@ namespace GaldaLix.Client
             View.ShowGhost(BuildKind, in place, GhostResult == BuildResult.Ok);
         }
 
-        // Where the piece goes for the aimed point: decks snap to the grid, walls to the nearest side of the
-        // deck under the point, doors into the nearest frame, the rest stands where it is put.
+        // Where the piece goes for the aimed point, by the shared rule the server places it by, and how well
+        // it would stand.
         Placement FitGhost(in RayHit hit)
         {
             var kind = BuildKind;
-            var table = Client.Structures;
-            float x = hit.X, y = hit.Y, z = hit.Z;
-            var p = new Placement { Kind = kind, X = x, Y = y, Z = z, Cx = Build.CellOf(x), Cz = Build.CellOf(z), Edge = (byte)(Build.FacingOf(Controls.Yaw) & 3) };
-            float cx = (p.Cx + 0.5f) * Build.Cell, cz = (p.Cz + 0.5f) * Build.Cell;
-            Structure support = null;
-            GhostResult = BuildResult.Ok;
-            if (kind == StructureKind.Foundation || kind == StructureKind.TriFoundation)
-            {
-                Client.Field.Range(cx - Build.Half, cz - Build.Half, cx + Build.Half, cz + Build.Half, out float lo, out float hi);
-                p.X = cx; p.Z = cz; p.Y = hi + 0.2f;
-                for (int i = 0; i < 4; i++)
-                {
-                    var n = table.Deck(p.Cx + (i == 0 ? 1 : i == 1 ? -1 : 0), p.Cz + (i == 2 ? 1 : i == 3 ? -1 : 0), 0);
-                    if (n != null && Math.Abs(n.Y - p.Y) < 1.5f) { p.Y = n.Y; break; }
-                }
-                if (kind == StructureKind.TriFoundation) p.Edge = (byte)(p.Edge * 3);
-                GhostResult = table.Deck(p.Cx, p.Cz, 0) != null ? BuildResult.Occupied
-                    : lo < GameConfig.SeaLevel + 0.2f ? BuildResult.TooDeep
-                    : hi - lo > 2.5f ? BuildResult.TooSteep : BuildResult.Ok;
-            }
-            else if (StructureDefs.IsDeck(kind))
-            {
-                for (int level = 0; level < MaxLevel; level++) support = table.Deck(p.Cx, p.Cz, level) ?? support;
-                if (support == null) GhostResult = BuildResult.NoSupport;
-                else if (support.Level + 1 >= MaxLevel) GhostResult = BuildResult.TooHigh;
-                else
-                {
-                    p.Level = (byte)(support.Level + 1);
-                    p.X = cx; p.Z = cz; p.Y = support.Y + Build.WallHeight;
-                    if (StructureDefs.IsTri(kind) || StructureDefs.IsPitched(kind)) p.Edge = (byte)(p.Edge * 3);
-                }
-            }
-            else if (StructureDefs.IsWallLike(kind))
-            {
-                support = DeckUnder(p.Cx, p.Cz, y);
-                if (support == null) GhostResult = BuildResult.NoFoundation;
-                else
-                {
-                    byte edge = (byte)(p.Edge * 3);
-                    float best = 0.2f;
-                    for (byte e = 0; e < 12; e += 3)
-                    {
-                        Build.EdgeNormal(e, out float nx, out float nz);
-                        float along = (x - cx) * nx + (z - cz) * nz;
-                        if (along > best) { best = along; edge = e; }
-                    }
-                    Build.EdgeNormal(edge, out float wx, out float wz);
-                    if (table.Edge(p.Cx, p.Cz, edge, support.Level) != null
-                        || table.Edge(p.Cx + (int)MathF.Round(wx), p.Cz + (int)MathF.Round(wz), (byte)((edge + 6) % 12), support.Level) != null)
-                        GhostResult = BuildResult.Occupied;
-                    p.Edge = edge; p.Level = support.Level;
-                    p.X = cx + wx * Build.Half; p.Z = cz + wz * Build.Half; p.Y = support.Y;
-                }
-            }
-            else if (StructureDefs.InOpening(kind))
-            {
-                var frameKind = StructureDefs.FrameOf(kind);
-                float near = 2.5f * 2.5f;
-                foreach (var f in table.All.Values)
-                {
-                    if (f.Kind != frameKind) continue;
-                    float dx = f.X - x, dz = f.Z - z, d = dx * dx + dz * dz;
-                    if (d < near && Math.Abs(f.Y - y) < Build.WallHeight) { near = d; support = f; }
-                }
-                if (support == null) GhostResult = StructureDefs.IsDoor(kind) ? BuildResult.NoDoorway : BuildResult.NoWindow;
-                else
-                {
-                    if (table.Door(support.Cx, support.Cz, support.Edge, support.Level) != null) GhostResult = BuildResult.Occupied;
-                    p.Cx = support.Cx; p.Cz = support.Cz; p.Edge = support.Edge; p.Level = support.Level;
-                    p.X = support.X; p.Y = support.Y; p.Z = support.Z;
-                }
-            }
-            else if (StructureDefs.IsStairs(kind))
-            {
-                support = DeckUnder(p.Cx, p.Cz, y);
-                if (support == null) GhostResult = BuildResult.NoFoundation;
-                else
-                {
-                    if (table.Stairs(p.Cx, p.Cz, support.Level) != null) GhostResult = BuildResult.Occupied;
-                    p.Level = support.Level; p.X = cx; p.Z = cz; p.Y = support.Y;
-                }
-            }
-            else
-            {
-                support = DeckUnder(p.Cx, p.Cz, y);
-                if (support != null) p.Level = support.Level;
-            }
+            var s = new Structure { Kind = kind, X = hit.X, Y = hit.Y, Z = hit.Z, Cx = Build.CellOf(hit.X), Cz = Build.CellOf(hit.Z) };
+            byte facing = (byte)(Build.FacingOf(Controls.Yaw) & 3);
+            s.Edge = facing;
+            GhostResult = Build.Fit(Client.Structures, Client.Field, s, facing, out Structure support);
+            var p = new Placement { Kind = kind, Cx = s.Cx, Cz = s.Cz, Edge = s.Edge, Level = s.Level, X = s.X, Y = s.Y, Z = s.Z };
             // A piece carries its support's stability less what the step from it costs; ground carries all.
             GhostStability = support == null ? 100 : Mathf.Max(0, support.Stability - Build.StabilityLoss(support.Kind, kind));
             if (GhostResult == BuildResult.Ok && GhostStability <= 0) GhostResult = BuildResult.Unstable;
@@ -153,18 +69,6 @@ namespace GaldaLix.Client
             var cost = StructureDefs.Cost(kind);
             GhostNote = cost != null && !Client.Inv.Has(cost) ? "Не хватает ресурсов" : "";
             return p;
-        }
-
-        // The deck of a cell whose top is nearest below a height.
-        Structure DeckUnder(int cx, int cz, float y)
-        {
-            Structure best = null;
-            for (int level = 0; level < MaxLevel; level++)
-            {
-                var d = Client.Structures.Deck(cx, cz, level);
-                if (d != null && d.Y <= y + 0.6f && (best == null || d.Y > best.Y)) best = d;
-            }
-            return best;
         }
     }
 }

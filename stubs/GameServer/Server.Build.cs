@@ -11,7 +11,6 @@ namespace GaldaLix.GameServer
     {
         /// <summary>How long a new piece may still be rotated or taken down by its owner.</summary>
         public const float EditSeconds = 300f;
-        const int MaxLevel = 8;
 
         readonly Dictionary<int, int> _codes = new Dictionary<int, int>();
         readonly Dictionary<int, HashSet<int>> _doorAuth = new Dictionary<int, HashSet<int>>();
@@ -112,118 +111,13 @@ namespace GaldaLix.GameServer
             if (kind == StructureKind.Turret) _turrets[built.Id] = TurretRules.DefaultSettings;
         }
 
-        /// <summary>Where a piece goes for a point the player aims at: decks snap to the grid,
-        /// walls to the nearest side of the deck under the point, doors into the nearest frame,
-        /// everything else stands where it is put.</summary>
+        // Where a piece goes: the shared rule, once the point is within the player's reach.
         BuildResult Place(Player p, StructureKind kind, float x, float y, float z, byte facing, out Structure s)
         {
             s = new Structure { Kind = kind, X = x, Y = y, Z = z, Edge = (byte)(facing & 3), Cx = Build.CellOf(x), Cz = Build.CellOf(z) };
             float ex = x - p.Motor.X, ey = y - p.EyeY, ez = z - p.Motor.Z;
             if (ex * ex + ey * ey + ez * ez > (GameConfig.BuildReach + 1f) * (GameConfig.BuildReach + 1f)) return BuildResult.TooFar;
-            var table = World.Structures;
-            float cx = (s.Cx + 0.5f) * Build.Cell, cz = (s.Cz + 0.5f) * Build.Cell;
-            if (kind == StructureKind.Foundation || kind == StructureKind.TriFoundation)
-            {
-                if (table.Deck(s.Cx, s.Cz, 0) != null) return BuildResult.Occupied;
-                World.Field.Range(cx - Build.Half, cz - Build.Half, cx + Build.Half, cz + Build.Half, out float lo, out float hi);
-                if (lo < GameConfig.SeaLevel + 0.2f) return BuildResult.TooDeep;
-                if (hi - lo > 2.5f) return BuildResult.TooSteep;
-                s.X = cx;
-                s.Z = cz;
-                s.Y = hi + 0.2f;
-                // Beside another foundation the deck continues at its height.
-                for (int i = 0; i < 4; i++)
-                {
-                    var n = table.Deck(s.Cx + (i == 0 ? 1 : i == 1 ? -1 : 0), s.Cz + (i == 2 ? 1 : i == 3 ? -1 : 0), 0);
-                    if (n != null && Math.Abs(n.Y - s.Y) < 1.5f) { s.Y = n.Y; break; }
-                }
-                if (kind == StructureKind.TriFoundation) s.Edge = (byte)((facing & 3) * 3);
-                return BuildResult.Ok;
-            }
-            var deck = DeckUnder(s.Cx, s.Cz, y);
-            if (StructureDefs.IsDeck(kind))
-            {
-                // A floor or a roof goes one storey above the highest deck of its cell.
-                Structure top = null;
-                for (int level = 0; level < MaxLevel; level++) top = table.Deck(s.Cx, s.Cz, level) ?? top;
-                if (top == null) return BuildResult.NoSupport;
-                if (top.Level + 1 >= MaxLevel) return BuildResult.TooHigh;
-                s.Level = (byte)(top.Level + 1);
-                s.X = cx;
-                s.Z = cz;
-                s.Y = top.Y + Build.WallHeight;
-                if (StructureDefs.IsTri(kind) || StructureDefs.IsPitched(kind)) s.Edge = (byte)((facing & 3) * 3);
-                return BuildResult.Ok;
-            }
-            if (StructureDefs.IsWallLike(kind))
-            {
-                if (deck == null) return BuildResult.NoFoundation;
-                byte edge = (byte)((facing & 3) * 3);
-                float best = 0.2f;
-                for (byte e = 0; e < 12; e += 3)
-                {
-                    Build.EdgeNormal(e, out float nx, out float nz);
-                    float along = (x - cx) * nx + (z - cz) * nz;
-                    if (along > best) { best = along; edge = e; }
-                }
-                Build.EdgeNormal(edge, out float wx, out float wz);
-                if (table.Edge(s.Cx, s.Cz, edge, deck.Level) != null
-                    || table.Edge(s.Cx + (int)MathF.Round(wx), s.Cz + (int)MathF.Round(wz), (byte)((edge + 6) % 12), deck.Level) != null)
-                    return BuildResult.Occupied;
-                s.Edge = edge;
-                s.Level = deck.Level;
-                s.X = cx + wx * Build.Half;
-                s.Z = cz + wz * Build.Half;
-                s.Y = deck.Y;
-                return BuildResult.Ok;
-            }
-            if (StructureDefs.InOpening(kind))
-            {
-                var frameKind = StructureDefs.FrameOf(kind);
-                Structure frame = null;
-                float near = 2.5f * 2.5f;
-                foreach (var f in table.All.Values)
-                {
-                    if (f.Kind != frameKind) continue;
-                    float dx = f.X - x, dz = f.Z - z, d = dx * dx + dz * dz;
-                    if (d < near && Math.Abs(f.Y - y) < Build.WallHeight) { near = d; frame = f; }
-                }
-                if (frame == null) return StructureDefs.IsDoor(kind) ? BuildResult.NoDoorway : BuildResult.NoWindow;
-                if (table.Door(frame.Cx, frame.Cz, frame.Edge, frame.Level) != null) return BuildResult.Occupied;
-                s.Cx = frame.Cx;
-                s.Cz = frame.Cz;
-                s.Edge = frame.Edge;
-                s.Level = frame.Level;
-                s.X = frame.X;
-                s.Y = frame.Y;
-                s.Z = frame.Z;
-                return BuildResult.Ok;
-            }
-            if (StructureDefs.IsStairs(kind))
-            {
-                if (deck == null) return BuildResult.NoFoundation;
-                if (table.Stairs(s.Cx, s.Cz, deck.Level) != null) return BuildResult.Occupied;
-                s.Level = deck.Level;
-                s.X = cx;
-                s.Z = cz;
-                s.Y = deck.Y;
-                return BuildResult.Ok;
-            }
-            // A deployable stands where it is put, on clear ground or a deck.
-            if (deck != null) s.Level = deck.Level;
-            return BuildResult.Ok;
-        }
-
-        /// <summary>The deck of a cell whose top is nearest below a height.</summary>
-        Structure DeckUnder(int cx, int cz, float y)
-        {
-            Structure best = null;
-            for (int level = 0; level < MaxLevel; level++)
-            {
-                var d = World.Structures.Deck(cx, cz, level);
-                if (d != null && d.Y <= y + 0.6f && (best == null || d.Y > best.Y)) best = d;
-            }
-            return best;
+            return Build.Fit(World.Structures, World.Field, s, facing, out _);
         }
 
         // --- the hammer ---

@@ -46,6 +46,33 @@ namespace GaldaLix.Tests
         }
 
         [Fact]
+        public void PiecesSnapToTheGridAndATakenPlaceIsRefused()
+        {
+            var field = new HeightField(1234);
+            field.Flatten(-20f, -20f, 20f, 20f, 10f, 4f);
+            var table = new StructureTable(new CollisionWorld(field));
+            Structure Aim(StructureKind k, float x, float y, float z) => new Structure { Kind = k, X = x, Y = y, Z = z, Cx = Build.CellOf(x), Cz = Build.CellOf(z) };
+
+            var deck = Aim(StructureKind.Foundation, 1f, 10f, 1f);
+            Assert.Equal(BuildResult.Ok, Build.Fit(table, field, deck, 0, out var under));
+            Assert.Null(under);
+            Assert.Equal(((deck.Cx + 0.5f) * Build.Cell, (deck.Cz + 0.5f) * Build.Cell), (deck.X, deck.Z));
+            deck.Id = 1;
+            table.Add(deck);
+            Assert.Equal(BuildResult.Occupied, Build.Fit(table, field, Aim(StructureKind.Foundation, deck.X, 10f, deck.Z), 0, out _));
+
+            // A wall aimed near the deck's +X side stands on that side, held by the deck; a second one there is refused.
+            var wall = Aim(StructureKind.Wall, deck.X + Build.Half * 0.8f, deck.Y + 1f, deck.Z);
+            Assert.Equal(BuildResult.Ok, Build.Fit(table, field, wall, 0, out under));
+            Assert.Same(deck, under);
+            Assert.Equal(deck.X + Build.Half, wall.X, 3);
+            wall.Id = 2;
+            table.Add(wall);
+            Assert.Equal(BuildResult.Occupied, Build.Fit(table, field, Aim(StructureKind.Wall, deck.X + Build.Half * 0.8f, deck.Y + 1f, deck.Z), 0, out _));
+            Assert.Equal(BuildResult.NoFoundation, Build.Fit(table, field, Aim(StructureKind.Wall, deck.X + 9f, deck.Y, deck.Z), 0, out _));
+        }
+
+        [Fact]
         public void BuggyDrivesOnFlatGroundAndRollsDownASlope()
         {
             var field = new HeightField(1234);
