@@ -12,61 +12,36 @@ namespace GaldaLix.Tests
     // The game as the host runs it (GameRoot, its world view) against the server stand-in on its own thread.
     public sealed class AvatarTests : IDisposable
     {
-        readonly Server _server = new Server();
-        readonly Thread _loop;
-        volatile bool _stop;
-        GameRoot _root;
+        readonly ServerThread _server = new ServerThread();
+        readonly GameRoot _root;
 
         public AvatarTests()
         {
-            Assert.True(_server.Start(0));
-            _loop = new Thread(() => { while (!_stop) { lock (_server) _server.Update(); Thread.Sleep(2); } });
-            _loop.Start();
-            GameRoot.CommandLine = new string[0];
-            ServerList.Selected = ServerList.Known.Length;
-            ServerList.Custom = "127.0.0.1:" + _server.Port;
-            ServerList.Save();
-            _root = new GameObject("GameRoot").AddComponent<GameRoot>();
+            _root = Game.Start(_server.Address);
             _root.Connect();
-            Assert.True(RunUntil(() => _root.InGame && _root.View != null, 30, null), _root.MenuMessage);
+            Assert.True(Game.RunUntil(() => _root.InGame && _root.View != null, 30), _root.MenuMessage);
         }
 
         public void Dispose()
         {
-            UnityEngine.Object.Destroy(_root.gameObject);
-            EngineHost.Step();
-            _stop = true;
-            _loop.Join();
+            Game.End(_root);
             _server.Dispose();
-        }
-
-        static bool RunUntil(Func<bool> done, double seconds, Action each)
-        {
-            var clock = Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < seconds)
-            {
-                each?.Invoke();
-                EngineHost.Step();
-                if (done()) return true;
-                Thread.Sleep(5);
-            }
-            return false;
         }
 
         [Fact]
         public void ARemotePlayersBodyFollowsItsInterpolatedSamples()
         {
             using var bot = new GameClient { IsBot = true };
-            bot.Connect("127.0.0.1", _server.Port, "", "Второй");
+            bot.Connect("127.0.0.1", _server.Server.Port, "", "Второй");
             void Walk() { bot.SetInput(0f, 1f, 90f, 0f, false, false); bot.Update(Time.deltaTime); }
             RemotePlayer seen = null;
-            Assert.True(RunUntil(() => bot.State == ClientState.InWorld && _root.Client.Players.TryGetValue(bot.MyId, out seen) && seen.Visible, 20, Walk));
+            Assert.True(Game.RunUntil(() => bot.State == ClientState.InWorld && _root.Client.Players.TryGetValue(bot.MyId, out seen) && seen.Visible, 20, Walk));
 
             // Without a character library the stand-in shows the plain body; it stands where the samples put it.
             Transform body = null;
             Vector3 first = default;
             int frames = 0;
-            Assert.True(RunUntil(() =>
+            Assert.True(Game.RunUntil(() =>
             {
                 body ??= _root.View.transform.Find("Player");
                 if (body == null || !body.gameObject.activeSelf) return false;
@@ -83,12 +58,12 @@ namespace GaldaLix.Tests
             _root.Client.SendAdminGive(ItemId.Bow, 1);
             _root.Client.SendAdminGive(ItemId.Arrow, 10);
             int slot = -1;
-            Assert.True(RunUntil(() => (slot = Array.FindIndex(_root.Client.Inv.Slots, s => s.Item == ItemId.Bow)) is >= 0 and < 6
-                && _root.Client.Inv.CountOf(ItemId.Arrow) > 0, 10, null));
+            Assert.True(Game.RunUntil(() => (slot = Array.FindIndex(_root.Client.Inv.Slots, s => s.Item == ItemId.Bow)) is >= 0 and < 6
+                && _root.Client.Inv.CountOf(ItemId.Arrow) > 0, 10));
             _root.HotbarSlot = slot;
             var vm = ViewModel.Main;
             Transform held = null;
-            Assert.True(RunUntil(() => (held = vm.Holder.Find("Held Bow")) != null && held.gameObject.activeSelf, 10, null), "the view model holds no bow");
+            Assert.True(Game.RunUntil(() => (held = vm.Holder.Find("Held Bow")) != null && held.gameObject.activeSelf, 10), "the view model holds no bow");
             var root = BowParts.RootOf(held);
             Assert.NotNull(root);
             var nock = WeaponModels.FindPart(root, "StringNock");

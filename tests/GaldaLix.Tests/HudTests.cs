@@ -14,14 +14,6 @@ namespace GaldaLix.Tests
     // The HUD as GameRoot draws it, read back from the stand-in's GUI record of a frame.
     public class HudTests
     {
-        static GameRoot Start(string address)
-        {
-            ServerList.Selected = ServerList.Known.Length;
-            ServerList.Custom = address;
-            ServerList.Save();
-            return new GameObject("GameRoot").AddComponent<GameRoot>();
-        }
-
         // One frame, with its GUI record written beside a blank shot.
         static string[] Frame(string name)
         {
@@ -35,16 +27,10 @@ namespace GaldaLix.Tests
             return lines;
         }
 
-        static void End(GameRoot root)
-        {
-            UnityEngine.Object.Destroy(root.gameObject);
-            EngineHost.Step();
-        }
-
         [Fact]
         public void TheMenuListsTheKnownServersAndTheOwnAddress()
         {
-            var root = Start("127.0.0.1:7811");
+            var root = Game.Start("127.0.0.1:7811");
             EngineHost.Step();
             string[] gui = Frame("menu");
             foreach (ServerList.Entry known in ServerList.Known)
@@ -52,7 +38,7 @@ namespace GaldaLix.Tests
             Assert.Contains(gui, l => l.EndsWith(": " + ServerList.CustomName));
             Assert.Contains(gui, l => l.EndsWith(": 127.0.0.1:7811"));
             Assert.Contains(gui, l => l.EndsWith(": Играть"));
-            End(root);
+            Game.End(root);
         }
 
         [Fact]
@@ -71,14 +57,10 @@ namespace GaldaLix.Tests
             Environment.SetEnvironmentVariable("GALDALIX_MIC_WAV", wav);
             MicMode was = Settings.Hud.Mic;
             Settings.Hud.Mic = MicMode.Open;
-            using var server = new Server();
-            Assert.True(server.Start(0));
-            bool stop = false;
-            var loop = new Thread(() => { while (!Volatile.Read(ref stop)) { server.Update(); Thread.Sleep(2); } });
-            loop.Start();
+            using var server = new ServerThread();
             try
             {
-                var root = Start("127.0.0.1:" + server.Port);
+                var root = Game.Start(server.Address);
                 root.Connect();
                 var clock = Stopwatch.StartNew();
                 bool onAir = false;
@@ -88,12 +70,10 @@ namespace GaldaLix.Tests
                     Thread.Sleep(5);
                 }
                 Assert.True(onAir, root.MenuMessage);
-                End(root);
+                Game.End(root);
             }
             finally
             {
-                Volatile.Write(ref stop, true);
-                loop.Join();
                 Settings.Hud.Mic = was;
                 Environment.SetEnvironmentVariable("GALDALIX_MIC_WAV", null);
                 File.Delete(wav);
@@ -103,48 +83,36 @@ namespace GaldaLix.Tests
         [Fact]
         public void AnInWorldFrameShowsTheHotbarWithTheInventorysItemsAndCounts()
         {
-            using var server = new Server();
-            Assert.True(server.Start(0));
-            bool stop = false;
-            var loop = new Thread(() => { while (!Volatile.Read(ref stop)) { server.Update(); Thread.Sleep(2); } });
-            loop.Start();
-            try
+            using var server = new ServerThread();
+            var root = Game.Start(server.Address);
+            root.Connect();
+            // The frame read is the first with the starting kit in the hotbar: every frame is recorded until then.
+            string[] gui = null;
+            ItemStack[] bar = { };
+            var clock = Stopwatch.StartNew();
+            while (bar.Length == 0 && root.Client != null && clock.Elapsed.TotalSeconds < 30)
             {
-                var root = Start("127.0.0.1:" + server.Port);
-                root.Connect();
-                // The frame read is the first with the starting kit in the hotbar: every frame is recorded until then.
-                string[] gui = null;
-                ItemStack[] bar = { };
-                var clock = Stopwatch.StartNew();
-                while (bar.Length == 0 && root.Client != null && clock.Elapsed.TotalSeconds < 30)
-                {
-                    gui = Frame("world");
-                    if (root.InGame) bar = root.Client.Inv.Slots.Take(6).Where(s => !s.IsEmpty).ToArray();
-                    Thread.Sleep(5);
-                }
-                Assert.True(root.InGame, root.MenuMessage);
-                Assert.NotEmpty(bar);
-                // Slot by slot, in the order they are drawn: the item's name while its icon is not rendered
-                // yet (an icon is no text), the count of a stack, the slot's number on a desktop.
-                var want = new System.Collections.Generic.List<string>();
-                for (int i = 0; i < 6; i++)
-                {
-                    ItemStack s = root.Client.Inv.Slots[i];
-                    if (!s.IsEmpty && !Icons.Item(s.Item).Ok) want.Add(Items.Get(s.Item).Name);
-                    if (s.Count > 1) want.Add(s.Count.ToString());
-                    if (!Settings.TouchMode) want.Add((i + 1).ToString());
-                }
-                int seen = 0;
-                foreach (string line in gui)
-                    if (seen < want.Count && line == "label: " + want[seen]) seen++;
-                Assert.True(seen == want.Count, "the hotbar misses \"" + (seen < want.Count ? want[seen] : "") + "\":\n" + string.Join("\n", gui));
-                End(root);
+                gui = Frame("world");
+                if (root.InGame) bar = root.Client.Inv.Slots.Take(6).Where(s => !s.IsEmpty).ToArray();
+                Thread.Sleep(5);
             }
-            finally
+            Assert.True(root.InGame, root.MenuMessage);
+            Assert.NotEmpty(bar);
+            // Slot by slot, in the order they are drawn: the item's name while its icon is not rendered
+            // yet (an icon is no text), the count of a stack, the slot's number on a desktop.
+            var want = new System.Collections.Generic.List<string>();
+            for (int i = 0; i < 6; i++)
             {
-                Volatile.Write(ref stop, true);
-                loop.Join();
+                ItemStack s = root.Client.Inv.Slots[i];
+                if (!s.IsEmpty && !Icons.Item(s.Item).Ok) want.Add(Items.Get(s.Item).Name);
+                if (s.Count > 1) want.Add(s.Count.ToString());
+                if (!Settings.TouchMode) want.Add((i + 1).ToString());
             }
+            int seen = 0;
+            foreach (string line in gui)
+                if (seen < want.Count && line == "label: " + want[seen]) seen++;
+            Assert.True(seen == want.Count, "the hotbar misses \"" + (seen < want.Count ? want[seen] : "") + "\":\n" + string.Join("\n", gui));
+            Game.End(root);
         }
     }
 }

@@ -35,14 +35,10 @@ namespace GaldaLix.Tests
                 "shot inv",
                 "quit",
             });
-            using var server = new Server();
-            Assert.True(server.Start(0));
-            bool stop = false;
-            var loop = new Thread(() => { while (!Volatile.Read(ref stop)) { server.Update(); Thread.Sleep(2); } });
-            loop.Start();
+            using var server = new ServerThread();
             try
             {
-                GameRoot.CommandLine = new[] { "-shots", roll, "-shotdir", dir, "-connect", "127.0.0.1:" + server.Port };
+                GameRoot.CommandLine = new[] { "-shots", roll, "-shotdir", dir, "-connect", server.Address };
                 new GameObject("GameRoot").AddComponent<GameRoot>();
                 EngineHost.Run(60 * 60);
             }
@@ -50,8 +46,6 @@ namespace GaldaLix.Tests
             {
                 GameRoot.CommandLine = null;
                 ShotRunner.HideHud = false;
-                Volatile.Write(ref stop, true);
-                loop.Join();
             }
             string log = File.ReadAllText(Path.Combine(dir, "shots_log.txt"));
             Assert.Contains($"give Cloth: {cloth} in the inventory", log);

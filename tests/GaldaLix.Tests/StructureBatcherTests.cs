@@ -13,44 +13,20 @@ namespace GaldaLix.Tests
     // The world view merging a settled base into shared meshes, and handing an area back when it changes.
     public sealed class StructureBatcherTests : IDisposable
     {
-        readonly Server _server = new Server();
-        readonly Thread _loop;
-        volatile bool _stop;
+        readonly ServerThread _server = new ServerThread();
         readonly GameRoot _root;
 
         public StructureBatcherTests()
         {
-            Assert.True(_server.Start(0));
-            _loop = new Thread(() => { while (!_stop) { lock (_server) _server.Update(); Thread.Sleep(2); } });
-            _loop.Start();
-            GameRoot.CommandLine = new string[0];
-            ServerList.Selected = ServerList.Known.Length;
-            ServerList.Custom = "127.0.0.1:" + _server.Port;
-            ServerList.Save();
-            _root = new GameObject("GameRoot").AddComponent<GameRoot>();
+            _root = Game.Start(_server.Address);
             _root.Connect();
-            Assert.True(RunUntil(() => _root.InGame && _root.View != null, 30), _root.MenuMessage);
+            Assert.True(Game.RunUntil(() => _root.InGame && _root.View != null, 30), _root.MenuMessage);
         }
 
         public void Dispose()
         {
-            UnityEngine.Object.Destroy(_root.gameObject);
-            EngineHost.Step();
-            _stop = true;
-            _loop.Join();
+            Game.End(_root);
             _server.Dispose();
-        }
-
-        static bool RunUntil(Func<bool> done, double seconds)
-        {
-            var clock = Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < seconds)
-            {
-                EngineHost.Step();
-                if (done()) return true;
-                Thread.Sleep(5);
-            }
-            return false;
         }
 
         Structure Mine(StructureKind k) => _root.Client.Structures.All.Values.FirstOrDefault(s => s.Kind == k && s.Owner == _root.Client.MyId);
@@ -68,22 +44,22 @@ namespace GaldaLix.Tests
             var view = _root.View.transform;
             Assert.Equal(c.Nodes.Count, view.GetComponentsInChildren<Transform>(true).Count(t => t.parent == view && t.name == "Node"));
             c.SendAdminGive(ItemId.Wood, Admin.MaxGive);
-            Assert.True(RunUntil(() => c.Inv.CountOf(ItemId.Wood) >= Admin.MaxGive, 10));
+            Assert.True(Game.RunUntil(() => c.Inv.CountOf(ItemId.Wood) >= Admin.MaxGive, 10));
             c.SendBuild(StructureKind.Foundation, c.RenderX + 3f, c.RenderY, c.RenderZ);
             Structure deck = null;
-            Assert.True(RunUntil(() => (deck = Mine(StructureKind.Foundation)) != null, 10), "the foundation was not built");
+            Assert.True(Game.RunUntil(() => (deck = Mine(StructureKind.Foundation)) != null, 10), "the foundation was not built");
             Assert.All(c.Structures.All.Values, s => Assert.NotNull(_root.View.StructureObject(s.Id)));
             // Looking down at the new deck, a demolish order removes it, and its object goes with it.
             c.SendAdminTeleport(deck.X, deck.Z - 3f);
-            Assert.True(RunUntil(() => Mathf.Abs(c.RenderZ - (deck.Z - 3f)) < 0.3f && Mathf.Abs(c.RenderX - deck.X) < 0.3f, 10));
+            Assert.True(Game.RunUntil(() => Mathf.Abs(c.RenderZ - (deck.Z - 3f)) < 0.3f && Mathf.Abs(c.RenderX - deck.X) < 0.3f, 10));
             float dx = deck.X - c.RenderX, dz = deck.Z - c.RenderZ;
             _root.Controls.Yaw = Mathf.Atan2(dx, dz) * Mathf.Rad2Deg;
             _root.Controls.Pitch = Mathf.Atan2(c.RenderY + 1.5f - deck.Y, Mathf.Sqrt(dx * dx + dz * dz)) * Mathf.Rad2Deg;
             string toast = null;
             c.Toast += t => toast = t;
-            RunUntil(() => false, 0.3);
+            Game.RunUntil(() => false, 0.3);
             c.SendHammer(HammerOp.Demolish);
-            Assert.True(RunUntil(() => !c.Structures.All.ContainsKey(deck.Id), 10), "the foundation was not demolished: " + toast);
+            Assert.True(Game.RunUntil(() => !c.Structures.All.ContainsKey(deck.Id), 10), "the foundation was not demolished: " + toast);
             Assert.Null(_root.View.StructureObject(deck.Id));
         }
 
@@ -92,18 +68,18 @@ namespace GaldaLix.Tests
         {
             var c = _root.Client;
             c.SendAdminGive(ItemId.Wood, Admin.MaxGive);
-            Assert.True(RunUntil(() => c.Inv.CountOf(ItemId.Wood) >= Admin.MaxGive, 10));
+            Assert.True(Game.RunUntil(() => c.Inv.CountOf(ItemId.Wood) >= Admin.MaxGive, 10));
             c.SendBuild(StructureKind.Foundation, c.RenderX + 3f, c.RenderY, c.RenderZ);
             Structure deck = null;
-            Assert.True(RunUntil(() => (deck = Mine(StructureKind.Foundation)) != null, 10), "the foundation was not built");
-            Assert.True(RunUntil(() => IsMerged(deck), 10), "the foundation was never merged");
+            Assert.True(Game.RunUntil(() => (deck = Mine(StructureKind.Foundation)) != null, 10), "the foundation was not built");
+            Assert.True(Game.RunUntil(() => IsMerged(deck), 10), "the foundation was never merged");
             var merged = _root.View.transform.Find("Merged structures");
             Assert.Contains(merged.GetComponentsInChildren<MeshFilter>(true), f => f.sharedMesh.vertexCount > 0);
 
             c.SendBuild(StructureKind.Wall, deck.X + 1.4f, deck.Y, deck.Z);
-            Assert.True(RunUntil(() => Mine(StructureKind.Wall) != null, 10), "the wall was not built");
+            Assert.True(Game.RunUntil(() => Mine(StructureKind.Wall) != null, 10), "the wall was not built");
             Assert.False(IsMerged(deck));                                       // back to its own renderer at once
-            Assert.True(RunUntil(() => IsMerged(deck) && IsMerged(Mine(StructureKind.Wall)), 10), "the area was not merged again");
+            Assert.True(Game.RunUntil(() => IsMerged(deck) && IsMerged(Mine(StructureKind.Wall)), 10), "the area was not merged again");
         }
     }
 }
