@@ -33,6 +33,11 @@ namespace GaldaLix.Client
             View.BowNoArrows = HoldingBow && Client.Inv.CountOf(ItemId.Arrow) == 0;
             View.BowNocked = HoldingBow && !View.BowNoArrows;
             View.Render(Time.deltaTime, HeldItem, HotbarSlot, Aiming);
+            AimAssist.Step(this, Time.unscaledDeltaTime);
+            // The gun's recoil moves the aim itself (up is a smaller pitch); the next input sends it.
+            Vector2 kick = View.Weapons.TakeAimKick(Time.deltaTime);
+            Controls.Pitch -= kick.x;
+            Controls.Yaw += kick.y;
         }
 
         partial void DropView()
@@ -69,6 +74,52 @@ namespace GaldaLix.Client
             var cost = StructureDefs.Cost(kind);
             GhostNote = cost != null && !Client.Inv.Has(cost) ? "Не хватает ресурсов" : "";
             return p;
+        }
+
+        // The view's side of one use of what is in hand (Attack): the gun's shot, its recoil and the bolt
+        // it looses, or the swing with its predicted hit. False when the gun can't fire now: mid-reload it
+        // waits, and an empty magazine clicks dry or, with rounds carried, reloads as the HUD offers.
+        bool ViewAttack()
+        {
+            if (View == null) return true;
+            ItemDef def = Items.Get(HeldItem);
+            if (!HoldingGun)
+            {
+                // Fists and whatever swings to strike, as far as the server lets the swing reach.
+                if (HeldItem == ItemId.None || Melee.Strikes(def.Use))
+                    View.PlayMelee(HeldItem, HeldItem == ItemId.None ? Gathering.Reach(HeldItem) : Gathering.WorldReach(HeldItem, def.Range));
+                return true;
+            }
+            WeaponView gun = View.Weapons;
+            int mag = gun.Mag(HotbarSlot);
+            if (mag > 0 && !gun.Reloading)
+            {
+                gun.Fire(HotbarSlot, Aiming, Controls.MoveX != 0f || Controls.MoveZ != 0f, Client.Motor.Crouched);
+                ViewLaunch(1f);
+                return true;
+            }
+            // Attack has waited out the gun's pace: its shot cycle is over.
+            if (Weapons.AutoReloadDue(mag, Client.Inv.CountOf(def.Ammo), gun.Reloading, true)) ReloadGun();
+            else if (!gun.Reloading) gun.DryFire();
+            return false;
+        }
+
+        // The own arrow, bolt or thrown spear shown leaving at the speed its draw gives it (no sooner than
+        // the least draw the server launches with); charges have their own view, and a bow without arrows looses none.
+        void ViewLaunch(float share)
+        {
+            LaunchStats s = Ranged.Get(HeldItem);
+            if (View == null || s == null || Explosives.Is(HeldItem) || View.BowNoArrows) return;
+            View.PredictOwnShot(HeldItem, Ranged.LaunchSpeed(s, Mathf.Max(share, s.MinDraw)), Client.Yaw, Client.Pitch);
+        }
+
+        // The reload move, for as long as the gun takes, when the magazine has room and rounds are carried.
+        void ViewReload()
+        {
+            WeaponView gun = View?.Weapons;
+            WeaponStats w = Weapons.Get(HeldItem);
+            if (gun != null && !gun.Reloading && gun.Mag(HotbarSlot) < w.MagSize && Client.Inv.CountOf(Items.Get(HeldItem).Ammo) > 0)
+                gun.StartReload(w.ReloadSeconds);
         }
     }
 }

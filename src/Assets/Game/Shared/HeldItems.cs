@@ -16,7 +16,7 @@ public static class HeldItems
         }
         ItemUse use = Items.Get(id).Use;
         return (use >= ItemUse.Melee && use <= ItemUse.Explosive)
-            || use == ItemUse.Heal || use == ItemUse.Food;
+            || use == ItemUse.Heal || use == ItemUse.Food || use == ItemUse.Hammer || use == ItemUse.Drink;
     }
 
     /// <summary>The item to show in hand for a stored selection — nothing when what
