@@ -27,6 +27,7 @@ namespace GaldaLix.Client
 
         float _manageFrom = -1f;
         GameClient _hudFor;
+        LootStrip _strip;
 
         partial void JoinHud()
         {
@@ -34,7 +35,7 @@ namespace GaldaLix.Client
             Hud.Init(this);
             VehicleHud = gameObject.AddComponent<VehicleHud>();
             VehicleHud.Init(this);
-            gameObject.AddComponent<LootStrip>().Init(this);
+            (_strip = gameObject.AddComponent<LootStrip>()).Init(this);
             Hud.Voice = gameObject.AddComponent<VoiceChat>();
             Hud.Voice.Init(this);
         }
@@ -46,10 +47,12 @@ namespace GaldaLix.Client
                 // A new world: new controls, wired to this connection.
                 _hudFor = Client;
                 Hud.BuildButtons();
+                _strip.BuildButtons();
             }
             if (View != null && View.GetComponent<SoundMarks>() == null)
                 View.gameObject.AddComponent<SoundMarks>().Init(Client, View, this);
             Hud.UpdateLayout();
+            _strip.Layout();
             Keys();
             Hints();
             ManageHold();
@@ -73,6 +76,9 @@ namespace GaldaLix.Client
             float wheel = Input.mouseScrollDelta.y;
             if (wheel != 0f) Hud.StepBuildPiece(wheel < 0f ? 1 : -1);
         }
+
+        // The use key goes to the loot strip's take-all when the HUD chose the strip for it.
+        bool TakeAllKey() => Hud.UseGoesToStrip && _strip.TakeAllKey();
 
         /// <summary>Opens the inventory on the workbench's crafting or research page.</summary>
         public void OpenWorkbench(bool research) => Hud?.OpenWorkbench(research);

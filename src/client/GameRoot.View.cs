@@ -19,13 +19,17 @@ namespace GaldaLix.Client
         public int GhostStability { get; private set; }
         public string GhostNote { get; private set; } = "";
 
+        int _viewPreset;
+
         partial void StepView()
         {
             if (View == null)
             {
                 View = new GameObject("WorldView").AddComponent<WorldView>();
                 View.Init(Client);
+                View.gameObject.AddComponent<SackMotion>().Init(this);
             }
+            if (!Settings.TouchMode && KeyBinds.Down(KeyBinds.Act.View)) SwitchView();
             Ghost();
             View.BowDraw = BowDraw;
             View.ThrowRaise = ThrowRaise;
@@ -33,6 +37,15 @@ namespace GaldaLix.Client
             View.BowNoArrows = HoldingBow && Client.Inv.CountOf(ItemId.Arrow) == 0;
             View.BowNocked = HoldingBow && !View.BowNoArrows;
             View.Render(Time.deltaTime, HeldItem, HotbarSlot, Aiming);
+        }
+
+        /// <summary>The View key on foot (seated, the vehicle HUD takes it): first or third person; while the
+        /// third-person camera orbits (Alt held), the next of its presets (behind, right, front, left).</summary>
+        public void SwitchView()
+        {
+            if (!Playing || Client.InVehicle) return;
+            if (ThirdPersonView.On && ThirdPersonView.Orbiting) ThirdPersonView.Preset(_viewPreset = (_viewPreset + 1) % 4);
+            else ThirdPersonView.Toggle();
         }
 
         partial void DropView()

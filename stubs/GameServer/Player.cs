@@ -27,6 +27,8 @@ namespace GaldaLix.GameServer
         public float Hp = GameConfig.PlayerMaxHp, Hunger = 100f, Thirst = 100f;
         public bool Dead;
         public double NextUse;
+        // Swings left on the item of fuel a fuelled tool (the chainsaw) last burnt.
+        public int FuelTicks;
 
         // Crafting: recipe ids in order, the front one running.
         public readonly List<int> CraftQueue = new List<int>();

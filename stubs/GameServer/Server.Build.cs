@@ -1,5 +1,5 @@
 // Stand-in for the game's server: building, the hammer, doors and code locks, cupboards and
-// turrets. Costs, grades, hit points, upkeep and stability are the shared rules' (StructureDefs,
+// turrets, and the use key on what is in front (bushes and fresh water too). Costs, grades, hit points, upkeep and stability are the shared rules' (StructureDefs,
 // StructureTable, Upkeep, TechTree, DoorLocks, TurretRules); the spot checks are the plainest.
 using System;
 using System.Collections.Generic;
@@ -178,15 +178,29 @@ namespace GaldaLix.GameServer
             AnnounceUpdate(s);
         }
 
-        // --- using what is in front: doors, containers, seats ---
+        // --- using what is in front: doors, containers, seats, bushes, fresh water ---
 
         void Interact(Player p)
         {
             if (p.Dead) return;
             Aim.Direction(p.Yaw, p.Pitch, out float dx, out float dy, out float dz);
-            if (!World.Collision.Raycast(p.Motor.X, p.EyeY, p.Motor.Z, dx, dy, dz, GameConfig.InteractRange + 0.5f, out var hit, true)
-                || hit.Solid == null) return;
+            float reach = GameConfig.InteractRange + 0.5f;
+            bool solid = World.Collision.Raycast(p.Motor.X, p.EyeY, p.Motor.Z, dx, dy, dz, reach, out var hit, true) && hit.Solid != null;
+            // Water nearer than anything solid, as the HUD finds it.
+            if (FreshWater.RayHit(World.Field, p.Motor.X, p.EyeY, p.Motor.Z, dx, dy, dz, reach, out float water, out bool fresh)
+                && (!solid || water < hit.Distance))
+            {
+                if (fresh) DrinkOrFill(p);
+                return;
+            }
+            if (!solid) return;
             if (hit.Solid.Kind == SolidKind.Vehicle) { EnterVehicle(p, -hit.Solid.EntityId, -1); return; }
+            // A bush is picked by hand: the bare hand's bite on it, as a swing would take.
+            if (hit.Solid.Kind == SolidKind.Node && World.Nodes.TryGetValue(hit.Solid.EntityId, out var bush) && bush.Spawn.Kind == NodeKind.Bush)
+            {
+                Gather(p, ItemId.None, Items.Get(ItemId.None), bush, p.Motor.X, p.EyeY, p.Motor.Z, dx, dy, dz, reach, hit);
+                return;
+            }
             if (hit.Solid.Kind != SolidKind.Structure || !World.Structures.All.TryGetValue(hit.Solid.EntityId, out var s)) return;
             if (StructureDefs.IsDoor(s.Kind))
             {
@@ -202,6 +216,24 @@ namespace GaldaLix.GameServer
             }
             if (s.Kind == StructureKind.Cupboard) SendCupboard(p, s);
             if (World.Stocks.ContainsKey(s.Id)) OpenContainer(p, s.Id);
+        }
+
+        /// <summary>At fresh water: a bottle in hand that is not full is filled to its capacity; otherwise the
+        /// player drinks a bottle's gulp from it.</summary>
+        void DrinkOrFill(Player p)
+        {
+            int full = Items.ChargeCapacity(ItemId.WaterBottle);
+            if (p.Held == ItemId.WaterBottle && p.Inv.Slots[p.HeldSlot].Ammo < full)
+            {
+                p.Inv.Slots[p.HeldSlot].Ammo = full;
+                p.InvDirty = true;
+            }
+            else
+            {
+                p.Thirst = Math.Min(100f, p.Thirst + Items.Get(ItemId.WaterBottle).Water);
+                p.StatsDirty = true;
+            }
+            Fx(FxKind.Drink, p.Motor.X, p.Motor.Y, p.Motor.Z, p.Id);
         }
 
         bool MayPass(Player p, Structure door) =>

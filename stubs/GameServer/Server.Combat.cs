@@ -85,6 +85,7 @@ namespace GaldaLix.GameServer
 
         void Swing(Player p, ItemId item, ItemDef def, float dx, float dy, float dz)
         {
+            if (!BurnFuel(p, item)) return;
             float reach = item == ItemId.None ? Gathering.Reach(item) : Gathering.WorldReach(item, def.Range);
             float ox = p.Motor.X, oy = p.EyeY, oz = p.Motor.Z;
             Fx(FxKind.Swing, ox, oy, oz, p.Id);
@@ -100,6 +101,23 @@ namespace GaldaLix.GameServer
             }
             else if (hit.Solid.Kind == SolidKind.Vehicle && _vehicles.TryGetValue(-hit.Solid.EntityId, out var v))
                 DamageVehicle(v, def.StructureDamage);
+        }
+
+        /// <summary>A tool that runs on fuel (Melee.FuelOf) burns one item of it from the bag for every
+        /// Melee.FuelTicks swings; without any it does not start.</summary>
+        bool BurnFuel(Player p, ItemId tool)
+        {
+            var fuel = Melee.FuelOf(tool);
+            if (fuel == ItemId.None) return true;
+            if (p.FuelTicks <= 0)
+            {
+                if (p.Inv.CountOf(fuel) <= 0) { Toast(p, Items.Get(tool).Name + " не заводится: нет горючего"); return false; }
+                Take(p.Inv, fuel, 1);
+                p.InvDirty = true;
+                p.FuelTicks = Melee.FuelTicks;
+            }
+            p.FuelTicks--;
+            return true;
         }
 
         /// <summary>A world barrel breaks open into the hitter's bag; the rest just take damage.</summary>

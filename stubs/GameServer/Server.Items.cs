@@ -228,12 +228,7 @@ namespace GaldaLix.GameServer
             if (p.Dead || inv == null || slot >= inv.Slots.Length || inv.Slots[slot].IsEmpty) return;
             var stack = inv.Slots[slot];
             inv.Slots[slot] = default;
-            Aim.Direction(p.Yaw, 0f, out float dx, out _, out float dz);
-            float x = p.Motor.X + dx, z = p.Motor.Z + dz;
-            var sack = World.Add(StructureKind.ItemSack, x, World.Collision.GroundHeight(x, z, p.Motor.Y + 1f), z, 0, p.Id);
-            World.Stocks[sack.Id] = new Inventory(1);
-            World.Stocks[sack.Id].Slots[0] = stack;
-            AnnounceAdd(sack);
+            DropSack(p, stack);
             p.InvDirty = true;
             if (container == Protocol.WearContainer) SendGear(p, null);
             else if (container != 0) ContainerChanged(container);

@@ -58,6 +58,7 @@ namespace GaldaLix.GameServer
             StepCharges();
             StepVehicles(dt);
             StepAirdrops(dt);
+            StepSacks(dt);
             if (_tick % 20 == 0)
             {
                 var rot = new List<int>();

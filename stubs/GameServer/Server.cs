@@ -541,11 +541,7 @@ namespace GaldaLix.GameServer
         {
             stack.Count = p.Inv.AddStack(stack);
             p.InvDirty = true;
-            if (stack.Count <= 0) return;
-            var sack = World.Add(StructureKind.ItemSack, p.Motor.X, p.Motor.Y, p.Motor.Z, 0, p.Id);
-            World.Stocks[sack.Id] = new Inventory(1);
-            World.Stocks[sack.Id].Slots[0] = stack;
-            AnnounceAdd(sack);
+            if (stack.Count > 0) DropSack(p, stack);
         }
 
         void Give(Player p, ItemId item, int count) => Give(p, new ItemStack { Item = item, Count = count });

@@ -139,7 +139,7 @@ namespace GaldaLix.Shared
             new Def("rotate", "Повернуть постройку", T, KeyContext.Foot),
             new Def("demolish", "Снести постройку", G, KeyContext.Foot),
             new Def("lock", "Пароль своей двери", L, KeyContext.Foot),
-            new Def("view", "Вид из транспорта", Q, KeyContext.Vehicle),
+            new Def("view", "Вид: третье лицо / транспорт", Q, KeyContext.Any),
             new Def("up", "Вертолёт: вверх", LeftShift, KeyContext.Vehicle),
             new Def("down", "Вертолёт: вниз", LeftControl, KeyContext.Vehicle),
             new Def("autorun", "Автобег вперёд", Equals, KeyContext.Foot),
