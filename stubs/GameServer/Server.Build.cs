@@ -1,6 +1,7 @@
 // Stand-in for the game's server: building, the hammer, doors and code locks, cupboards and
-// turrets, and the use key on what is in front (bushes and fresh water too). Costs, grades, hit points, upkeep and stability are the shared rules' (StructureDefs,
-// StructureTable, Upkeep, TechTree, DoorLocks, TurretRules); the spot checks are the plainest.
+// turrets, and the use key on what is in front (bushes and fresh water too). Costs, grades, hit
+// points, upkeep and stability are the shared rules' (StructureDefs, StructureTable, Upkeep,
+// TechTree, DoorLocks, TurretRules); the spot checks are the plainest.
 using System;
 using System.Collections.Generic;
 using GaldaLix.Shared;

@@ -93,8 +93,13 @@ namespace GaldaLix.Tests
             var c = root.Client;
             c.SendDropItem(0, Array.FindIndex(c.Inv.Slots, s => s.Item == ItemId.Rock));
             Assert.True(Game.RunUntil(() => c.StripOpen, 10), "the strip did not open on the dropped sack");
-            Assert.Equal(StructureKind.ItemSack, c.Structures.All[c.StripBagId].Kind);
+            var sack = c.Structures.All[c.StripBagId];
+            Assert.Equal(StructureKind.ItemSack, sack.Kind);
             Assert.Equal(ItemSacks.Slots, c.OpenContainer.Slots.Length);
+            // It falls from the hand to the ground, and the world view moves its object along.
+            var body = root.View.StructureObject(sack.Id).transform;
+            Assert.True(Game.RunUntil(() => Mathf.Abs(sack.Y - c.Field.Sample(sack.X, sack.Z)) < 0.05f
+                && (body.position - new Vector3(sack.X, sack.Y, sack.Z)).sqrMagnitude < 1e-4f, 5), "the sack did not come to rest on the ground");
             // A step back from the sack, as the stick or the keys walk.
             float x = c.RenderX, z = c.RenderZ;
             ShotRunner.Move = new Vector2(0f, -1f);
