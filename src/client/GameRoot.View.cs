@@ -40,7 +40,7 @@ namespace GaldaLix.Client
         }
 
         /// <summary>The View key on foot (seated, the vehicle HUD takes it): first or third person; while the
-        /// third-person camera orbits (Alt held), the next of its presets (behind, right, front, left).</summary>
+        /// third-person camera orbits (Alt held), the next of its presets around the player instead.</summary>
         public void SwitchView()
         {
             if (!Playing || Client.InVehicle) return;
