@@ -46,10 +46,12 @@ namespace GaldaLix.Client
                 // A new world: new controls, wired to this connection.
                 _hudFor = Client;
                 Hud.BuildButtons();
+                VehicleHud.BuildButtons();
             }
             if (View != null && View.GetComponent<SoundMarks>() == null)
                 View.gameObject.AddComponent<SoundMarks>().Init(Client, View, this);
             Hud.UpdateLayout();
+            VehicleHud.Layout();
             Keys();
             Hints();
             ManageHold();

@@ -1,6 +1,6 @@
 // Stand-in for the game's server: buggies, minicopters and trucks, driven by the shared simulation
 // (VehicleSim, VehicleDefs, TruckSim, VehicleFuel) one step per input command, as the driver's own
-// prediction steps them; seats, storage, the truck's fuel and repair, pushes and damage.
+// prediction steps them; seats, storage, the truck's fuel and repair, pushes, crashes and damage.
 using System;
 using System.Collections.Generic;
 using GaldaLix.Shared;
@@ -22,7 +22,11 @@ namespace GaldaLix.GameServer
         public byte Status;
         public float FuelLeft;
         public int[] Brought = new int[TruckSim.Repair.Length];
-        public double DrivenAt;
+        public double DrivenAt, CrashAt = -10;
+        // The fuel the last VehicleStatus showed: in the tank, and the share of the item burning.
+        public int ShownItems, ShownTank;
+        // Recoil from the bodies it ran into, spread over the next driven ticks.
+        public VehicleImpacts.Feed Feed;
         public VehicleDef Def => VehicleDefs.Get(Kind);
     }
 
@@ -30,6 +34,8 @@ namespace GaldaLix.GameServer
     {
         readonly Dictionary<int, Vehicle> _vehicles = new Dictionary<int, Vehicle>();
         int _nextVehicle = 1;
+        // When each person (false) or animal (true) was last struck by a car.
+        readonly Dictionary<(bool, int), double> _struckAt = new Dictionary<(bool, int), double>();
 
         void SpawnVehicle(Player p, VehicleKind kind)
         {
@@ -41,7 +47,9 @@ namespace GaldaLix.GameServer
             {
                 Id = _nextVehicle++, Kind = kind, Owner = 0, Hp = VehicleDefs.Get(kind).MaxHp,
                 State = VehicleState.At(x, World.GroundAt(x, z) + VehicleDefs.Get(kind).RideHeight + 0.3f, z, p.Yaw),
-                Stock = new Inventory(VehicleFuel.ContainerSlots(kind))
+                Stock = new Inventory(VehicleFuel.ContainerSlots(kind)),
+                // The truck is a rusty wreck until the parts of its repair list are brought to it.
+                Status = kind == VehicleKind.Truck ? TruckSim.StatusBroken : (byte)0
             };
             v.Seats = new int[v.Def.Seats.Length];
             v.Solid = GameClient.MakeSolid(kind, v.Id, in v.State);
@@ -67,12 +75,16 @@ namespace GaldaLix.GameServer
             var w = Begin(S2C.VehicleStatus);
             w.Put(v.Id);
             w.Put(v.Status);
-            w.Put((short)VehicleFuel.InTank(v.Stock, v.Kind));
-            w.Put((byte)Math.Clamp((int)(v.FuelLeft / TruckSim.FuelSecondsPerItem * 100f), 0, 100));
+            v.ShownItems = VehicleFuel.InTank(v.Stock, v.Kind);
+            v.ShownTank = TankShare(v);
+            w.Put((short)v.ShownItems);
+            w.Put((byte)v.ShownTank);
             w.Put((byte)v.Brought.Length);
             foreach (var b in v.Brought) w.Put((short)b);
             SendAll();
         }
+
+        static int TankShare(Vehicle v) => Math.Clamp((int)(v.FuelLeft / TruckSim.FuelSecondsPerItem * 100f), 0, 100);
 
         void RemoveVehicle(Vehicle v)
         {
@@ -150,10 +162,110 @@ namespace GaldaLix.GameServer
             v.Input = input;
             v.Ack = c.Seq;
             v.DrivenAt = Time;
-            VehicleSim.Step(ref v.State, v.Kind, in input, true, GameConfig.TickDt, World.Collision, v.Id);
+            v.Feed.Apply(ref v.State);
+            VehicleSim.Step(ref v.State, v.Kind, in input, true, GameConfig.TickDt, World.Collision, v.Id, out var contact);
             GameClient.MoveSolid(World.Collision, v.Solid, v.Kind, in v.State);
-            if (v.Kind == VehicleKind.Truck) BurnFuel(v, input.Throttle, GameConfig.TickDt);
+            // A broken engine doesn't run (TruckSim.EngineRuns), so it burns nothing.
+            if (v.Kind == VehicleKind.Truck && (v.Status & TruckSim.StatusBroken) == 0) BurnFuel(v, input.Throttle, GameConfig.TickDt);
             SeatFeet(p, v);
+            RunDown(p, v);
+            Crash(v, in contact);
+        }
+
+        /// <summary>The step's hardest contact, as the driver's client judges its own: an undriven car run into
+        /// takes the blow, and a crash of CrashMin and more (once per CrashGap) is told to everyone and
+        /// damages what met.</summary>
+        void Crash(Vehicle v, in VehicleSim.Contact c)
+        {
+            float strength = c.Crash;
+            var point = c.CrashPoint;
+            var normal = c.CrashNormal;
+            Vehicle other = null;
+            if (c.Other != null && c.Other.Kind == SolidKind.Vehicle && _vehicles.TryGetValue(-c.Other.EntityId, out other))
+            {
+                if (c.Resolved && c.Impulse.LengthSq >= 1f && other.Seats[0] == 0)
+                {
+                    VehicleImpacts.Struck(in other.State, other.Def, new Vec3(-c.Impulse.X, 0f, -c.Impulse.Z), c.Point, out var dv, out var dw);
+                    other.State.Vel += dv;
+                    other.State.AngVel += dw;
+                }
+                if (c.Closing > strength)
+                {
+                    strength = c.Closing;
+                    point = c.Point;
+                    normal = new Vec3(c.Impulse.X, 0f, c.Impulse.Z).Normalized;
+                }
+                else other = null;
+            }
+            if (strength < GameClient.CrashMin || Time - v.CrashAt < GameClient.CrashGap) return;
+            v.CrashAt = Time;
+            var w = Begin(S2C.Crash);
+            w.Put(v.Id);
+            w.Put(point.X);
+            w.Put(point.Y);
+            w.Put(point.Z);
+            w.Put(normal.X);
+            w.Put(normal.Z);
+            w.Put(strength);
+            w.Put((byte)(other != null ? 1 : 0));
+            SendAll();
+            if (other != null) DamageVehicle(other, VehicleImpacts.VehicleDamage(strength));
+            DamageVehicle(v, VehicleImpacts.VehicleDamage(strength));
+        }
+
+        /// <summary>People and animals a driven car meets, by the shared contact law: each pushes back into the car
+        /// over the next ticks (as the driver's client predicts), is hurt by the closing speed and, past its floor,
+        /// knocked down; a body is struck once per the law's cooldown.</summary>
+        void RunDown(Player driver, Vehicle v)
+        {
+            if (!VehicleDefs.IsCar(v.Kind)) return;
+            var d = v.Def;
+            foreach (var o in _players.Values)
+            {
+                float height = o.Motor.Crouched ? GameConfig.CrouchHeight : GameConfig.PlayerHeight;
+                if (o.Dead || o.Vehicle != 0 || !Strikes(false, o.Id, v, o.Motor.X, o.Motor.Y, o.Motor.Z, GameConfig.PlayerRadius, height,
+                        out float dx, out float dz, out float nx, out float nz, out float closing)) continue;
+                v.Feed.Add(VehicleImpacts.PersonRecoilDv(d.Mass, closing, nx, nz));
+                if (closing >= VehicleImpacts.KnockdownSpeed) SendKnockdown(false, o.Id, dx, dz, VehicleImpacts.KnockdownSeconds(closing), 0f, 0f);
+                Hurt(o, VehicleImpacts.PersonDamage(closing), "Вас сбил " + driver.Name);
+            }
+            foreach (var a in World.Animals.Values)
+            {
+                var ad = Shared.Animals.Get(a.Kind);
+                if (a.Dead || !Strikes(true, a.Id, v, a.X, a.Y, a.Z, VehicleImpacts.AnimalReach(ad), ad.Height,
+                        out float dx, out float dz, out float nx, out float nz, out float closing)) continue;
+                float mass = Shared.Animals.Mass(ad);
+                v.Feed.Add(VehicleImpacts.RecoilDv(d.Mass, mass, closing, nx, nz));
+                if (closing >= VehicleImpacts.AnimalKnockdownSpeed(mass))
+                    SendKnockdown(true, a.Id, dx, dz, VehicleImpacts.AnimalKnockdownSeconds(closing),
+                        VehicleImpacts.AnimalGetUpSeconds(closing), VehicleImpacts.AnimalLimpSeconds(closing));
+                a.Hp -= VehicleImpacts.AnimalDamage(closing);
+                if (a.Hp <= 0f) World.Kill(a, Time);
+            }
+        }
+
+        bool Strikes(bool animal, int id, Vehicle v, float x, float y, float z, float r, float height,
+            out float dx, out float dz, out float nx, out float nz, out float closing)
+        {
+            dx = dz = nx = nz = closing = 0f;
+            if (_struckAt.TryGetValue((animal, id), out var at) && Time - at < VehicleImpacts.Cooldown) return false;
+            if (!VehicleImpacts.PersonContact(in v.State, v.Def, x, y, z, r, height, 0f, 0f, VehicleImpacts.MinClosing,
+                    out dx, out dz, out nx, out nz, out closing)) return false;
+            _struckAt[(animal, id)] = Time;
+            return true;
+        }
+
+        void SendKnockdown(bool animal, int id, float dx, float dz, float seconds, float stun, float recover)
+        {
+            var w = Begin(S2C.Knockdown);
+            w.Put((byte)(animal ? 1 : 0));
+            w.Put(id);
+            w.Put(dx);
+            w.Put(dz);
+            w.Put(seconds);
+            w.Put(stun);
+            w.Put(recover);
+            SendAll();
         }
 
         void SeatFeet(Player p, Vehicle v)
@@ -180,6 +292,9 @@ namespace GaldaLix.GameServer
         {
             foreach (var v in _vehicles.Values)
             {
+                // The tank's line on the HUD follows its fuel, however it came or went.
+                if (VehicleFuel.HasTank(v.Kind) && (VehicleFuel.InTank(v.Stock, v.Kind) != v.ShownItems || TankShare(v) != v.ShownTank))
+                    SendVehicleStatus(v);
                 bool driven = v.Seats.Length > 0 && v.Seats[0] != 0 && Time - v.DrivenAt < 0.5;
                 if (driven) continue;
                 var rest = new VehicleInput { Parked = v.Seats.Length == 0 || v.Seats[0] == 0, Handbrake = true };
@@ -232,30 +347,22 @@ namespace GaldaLix.GameServer
             if (VehicleSim.Capsized(in v.State)) v.State.Rot = Quat.FromYaw(v.State.Rot.Yaw);
         }
 
-        /// <summary>A broken truck is mended by bringing it the parts of its repair list.</summary>
+        /// <summary>A broken truck is mended by bringing it the parts of its repair list, and then runs whole.
+        /// Only the truck breaks (TruckSim.StatusBroken); nothing else has a repair by the shared rules.</summary>
         void RepairVehicle(Player p, int id)
         {
             if (!_vehicles.TryGetValue(id, out var v)) return;
-            if (v.Kind == VehicleKind.Truck && (v.Status & TruckSim.StatusBroken) != 0)
+            if (v.Kind != VehicleKind.Truck || (v.Status & TruckSim.StatusBroken) == 0) { Toast(p, "Ремонт не нужен"); return; }
+            for (int i = 0; i < TruckSim.Repair.Length; i++)
             {
-                for (int i = 0; i < TruckSim.Repair.Length; i++)
-                {
-                    int give = Math.Min(TruckSim.Missing(i, v.Brought), p.Inv.CountOf(TruckSim.Repair[i].Item));
-                    if (give <= 0) continue;
-                    Take(p.Inv, TruckSim.Repair[i].Item, give);
-                    v.Brought[i] += give;
-                }
-                if (TruckSim.Repaired(v.Brought)) v.Status = (byte)(v.Status & ~TruckSim.StatusBroken);
-                p.InvDirty = true;
-                SendVehicleStatus(v);
-                return;
+                int give = Math.Min(TruckSim.Missing(i, v.Brought), p.Inv.CountOf(TruckSim.Repair[i].Item));
+                if (give <= 0) continue;
+                Take(p.Inv, TruckSim.Repair[i].Item, give);
+                v.Brought[i] += give;
             }
-            var cost = new[] { new ItemCost(ItemId.MetalFragments, 50) };
-            if (v.Hp >= v.Def.MaxHp) { Toast(p, "Ремонт не нужен"); return; }
-            if (!p.Inv.Has(cost)) { Toast(p, CostText(cost, p.Inv)); return; }
-            Take(p.Inv, cost);
+            if (TruckSim.Repaired(v.Brought)) { v.Status = (byte)(v.Status & ~TruckSim.StatusBroken); v.Hp = v.Def.MaxHp; }
             p.InvDirty = true;
-            v.Hp = v.Def.MaxHp;
+            SendVehicleStatus(v);
         }
     }
 }

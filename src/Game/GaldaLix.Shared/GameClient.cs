@@ -19,8 +19,9 @@ namespace GaldaLix.Shared
     ///    simulated world that gameplay code reads from (terrain, nodes, inventory).</summary>
     public sealed class GameClient : IDisposable
     {
-        const float CrashMin = 1.4f;
-        const float CrashGap = 0.18f;
+        // A crash is a contact this hard, at most one per gap; the server tells everyone of the same ones.
+        public const float CrashMin = 1.4f;
+        public const float CrashGap = 0.18f;
         const float VehicleSnapDistance = 4f;
         public const double InterpolationDelay = 0.15;
         const double MaxExtrapolation = 0.12;
