@@ -48,11 +48,13 @@ namespace GaldaLix.Client
                 _hudFor = Client;
                 Hud.BuildButtons();
                 _strip.BuildButtons();
+                VehicleHud.BuildButtons();
             }
             if (View != null && View.GetComponent<SoundMarks>() == null)
                 View.gameObject.AddComponent<SoundMarks>().Init(Client, View, this);
             Hud.UpdateLayout();
             _strip.Layout();
+            VehicleHud.Layout();
             Keys();
             Hints();
             ManageHold();
