@@ -5,7 +5,7 @@ namespace GaldaLix.Client
 {
     /// <summary>
     /// GameRoot's side of the HUD: the on-screen parts live on the scene object beside it (the HUD,
-    /// the vehicle HUD, the loot strip, voice), the sound marks on the world view; the HUD's controls
+    /// the vehicle HUD, the loot strip, voice); the HUD's controls
     /// are built for each world entered and laid out every frame before the input reads them; and the
     /// few lines the HUD asks of the game's state (aim and reach hints, the code lock's manage hold).
     /// </summary>
@@ -47,8 +47,6 @@ namespace GaldaLix.Client
                 _hudFor = Client;
                 Hud.BuildButtons();
             }
-            if (View != null && View.GetComponent<SoundMarks>() == null)
-                View.gameObject.AddComponent<SoundMarks>().Init(Client, View, this);
             Hud.UpdateLayout();
             Keys();
             Hints();

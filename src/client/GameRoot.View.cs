@@ -25,6 +25,8 @@ namespace GaldaLix.Client
             {
                 View = new GameObject("WorldView").AddComponent<WorldView>();
                 View.Init(Client);
+                // The world's sounds and their screen marks, made and dropped with the view they hear from.
+                View.gameObject.AddComponent<GameAudio>().Init(Client, View, this);
             }
             Ghost();
             View.BowDraw = BowDraw;

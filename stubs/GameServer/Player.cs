@@ -40,7 +40,7 @@ namespace GaldaLix.GameServer
         public int Container;
         public int Vehicle, Seat = -1;
 
-        public RateLimiter ChatRate, MarkRate;
+        public RateLimiter ChatRate, MarkRate, VoiceRate;
         public bool InvDirty, StatsDirty;
         public double StatsAt;
 

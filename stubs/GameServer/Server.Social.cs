@@ -10,9 +10,6 @@ namespace GaldaLix.GameServer
 {
     public sealed partial class Server
     {
-        /// <summary>How far proximity voice carries.</summary>
-        public const float VoiceRange = 60f;
-
         readonly GroupSet _teams = new GroupSet(SocialRules.MaxTeam, false);
         readonly GroupSet _clans = new GroupSet(SocialRules.MaxClan, true);
         readonly MapMarkBook _marks = new MapMarkBook();
@@ -130,7 +127,9 @@ namespace GaldaLix.GameServer
 
         void Voice(Player p, VoiceChannel channel, ushort seq, byte[] frame)
         {
-            if (frame.Length == 0 || p.Dead) return;
+            if (frame.Length == 0 || frame.Length > VoiceRules.MaxPayload || p.Dead) return;
+            // Each speaker within the shared per-peer budget; frames past it are dropped, as voice is unreliable anyway.
+            if (!p.VoiceRate.Take(Time, VoiceRules.FramesBurst, VoiceRules.FramesPerSecond)) return;
             var w = Begin(S2C.Voice);
             w.Put(p.Id);
             w.Put((byte)channel);
@@ -141,7 +140,7 @@ namespace GaldaLix.GameServer
                 if (o == p) continue;
                 bool hears = channel == VoiceChannel.Team ? SameGroup(_teams, p, o)
                     : channel == VoiceChannel.Clan ? SameGroup(_clans, p, o)
-                    : Near(o, p.Motor.X, p.Motor.Z, VoiceRange);
+                    : VoiceRules.InProximity(o.Motor.X - p.Motor.X, o.Motor.Y - p.Motor.Y, o.Motor.Z - p.Motor.Z);
                 if (hears) Send(o, DeliveryMethod.Unreliable);
             }
         }

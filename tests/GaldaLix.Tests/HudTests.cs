@@ -15,7 +15,7 @@ namespace GaldaLix.Tests
     public class HudTests
     {
         // One frame, with its GUI record written beside a blank shot.
-        static string[] Frame(string name)
+        internal static string[] Frame(string name)
         {
             string path = Path.Combine(Path.GetTempPath(), "galdalix-hud-" + Guid.NewGuid().ToString("N") + "-" + name + ".png");
             ScreenCapture.CaptureScreenshot(path);

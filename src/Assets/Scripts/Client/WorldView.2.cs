@@ -67,9 +67,10 @@ namespace GaldaLix.Client
             _swimPhase += dt * Mathf.PI * 2f / 1.35f * Mathf.Clamp(_speed / 2.5f, 0.4f, 1.5f);
             if (_swimPhase > Mathf.PI * 200f) _swimPhase -= Mathf.PI * 200f;
 
-            // Eye ride: the same bob the remote avatar wears rides the local eye, faded in near the surface.
+            // Eye ride: the same bob the remote avatar wears rides the local eye, faded in near the surface
+            // (all of it in a surface-swim shot, ShotRunner.SwimUp).
             float surfaceFade = swimming
-                ? Mathf.Clamp01(1f - (Swim.SurfaceAt(_client.Field, _client.RenderX, _client.RenderZ) - 1.3f - _client.RenderY) / 0.4f)
+                ? ShotRunner.SwimUp ? 1f : Mathf.Clamp01(1f - (Swim.SurfaceAt(_client.Field, _client.RenderX, _client.RenderZ) - 1.3f - _client.RenderY) / 0.4f)
                 : 0f;
             eyePos.y += PlayerAvatar.SwimBob(Time.time, _client.MyId, Mathf.Clamp01(_speed / 2.5f)) * surfaceFade;
             eyePos.y -= SwimEyeDrop * surfaceFade * _swimBlend;

@@ -436,12 +436,14 @@ namespace GaldaLix.Client
             while (t < seconds)
             {
                 t += Time.deltaTime;
+                // A hunt's aim (AimOverride) holds the view while it is set; the sweep waits it out.
+                if (AimOverride) { yield return null; continue; }
                 float a = Mathf.Sin(Mathf.Clamp01(t / seconds) * Mathf.PI * 2f);
                 controls.Yaw = yaw0 + yawDeg * a;
                 controls.Pitch = Mathf.Clamp(pitch0 + pitchDeg * Mathf.Sin(Mathf.Clamp01(t / seconds) * Mathf.PI * 4f), -80f, 80f);
                 yield return null;
             }
-            controls.Yaw = yaw0; controls.Pitch = pitch0;
+            if (!AimOverride) { controls.Yaw = yaw0; controls.Pitch = pitch0; }
         }
 
         /// <summary>Turn the gaze at `rate` degrees a second for `seconds`.</summary>

@@ -50,11 +50,17 @@ namespace GaldaLix.Client
 
             Selected = 0;
             if (savedAddress == "" || savedAddress == "127.0.0.1") return;
+            Use(savedAddress);
+        }
+
+        /// <summary>Holds an address the game was sent to (-connect, the USB relay): its known entry, else the own address.</summary>
+        public static void Use(string address)
+        {
             for (int i = 0; i < Known.Length; i++)
-                if (Known[i].Address == savedAddress) { Selected = i; return; }
+                if (Known[i].Address == address) { Selected = i; return; }
 
             Selected = Known.Length;
-            Custom = savedAddress;
+            Custom = address;
         }
 
         public static void Save()
