@@ -28,6 +28,8 @@ namespace GaldaLix.Client
                 View = new GameObject("WorldView").AddComponent<WorldView>();
                 View.Init(Client);
                 View.gameObject.AddComponent<SackMotion>().Init(this);
+                // The world's sounds and their screen marks, made and dropped with the view they hear from.
+                View.gameObject.AddComponent<GameAudio>().Init(Client, View, this);
             }
             if (!Settings.TouchMode && KeyBinds.Down(KeyBinds.Act.View)) SwitchView();
             Ghost();
