@@ -79,7 +79,7 @@ namespace GaldaLix.Client
 
         void Hints()
         {
-            AimHint = HoldingHammer && _aimed != null && !Mine(_aimed) ? "Чужая постройка: молоток её не меняет" : "";
+            AimHint = HoldingHammer && _aimed != null && !MayChange ? "Чужая постройка: молоток её не меняет" : "";
             bool far = _aimed != null && ViewRay(GameConfig.BuildReach, out RayHit hit) && hit.Distance > GameConfig.InteractRange;
             ReachHint = far && !BuildMode && Interactables.Of(_aimed.Kind) != InteractKind.None ? "Подойдите ближе" : "";
         }

@@ -84,7 +84,7 @@ namespace GaldaLix.GameServer
             var result = Place(p, kind, x, y, z, facing, out var s);
             if (result != BuildResult.Ok) { Toast(p, Build.ResultText(result)); return; }
             if (!TechTree.PieceAllowed(kind, p.Blueprints)) { Toast(p, "Сначала откройте это в дереве технологий"); return; }
-            if (ZoneOf(p, s.X, s.Z) == 2)
+            if (!Privilege.MayBuild(ZoneOf(p, s.X, s.Z)))
             {
                 SendPrivilege(p, 4);
                 return;
@@ -126,6 +126,8 @@ namespace GaldaLix.GameServer
         {
             var s = p.Dead ? null : Aimed(p, yaw, pitch, GameConfig.InteractRange + 1f);
             if (s == null) return;
+            // The hammer changes a piece by the same rule that lets a piece be built there.
+            if (!Privilege.MayBuild(ZoneOf(p, s.X, s.Z))) { SendPrivilege(p, Privilege.FlagBuildBlocked); return; }
             bool mine = s.Owner == p.Id;
             bool editable = mine && s.EditUntil > Time;
             switch (op)
@@ -200,6 +202,7 @@ namespace GaldaLix.GameServer
                 Fx(FxKind.Interact, s.X, s.Y, s.Z, p.Id);
                 return;
             }
+            if (Wrecks.IsPart(s.Kind) && UseWreckPart(p, s)) return;
             if (s.Kind == StructureKind.Cupboard) SendCupboard(p, s);
             if (World.Stocks.ContainsKey(s.Id)) OpenContainer(p, s.Id);
         }
@@ -207,6 +210,22 @@ namespace GaldaLix.GameServer
         bool MayPass(Player p, Structure door) =>
             door.Owner == p.Id || (door.Lock & DoorLocks.HasCode) == 0
             || _doorAuth.TryGetValue(door.Id, out var who) && who.Contains(p.Id);
+
+        /// <summary>A wreck's doors and trunk swing open and shut, showing the box behind them; its
+        /// hood is opened first and searched after. False when the use goes on to the part's stock.</summary>
+        bool UseWreckPart(Player p, Structure s)
+        {
+            if (s.Kind == StructureKind.WreckHood && s.Open) return false;
+            World.Structures.SetOpen(s, Wrecks.Toggles(s.Kind) ? !s.Open : true);
+            AnnounceUpdate(s);
+            if (World.WreckBoxBehind.TryGetValue(s.Id, out int id) && World.Structures.All.TryGetValue(id, out var box))
+            {
+                World.Structures.SetOpen(box, s.Open);
+                AnnounceUpdate(box);
+            }
+            Fx(FxKind.Interact, s.X, s.Y, s.Z, p.Id);
+            return true;
+        }
 
         void SendDoorLock(Player p, int door, byte flags, float holdLeft)
         {
@@ -237,7 +256,7 @@ namespace GaldaLix.GameServer
             {
                 if (s.Owner != p.Id || code < 0 || code > DoorLocks.MaxCode) return;
                 SetCode(s, p, code);
-                SendDoorLock(p, door, DoorLocks.FlagPromptSet, 0f);
+                SendDoorLock(p, door, 0, 0f);
                 return;
             }
             if (_codes.TryGetValue(door, out int right) && right == code)
@@ -256,15 +275,27 @@ namespace GaldaLix.GameServer
                 tries = 0;
             }
             _wrongTries[key] = tries;
-            SendDoorLock(p, door, (byte)(DoorLocks.FlagWrong | (tries == 0 ? DoorLocks.FlagLockedOut : 0)), 0f);
+            // The pad stays open on a wrong code; the third one locks it for the shared while.
+            SendDoorLock(p, door, (byte)(DoorLocks.FlagPromptEnter | DoorLocks.FlagWrong | (tries == 0 ? DoorLocks.FlagLockedOut : 0)),
+                tries == 0 ? DoorLocks.LockoutSeconds : 0f);
         }
 
         void DoorCode(Player p, int door, int code)
         {
             if (!World.Structures.All.TryGetValue(door, out var s) || !StructureDefs.HasLock(s.Kind)) return;
-            if (code < 0 || code > DoorLocks.MaxCode || !(s.Owner == p.Id || MayPass(p, s))) return;
+            if (code < -1 || code > DoorLocks.MaxCode || !(s.Owner == p.Id || MayPass(p, s))) return;
+            // Code -1 is the pad's "Убрать код": the door goes back to no code, and the pad closes.
+            if (code < 0)
+            {
+                _codes.Remove(door);
+                _doorAuth.Remove(door);
+                s.Lock = (byte)(s.Lock & ~DoorLocks.HasCode);
+                AnnounceUpdate(s);
+                SendDoorLock(p, door, DoorLocks.FlagOpened, 0f);
+                return;
+            }
             SetCode(s, p, code);
-            SendDoorLock(p, door, DoorLocks.FlagPromptSet, 0f);
+            SendDoorLock(p, door, 0, 0f);
         }
 
         void SetCode(Structure s, Player p, int code)

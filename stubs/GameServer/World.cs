@@ -49,6 +49,8 @@ namespace GaldaLix.GameServer
         public readonly Dictionary<int, Inventory> Stocks = new Dictionary<int, Inventory>();
         public readonly Dictionary<int, OvenState> Ovens = new Dictionary<int, OvenState>();
         public readonly Dictionary<int, Animal> Animals = new Dictionary<int, Animal>();
+        /// <summary>A wreck's door or trunk, by id, and the box it hides.</summary>
+        public readonly Dictionary<int, int> WreckBoxBehind = new Dictionary<int, int>();
         public readonly Random Rng;
         int _nextStructure = 1, _nextAnimal = 1;
 
@@ -62,6 +64,7 @@ namespace GaldaLix.GameServer
             var place = Shared.Monuments.FindWarehouseSite(Field);
             var layout = Shared.Monuments.Build(in place);
             var showcase = Shared.Monuments.Build(ShowcaseLayout.FindSite(Field, new[] { layout }));
+            var roadside = Wrecks.RoadsideSpots(Field);
             Collision = new CollisionWorld(Field);
             Ruins.AddSolids(Field, Collision);
             Scenery.AddSolids(Field, Collision);
@@ -90,6 +93,8 @@ namespace GaldaLix.GameServer
             foreach (var c in layout.Loot)
                 AddLoot(c.Military ? StructureKind.MilitaryCrate : StructureKind.Crate, c.X, c.Y, c.Z, c.Facing);
             foreach (var p in layout.Pickups) AddLoot(p.Kind, p.X, p.Y, p.Z, p.Facing);
+            foreach (var (x, z, facing) in roadside)
+                if (!layout.Contains(x, z, 8f) && !showcase.Contains(x, z, 8f) && Field.Sample(x, z) > GameConfig.SeaLevel) AddWreck(x, z, facing);
             foreach (var s in layout.Smelters)
             {
                 var st = Add(StructureKind.Smelter, s.X, s.Y, s.Z, s.Facing, 0);
@@ -123,11 +128,42 @@ namespace GaldaLix.GameServer
             Stocks[s.Id] = stock;
         }
 
+        /// <summary>A wreck as the shared wreck code lays it out: a car of the roadside set, each part
+        /// at its pivot, the boxes behind their gates by their chances, loot rolled for what holds it.</summary>
+        void AddWreck(float x, float z, byte facing)
+        {
+            byte variant = (byte)WreckSets.Pick(WreckSets.For("roadside"), WreckSize.Car, Rng.Next());
+            float y = Field.Sample(x, z);
+            var kinds = new List<(StructureKind, int)> { (StructureKind.WreckCar, 0) };
+            foreach (var k in Wrecks.PartsOf(variant)) kinds.Add((k, 0));
+            if (Rng.NextDouble() < Wrecks.TrunkBoxChance) kinds.Add((StructureKind.WreckTrunkBox, 0));
+            if (Rng.NextDouble() < Wrecks.CabinBoxChance) kinds.Add((StructureKind.WreckCabinBox, 0));
+            for (int i = 0; i < Wrecks.StashCount(variant); i++) kinds.Add((StructureKind.WreckStash, i));
+            var parts = new Dictionary<StructureKind, int>();
+            foreach (var (k, index) in kinds)
+            {
+                if (!Wrecks.Layout(variant, k, index, false, out float lx, out float ly, out float lz, out _, out _, out _, out _, out _, out _)) continue;
+                Wrecks.Rotate(facing, lx, lz, out float ox, out float oz);
+                var s = Add(new Structure { Kind = k, Variant = variant, Level = (byte)index, Edge = facing,
+                    X = x + ox, Y = y + ly, Z = z + oz, Cx = Build.CellOf(x + ox), Cz = Build.CellOf(z + oz) });
+                parts[k] = s.Id;
+                if (Wrecks.HoldsLoot(k))
+                {
+                    var stock = new Inventory(12);
+                    foreach (var stack in Wrecks.Roll(k, Rng)) stock.AddStack(stack);
+                    Stocks[s.Id] = stock;
+                }
+                if (Wrecks.IsBox(k) && parts.TryGetValue(Wrecks.GateOf(variant, k), out int gate)) WreckBoxBehind[gate] = s.Id;
+            }
+        }
+
         /// <summary>No shared table holds barrel and crate loot: the plainest finds for each.</summary>
         List<ItemStack> StockFor(StructureKind kind)
         {
             if (kind == StructureKind.MilitaryCrate) return Airdrops.Table.Roll(Rng);
             if (kind == StructureKind.Crate) return MonumentLoot.Guard.Roll(Rng);
+            // A recycler is a machine, not a find: it waits empty for what players bring.
+            if (kind == StructureKind.Recycler) return new List<ItemStack>();
             var list = new List<ItemStack> { new ItemStack { Item = ItemId.Scrap, Count = Rng.Next(2, 6) } };
             if (kind == StructureKind.FuelBarrel) list.Add(new ItemStack { Item = ItemId.LowGradeFuel, Count = Rng.Next(5, 15) });
             else if (kind == StructureKind.FoodCrate) list.Add(new ItemStack { Item = ItemId.CannedFood, Count = Rng.Next(1, 3) });

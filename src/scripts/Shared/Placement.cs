@@ -37,6 +37,10 @@ namespace GaldaLix.Shared
     {
         public const byte ZoneNone = 0, ZoneOwn = 1, ZoneForeign = 2;
         public const byte FlagDecayNear = 1, FlagPlaced = 2, FlagBuildBlocked = 4;
+
+        /// <summary>Who may build, and change a piece with the hammer: anyone but inside a
+        /// cupboard's zone whose list doesn't hold them.</summary>
+        public static bool MayBuild(byte zone) => zone != ZoneForeign;
     }
 
     public enum SmelterStep : byte { Idle, Heating, Aborted, Done }
