@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using GaldaLix.Client;
 using GaldaLix.Shared;
 using UnityEngine;
 using Xunit;

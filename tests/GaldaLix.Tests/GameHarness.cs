@@ -64,4 +64,24 @@ namespace GaldaLix.Tests
             EngineHost.Step();
         }
     }
+
+    // GameRoot in the world of the server stand-in on its own thread, ended after each test.
+    public abstract class GameHarness : IDisposable
+    {
+        protected readonly ServerThread _server = new ServerThread();
+        protected readonly GameRoot _root;
+
+        protected GameHarness()
+        {
+            _root = Game.Start(_server.Address);
+            _root.Connect();
+            Assert.True(Game.RunUntil(() => _root.InGame && _root.View != null, 30), _root.MenuMessage);
+        }
+
+        public virtual void Dispose()
+        {
+            Game.End(_root);
+            _server.Dispose();
+        }
+    }
 }

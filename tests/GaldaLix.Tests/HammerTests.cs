@@ -8,24 +8,8 @@ using Xunit;
 namespace GaldaLix.Tests
 {
     // The hammer in GameRoot's hands: its swing repairs, and the building rule says what it may touch.
-    public sealed class HammerTests : IDisposable
+    public sealed class HammerTests : GameHarness
     {
-        readonly ServerThread _server = new ServerThread();
-        readonly GameRoot _root;
-
-        public HammerTests()
-        {
-            _root = Game.Start(_server.Address);
-            _root.Connect();
-            Assert.True(Game.RunUntil(() => _root.InGame && _root.View != null, 30), _root.MenuMessage);
-        }
-
-        public void Dispose()
-        {
-            Game.End(_root);
-            _server.Dispose();
-        }
-
         void Give(GameClient c, ItemId item, int count, Action each = null)
         {
             int had = c.Inv.CountOf(item);
