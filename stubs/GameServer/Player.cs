@@ -27,6 +27,8 @@ namespace GaldaLix.GameServer
         public float Hp = GameConfig.PlayerMaxHp, Hunger = 100f, Thirst = 100f;
         public bool Dead;
         public double NextUse;
+        // Until when turrets in peaceful mode take the player for hostile: a while after each shot.
+        public double HostileUntil;
 
         // Crafting: recipe ids in order, the front one running.
         public readonly List<int> CraftQueue = new List<int>();

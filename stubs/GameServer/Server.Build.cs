@@ -108,7 +108,7 @@ namespace GaldaLix.GameServer
                 _cupboards[built.Id] = new List<int> { p.Id };
                 SendPrivilege(p, 2);
             }
-            if (kind == StructureKind.Turret) _turrets[built.Id] = TurretRules.DefaultSettings;
+            if (kind == StructureKind.Turret) { _turrets[built.Id] = built.Lock = TurretRules.DefaultSettings; AnnounceUpdate(built); }
         }
 
         // Where a piece goes: the shared rule, once the point is within the player's reach.
@@ -365,7 +365,7 @@ namespace GaldaLix.GameServer
             SendPrivilege(p, 0);
         }
 
-        // --- turrets: the owner's switches, shown to all ---
+        // --- turrets: the owner's switches, shown to all with their aim (Server.Turrets.cs) ---
 
         void TurretOrder(Player p, int id, TurretOp op, bool on)
         {
@@ -374,7 +374,8 @@ namespace GaldaLix.GameServer
             byte bit = op == TurretOp.Animals ? TurretRules.FlagAnimals : op == TurretOp.Peaceful ? TurretRules.FlagPeaceful : (byte)0;
             if (op == TurretOp.Power) World.Structures.SetOpen(s, on);
             else settings = (byte)(on ? settings | bit : settings & ~bit);
-            _turrets[id] = settings;
+            // The settings ride on the turret's lock byte, where its window reads them.
+            _turrets[id] = s.Lock = settings;
             AnnounceUpdate(s);
             SendTurrets();
         }
@@ -389,11 +390,8 @@ namespace GaldaLix.GameServer
             foreach (var id in _turrets.Keys)
             {
                 if (!World.Structures.All.TryGetValue(id, out var s) || n == 255) continue;
-                bool ammo = World.Stocks.TryGetValue(id, out var stock) && stock.CountOf(TurretRules.Ammo) > 0;
-                w.Put(id);
-                w.Put(MapRules.PackYaw(TurretRules.FacingYaw(s.Edge)));
-                w.Put((short)0);
-                w.Put((byte)((s.Open ? TurretRules.NetOn : 0) | (ammo ? 0 : TurretRules.NetNoAmmo)));
+                var g = GunnerOf(s);
+                TurretRules.Write(w, id, g.Yaw, g.Pitch, TurretFlags(s, g));
                 n++;
             }
             w.Data[countAt] = (byte)n;

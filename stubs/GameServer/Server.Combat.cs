@@ -1,7 +1,8 @@
 // Stand-in for the game's server: using what is in hand. Swings gather from nodes (Gathering,
-// WeakSpot) and hurt what they meet, guns and bows shoot along the aim (Weapons, Ranged), food and
-// medicine are taken, charges are laid and go off (Explosives), arrows stick and are picked up.
-// No lag compensation and no projectile flight: a shot lands at once, the plainest way.
+// WeakSpot) and hurt what they meet, guns shoot along the aim (Weapons), bows, spears, thrown
+// charges and rockets fly (Ranged, Server.Ranged.cs), food and medicine are taken, charges are laid
+// and go off (Explosives), arrows stick and are picked up.
+// No lag compensation: a bullet lands at once, the plainest way.
 using System;
 using System.Collections.Generic;
 using GaldaLix.Shared;
@@ -46,7 +47,8 @@ namespace GaldaLix.GameServer
                     Consume(p, slot, def);
                     break;
                 case ItemUse.Explosive:
-                    LayCharge(p, slot, item, dx, dy, dz);
+                    if ((flags & ActionFlags.Throw) != 0) Shoot(p, slot, item, def, dx, dy, dz, Ranged.DrawOf(draw));
+                    else LayCharge(p, slot, item, dx, dy, dz);
                     break;
                 case ItemUse.Ranged:
                     Shoot(p, slot, item, def, dx, dy, dz, Ranged.DrawOf(draw));
@@ -184,9 +186,11 @@ namespace GaldaLix.GameServer
             }
         }
 
-        /// <summary>The nearest living player or animal along a ray takes the damage; a dead
-        /// animal is harvested instead.</summary>
-        bool HitBody(Player by, float ox, float oy, float oz, float dx, float dy, float dz, float max, float damage, out float at)
+        /// <summary>The nearest living player or animal along a ray takes the damage, a head
+        /// headTimes as much; a dead animal is harvested instead. A shot's hit on flesh is told as
+        /// a bullet's on the body or the head, a blow's as a hit.</summary>
+        bool HitBody(Player by, float ox, float oy, float oz, float dx, float dy, float dz, float max, float damage, out float at,
+            float headTimes = 2f, bool shot = false)
         {
             at = max;
             Player victim = null;
@@ -220,24 +224,29 @@ namespace GaldaLix.GameServer
             float hx = ox + dx * at, hy = oy + dy * at, hz = oz + dz * at;
             if (guard != null)
             {
-                Fx(FxKind.HitPlayer, hx, hy, hz, by.Id);
+                Fx(Flesh(shot, head, FxKind.HitPlayer), hx, hy, hz, by.Id);
                 HurtGuard(guard, by, damage, head, Items.Get(by.Held).Use == ItemUse.Melee);
                 return true;
             }
             if (victim != null)
             {
-                Fx(FxKind.HitPlayer, hx, hy, hz, by.Id);
-                Hurt(victim, damage * (head ? 2f : 1f) * (1f - Items.Protection(victim.Wear)), "Вас убил " + by.Name);
+                Fx(Flesh(shot, head, FxKind.HitPlayer), hx, hy, hz, by.Id);
+                Hurt(victim, damage * (head ? headTimes : 1f) * (1f - Items.Protection(victim.Wear)), "Вас убил " + by.Name);
                 return true;
             }
             if (beast == null) return false;
             if (beast.Dead) { Harvest(by, beast, hx, hy, hz); return true; }
-            Fx(FxKind.HitAnimal, hx, hy, hz, by.Id);
-            beast.Hp -= damage * (head ? 2f : 1f);
-            if (beast.Hp <= 0f) World.Kill(beast, Time);
-            else beast.State = AnimalState.Flee;
+            Fx(Flesh(shot, head, FxKind.HitAnimal), hx, hy, hz, by.Id);
+            World.Hurt(beast, damage * (head ? headTimes : 1f), ox, oz, Time);
             return true;
         }
+
+        static FxKind Flesh(bool shot, bool head, FxKind blow) => !shot ? blow : head ? FxKind.BulletHead : FxKind.BulletBody;
+
+        /// <summary>A bullet's mark on what it struck in the world.</summary>
+        static FxKind BulletOn(RayHit hit) => hit.Solid == null ? FxKind.BulletDirt
+            : hit.Solid.Kind == SolidKind.Node ? FxKind.BulletWood
+            : hit.Solid.Kind == SolidKind.Vehicle ? FxKind.BulletMetal : FxKind.BulletStone;
 
         void Harvest(Player p, Animal a, float x, float y, float z)
         {
@@ -278,6 +287,7 @@ namespace GaldaLix.GameServer
             if (gun != null)
             {
                 if (s.Ammo <= 0) { Toast(p, "Нужно перезарядить"); return; }
+                if (gun.Flare && FlaresUp(p) >= Flares.MaxPerPlayer) { Toast(p, "Ваша ракета ещё в воздухе"); return; }
                 s.Ammo--;
             }
             else if (launch != null && launch.ThrowsSelf)
@@ -290,10 +300,11 @@ namespace GaldaLix.GameServer
                 Take(p.Inv, def.Ammo, 1);
             }
             p.InvDirty = true;
+            p.HostileUntil = Time + TurretRules.HostileSeconds;
             float ox = p.Motor.X, oy = p.EyeY, oz = p.Motor.Z;
             Fx(Ranged.IsArrow(item) ? FxKind.BowShot : FxKind.Shot, ox, oy, oz, p.Id);
             if (gun != null && gun.Flare) { LaunchFlare(p, ox, oy, oz, dx, dy, dz); return; }
-            if (Explosives.Is(item)) { LayCharge(p, -1, item, dx, dy, dz); return; }
+            if (launch != null || gun != null && gun.Projectile) { Launch(p, item, gun, launch, draw); return; }
             int pellets = gun != null ? Math.Max(1, gun.Pellets) : 1;
             float range = Math.Max(def.Range, 10f);
             for (int i = 0; i < pellets; i++)
@@ -302,42 +313,27 @@ namespace GaldaLix.GameServer
                 if (gun != null)
                     Weapons.Scatter(p.Yaw, p.Pitch, Weapons.Spread(gun, p.Aiming, false, p.Motor.Crouched),
                         World.Rng.NextDouble(), World.Rng.NextDouble(), out sx, out sy, out sz);
-                float damage = gun != null ? Weapons.BulletDamage(def, gun, 10f, false)
-                    : launch != null ? Ranged.ImpactDamage(launch, Ranged.LaunchSpeed(launch, Math.Max(draw, launch.MinDraw)), false) : def.PlayerDamage;
-                ShotLine(p, item, gun, launch, ox, oy, oz, sx, sy, sz, range, damage);
+                float damage = gun != null ? Weapons.BulletDamage(def, gun, 10f, false) : def.PlayerDamage;
+                ShotLine(p, item, gun, ox, oy, oz, sx, sy, sz, range, damage);
             }
         }
 
-        void ShotLine(Player p, ItemId item, WeaponStats gun, LaunchStats launch, float ox, float oy, float oz,
+        void ShotLine(Player p, ItemId item, WeaponStats gun, float ox, float oy, float oz,
             float dx, float dy, float dz, float range, float damage)
         {
-            if (HitBody(p, ox, oy, oz, dx, dy, dz, range, damage, out float at))
-            {
-                if (gun != null && gun.SplashRadius > 0f) Blast(p, gun, ox + dx * at, oy + dy * at, oz + dz * at);
-                return;
-            }
+            if (HitBody(p, ox, oy, oz, dx, dy, dz, range, damage, out _, gun?.HeadshotMultiplier ?? 2f, true)) return;
             if (!World.Collision.Raycast(ox, oy, oz, dx, dy, dz, range, out var hit)) return;
-            if (gun != null && gun.SplashRadius > 0f) { Blast(p, gun, hit.X, hit.Y, hit.Z); return; }
-            var kind = hit.Solid == null ? FxKind.BulletDirt
-                : hit.Solid.Kind == SolidKind.Node ? FxKind.BulletWood
-                : hit.Solid.Kind == SolidKind.Vehicle ? FxKind.BulletMetal : FxKind.BulletStone;
-            Fx(kind, hit.X, hit.Y, hit.Z, p.Id);
+            Fx(BulletOn(hit), hit.X, hit.Y, hit.Z, p.Id);
+            Struck(p, hit, Items.Get(item).StructureDamage, damage);
+        }
+
+        /// <summary>What a round does to the structure or vehicle it struck.</summary>
+        void Struck(Player p, RayHit hit, float structureDamage, float damage)
+        {
             if (hit.Solid != null && hit.Solid.Kind == SolidKind.Structure && World.Structures.All.TryGetValue(hit.Solid.EntityId, out var s))
-                BreakOrDamage(p, s, launch != null ? launch.StructureDamage : Items.Get(item).StructureDamage);
+                BreakOrDamage(p, s, structureDamage);
             else if (hit.Solid != null && hit.Solid.Kind == SolidKind.Vehicle && _vehicles.TryGetValue(-hit.Solid.EntityId, out var v))
                 DamageVehicle(v, damage * 0.5f);
-            // Arrows and spears stay where they struck, to be picked up again.
-            if (launch != null && launch.Returns != ItemId.None && _stuck.Count < Ranged.MaxStuck)
-            {
-                var info = new StuckInfo
-                {
-                    Id = _nextShot++, Projectile = _nextShot, Launcher = item,
-                    X = hit.X - dx * Ranged.Embed, Y = hit.Y - dy * Ranged.Embed, Z = hit.Z - dz * Ranged.Embed, DX = dx, DY = dy, DZ = dz
-                };
-                _stuck[info.Id] = (info, Time + Ranged.StuckSeconds);
-                info.Write(Begin(S2C.StuckAdd));
-                SendAll();
-            }
         }
 
         void PickupStuck(Player p, int id)
@@ -371,8 +367,7 @@ namespace GaldaLix.GameServer
 
         void LayCharge(Player p, int slot, ItemId item, float dx, float dy, float dz)
         {
-            var stats = Explosives.Get(item);
-            if (stats == null) return;
+            if (Explosives.Get(item) == null) return;
             if (slot >= 0)
             {
                 ref var s = ref p.Inv.Slots[slot];
@@ -388,12 +383,19 @@ namespace GaldaLix.GameServer
                 Explosives.SurfaceNormal(hit.Solid, World.Field, x, y, z, dx, dy, dz, out nx, out ny, out nz);
             }
             else y = World.GroundAt(x, z);
+            PutCharge(p, item, x, y, z, nx, ny, nz, 0);
+        }
+
+        /// <summary>A charge lying at a point with its fuse burning; projectile names the flight
+        /// it came down from, if it was thrown.</summary>
+        void PutCharge(Player p, ItemId item, float x, float y, float z, float nx, float ny, float nz, int projectile)
+        {
             var info = new ChargeInfo
             {
                 Id = _nextShot++, Owner = p.Id, Item = item, X = x, Y = y, Z = z, NX = nx, NY = ny, NZ = nz,
-                Fuse = Explosives.FuseFor(stats, World.Rng.NextDouble())
+                Fuse = Explosives.FuseFor(Explosives.Get(item), World.Rng.NextDouble())
             };
-            info.Projectile = info.Id;
+            info.Projectile = projectile != 0 ? projectile : info.Id;
             _charges[info.Id] = new Charge { Info = info, BlowsAt = Time + info.Fuse };
             info.Write(Begin(S2C.ChargeAdd));
             SendAll();
@@ -447,8 +449,7 @@ namespace GaldaLix.GameServer
             {
                 float d = MathF.Sqrt((a.X - x) * (a.X - x) + (a.Z - z) * (a.Z - z));
                 if (a.Dead || d >= w.SplashRadius) continue;
-                a.Hp -= Weapons.BlastPlayerDamage(w, d);
-                if (a.Hp <= 0f) World.Kill(a, Time);
+                World.Hurt(a, Weapons.BlastPlayerDamage(w, d), x, z, Time);
             }
         }
     }

@@ -255,7 +255,25 @@ namespace GaldaLix.GameServer
             }
             if (inv == null) return;
             p.Container = id;
+            // A box or crate opens by its lid, which shows to everyone.
+            if (World.Structures.All.TryGetValue(id, out var lid) && !lid.Open && Interaction.MotionFor(lid.Kind) == InteractMotion.LidOpen)
+            {
+                World.Structures.SetOpen(lid, true);
+                AnnounceUpdate(lid);
+            }
             SendContainer(p, id, inv);
+        }
+
+        /// <summary>A player's box shuts its lid again once its last looter closes it; a crate,
+        /// its straps cut, stays open.</summary>
+        void CloseContainer(Player p)
+        {
+            int id = p.Container;
+            p.Container = 0;
+            if (!World.Structures.All.TryGetValue(id, out var s) || !s.Open || s.Kind != StructureKind.Box && s.Kind != StructureKind.LargeBox) return;
+            foreach (var o in _players.Values) if (o.Container == id) return;
+            World.Structures.SetOpen(s, false);
+            AnnounceUpdate(s);
         }
 
         void SendContainer(Player p, int id, Inventory inv)
@@ -395,6 +413,11 @@ namespace GaldaLix.GameServer
             if (slot >= p.Inv.Slots.Length || !Weapons.IsFirearm(p.Inv.Slots[slot].Item)) return;
             var old = p.Inv.Slots[slot].Mod;
             if (mod != ItemId.None && p.Inv.CountOf(mod) < 1) return;
+            if (mod != ItemId.None && !Client.Attachments.Fits(p.Inv.Slots[slot].Item, mod))
+            {
+                Toast(p, Items.Get(mod).Name + " сюда не ставится. Подходит: " + Client.Attachments.FitsText(mod));
+                return;
+            }
             if (mod != ItemId.None) Take(p.Inv, mod, 1);
             p.Inv.Slots[slot].Mod = mod;
             if (old != ItemId.None) Give(p, old, 1);

@@ -52,9 +52,12 @@ namespace GaldaLix.GameServer
                     _w.Put(true);
                     SendAll();
                 }
-            World.StepAnimals(dt, Time);
+            StepAnimalSenses();
+            World.StepAnimals(dt, Time, _players.Values);
             StepGuards(dt);
+            StepTurrets(dt);
             StepMachines(dt);
+            StepFlights();
             StepCharges();
             StepVehicles(dt);
             StepAirdrops(dt);
@@ -68,7 +71,6 @@ namespace GaldaLix.GameServer
                     Begin(S2C.StuckRemove).Put(id);
                     SendAll();
                 }
-                SendTurrets();
                 foreach (var p in _players.Values) if (_cupboards.Count > 0) SendPrivilege(p, 0);
             }
         }
@@ -158,9 +160,17 @@ namespace GaldaLix.GameServer
                 var f = _flares[i];
                 if (!f.Landed)
                 {
+                    var from = f.Pos;
                     Flares.Step(ref f.Pos, ref f.Vel, dt);
+                    // A round that meets someone burns them and drops where it struck.
+                    var step = f.Pos - from;
+                    float len = step.Length;
+                    float at = 0f;
+                    bool struck = len > 1e-4f && _players.TryGetValue(f.Owner, out var by)
+                        && HitBody(by, from.X, from.Y, from.Z, step.X / len, step.Y / len, step.Z / len, len, Flares.HitDamage, out at, 1f, true);
+                    if (struck) f.Pos = from + step * (at / len);
                     float ground = World.GroundAt(f.Pos.X, f.Pos.Z);
-                    if (f.Pos.Y <= ground)
+                    if (struck || f.Pos.Y <= ground)
                     {
                         f.Landed = true;
                         f.Pos = new Vec3(f.Pos.X, ground, f.Pos.Z);
@@ -181,7 +191,11 @@ namespace GaldaLix.GameServer
             }
         }
 
-        /// <summary>A flare fired high into open sky calls a plane to drop a crate near it.</summary>
+        /// <summary>The player's rounds still in the air.</summary>
+        int FlaresUp(Player p) => _flares.FindAll(f => f.Owner == p.Id && !f.Landed).Count;
+
+        /// <summary>A flare fired high into open sky, climbing far enough, calls a plane to drop a
+        /// crate near it.</summary>
         void LaunchFlare(Player p, float x, float y, float z, float dx, float dy, float dz)
         {
             var f = new Flare
@@ -203,7 +217,8 @@ namespace GaldaLix.GameServer
             w.Put(Flares.BurnSeconds);
             SendAll();
             bool open = !World.Collision.Raycast(x, y, z, 0f, 1f, 0f, Flares.SkyCheck, out _);
-            if (Flares.SignalPitch(p.Pitch) && open && _planes.Count < Flares.MaxFlarePlanes)
+            if (Flares.SignalPitch(p.Pitch) && open && Flares.ApexHeight(f.Pos, f.Vel) - y >= Flares.MinClimb
+                && _planes.Count < Flares.MaxFlarePlanes)
                 _calls.Add((Time + Flares.CallDelay, p.Motor.X, p.Motor.Z));
         }
 

@@ -318,7 +318,7 @@ namespace GaldaLix.GameServer
                 case C2S.CancelCraft: CancelCraft(p, r.GetByte()); break;
                 case C2S.Build: BuildPiece(p, (StructureKind)r.GetByte(), r.GetFloat(), r.GetFloat(), r.GetFloat(), r.GetByte()); break;
                 case C2S.MoveItem: MoveItem(p, r.GetInt(), r.GetByte(), r.GetInt(), r.GetShort()); break;
-                case C2S.CloseContainer: p.Container = 0; break;
+                case C2S.CloseContainer: CloseContainer(p); break;
                 case C2S.Respawn: Respawn(p, r.GetBool()); break;
                 case C2S.ToggleOven: ToggleOven(p); break;
                 case C2S.Hammer: Hammer(p, (HammerOp)r.GetByte(), (BuildGrade)r.GetByte(), r.GetFloat(), r.GetFloat()); break;
@@ -430,7 +430,7 @@ namespace GaldaLix.GameServer
             foreach (var a in World.Animals.Values)
             {
                 if (!Near(p, a.X, a.Z, GameConfig.InterestRadius)) continue;
-                GameClient.WriteAnimal(w, a.Id, a.Kind, a.X, a.Y, a.Z, a.Yaw, a.State, World.AnimalFlags(a), a.Hp / World.AnimalHp);
+                GameClient.WriteAnimal(w, a.Id, a.Kind, a.X, a.Y, a.Z, a.Yaw, a.State, World.AnimalFlags(a, p), a.Hp / World.AnimalHp);
                 if (++count == 255) break;
             }
             w.Data[countAt] = count;

@@ -31,13 +31,22 @@ namespace GaldaLix.GameServer
         public int Harvests;
         public Solid[] Solids;
         public bool SolidsIn;
+        // A flight: from where, since when. The player it has noticed, and when it may bite again.
+        public float FromX, FromZ;
+        public double FledAt;
+        public int Noticed;
+        public double NextBite;
         public bool Dead => State == AnimalState.Dead;
+        public bool Fleeing(double now) => State == AnimalState.Flee && now < FledAt + World.FleeSeconds;
     }
 
     public sealed class World
     {
         public const int AnimalCount = 24;
         public const float AnimalHp = 100f;
+        /// <summary>How long a flight lasts, the first part of it at a run and the rest at the
+        /// tired pace; and within what a chase goes at a run rather than a trot.</summary>
+        public const float FleeSeconds = 8f, SpentSeconds = 4f, ChargeRange = 12f;
 
         public readonly int Seed;
         public readonly HeightField Field;
@@ -51,6 +60,7 @@ namespace GaldaLix.GameServer
         public readonly Dictionary<int, Animal> Animals = new Dictionary<int, Animal>();
         public readonly Random Rng;
         int _nextStructure = 1, _nextAnimal = 1;
+        readonly List<(AnimalKind Kind, double At)> _unborn = new List<(AnimalKind, double)>();
 
         public World(int seed)
         {
@@ -218,15 +228,20 @@ namespace GaldaLix.GameServer
 
         public Animal SpawnAnimal(AnimalKind kind, Player near)
         {
-            float x, y, z;
+            float x, z;
             if (near != null)
             {
                 Aim.Direction(near.Yaw, 0f, out float dx, out _, out float dz);
                 x = near.Motor.X + dx * 6f;
                 z = near.Motor.Z + dz * 6f;
-                y = GroundAt(x, z);
             }
-            else FindSpawn(Rng, out x, out y, out z);
+            else FindSpawn(Rng, out x, out _, out z);
+            return Born(kind, x, z);
+        }
+
+        Animal Born(AnimalKind kind, float x, float z)
+        {
+            float y = GroundAt(x, z);
             var a = new Animal
             {
                 Id = _nextAnimal++, Kind = kind, X = x, Y = y, Z = z, ToX = x, ToZ = z,
@@ -238,9 +253,12 @@ namespace GaldaLix.GameServer
             return a;
         }
 
-        /// <summary>Living animals wander between nearby points at a walk; the dead lie until
-        /// harvested or left too long, and others are born to keep the count.</summary>
-        public void StepAnimals(float dt, double now)
+        /// <summary>Living animals keep to a flight, at a run until spent and then at their tired
+        /// pace; chase what they are set on (a trot from afar, a run close in), face what they
+        /// watch or bite, and otherwise wander between nearby points at a walk. The dead lie until
+        /// harvested or left too long, and others are born to keep the count, out of the players'
+        /// sight (Senses.InView).</summary>
+        public void StepAnimals(float dt, double now, IEnumerable<Player> players)
         {
             List<int> gone = null;
             foreach (var a in Animals.Values)
@@ -250,7 +268,29 @@ namespace GaldaLix.GameServer
                     if (now >= a.GoneAt) (gone ??= new List<int>()).Add(a.Id);
                     continue;
                 }
+                var def = Shared.Animals.Get(a.Kind);
                 float dx = a.ToX - a.X, dz = a.ToZ - a.Z, d = MathF.Sqrt(dx * dx + dz * dz);
+                switch (a.State)
+                {
+                    case AnimalState.Flee when a.Fleeing(now):
+                    {
+                        float ax = a.X - a.FromX, az = a.Z - a.FromZ, away = Math.Max(MathF.Sqrt(ax * ax + az * az), 0.01f);
+                        Move(a, a.X + ax / away * 10f, a.Z + az / away * 10f, now - a.FledAt < SpentSeconds ? def.RunSpeed : def.TiredSpeed, dt);
+                        continue;
+                    }
+                    case AnimalState.Flee:
+                        a.State = AnimalState.Graze;
+                        a.ToX = a.X;
+                        a.ToZ = a.Z;
+                        continue;
+                    case AnimalState.Chase:
+                        Move(a, a.ToX, a.ToZ, d > ChargeRange ? def.TrotSpeed : def.RunSpeed, dt);
+                        continue;
+                    case AnimalState.Alert:
+                    case AnimalState.Attack:
+                        if (d > 0.01f) a.Yaw = MathF.Atan2(dx, dz) * 180f / MathF.PI;
+                        continue;
+                }
                 if (d < 0.5f)
                 {
                     a.State = AnimalState.Graze;
@@ -262,22 +302,64 @@ namespace GaldaLix.GameServer
                     continue;
                 }
                 a.State = AnimalState.Wander;
-                float step = Math.Min(d, Shared.Animals.Get(a.Kind).WalkSpeed * dt);
-                a.X += dx / d * step;
-                a.Z += dz / d * step;
-                a.Yaw = MathF.Atan2(dx, dz) * 180f / MathF.PI;
-                a.Y = Field.Sample(a.X, a.Z);
-                Shared.Animals.PlaceSolids(Collision, a.Solids, a.SolidsIn, a.Kind, a.X, a.Y, a.Z, a.Yaw);
-                a.SolidsIn = true;
+                Move(a, a.ToX, a.ToZ, def.WalkSpeed, dt);
             }
-            if (gone == null) return;
-            foreach (var id in gone)
+            if (gone != null)
+                foreach (var id in gone)
+                {
+                    var a = Animals[id];
+                    Animals.Remove(id);
+                    if (a.SolidsIn) Shared.Animals.RemoveSolids(Collision, a.Solids);
+                    _unborn.Add((a.Kind, now));
+                }
+            for (int i = _unborn.Count - 1; i >= 0; i--)
             {
-                var a = Animals[id];
-                Animals.Remove(id);
-                if (a.SolidsIn) Shared.Animals.RemoveSolids(Collision, a.Solids);
-                SpawnAnimal(a.Kind, null);
+                if (now < _unborn[i].At) continue;
+                FindSpawn(Rng, out float x, out _, out float z);
+                bool seen = false;
+                foreach (var p in players)
+                    seen |= !p.Dead && Senses.InView(p.Yaw, p.Motor.X, p.Motor.Z, x, z);
+                // A spot in someone's sight waits and is placed anew.
+                if (seen) _unborn[i] = (_unborn[i].Kind, now + Senses.SpawnRetrySeconds);
+                else
+                {
+                    Born(_unborn[i].Kind, x, z);
+                    _unborn.RemoveAt(i);
+                }
             }
+        }
+
+        /// <summary>A step toward a point at a pace, facing it; the sea stops it.</summary>
+        void Move(Animal a, float tx, float tz, float speed, float dt)
+        {
+            float dx = tx - a.X, dz = tz - a.Z, d = MathF.Sqrt(dx * dx + dz * dz);
+            if (d < 0.01f) return;
+            a.Yaw = MathF.Atan2(dx, dz) * 180f / MathF.PI;
+            float step = Math.Min(d, speed * dt), x = a.X + dx / d * step, z = a.Z + dz / d * step;
+            if (Field.Sample(x, z) < 0.5f || Math.Abs(x) > 390f || Math.Abs(z) > 390f) return;
+            a.X = x;
+            a.Z = z;
+            a.Y = Field.Sample(a.X, a.Z);
+            Shared.Animals.PlaceSolids(Collision, a.Solids, a.SolidsIn, a.Kind, a.X, a.Y, a.Z, a.Yaw);
+            a.SolidsIn = true;
+        }
+
+        /// <summary>A hurt animal dies when its health is gone, and otherwise runs from where the
+        /// harm came.</summary>
+        public void Hurt(Animal a, float damage, float fromX, float fromZ, double now)
+        {
+            if (a.Dead || damage <= 0f) return;
+            a.Hp -= damage;
+            if (a.Hp <= 0f) Kill(a, now);
+            else Scare(a, fromX, fromZ, now);
+        }
+
+        public void Scare(Animal a, float fromX, float fromZ, double now)
+        {
+            a.State = AnimalState.Flee;
+            a.FromX = fromX;
+            a.FromZ = fromZ;
+            a.FledAt = now;
         }
 
         public void Kill(Animal a, double now)
@@ -289,7 +371,9 @@ namespace GaldaLix.GameServer
             a.SolidsIn = false;
         }
 
-        public byte AnimalFlags(Animal a) => (byte)((a.Male ? Shared.AnimalFlags.Male : 0)
-            | (a.Dead ? Shared.AnimalFlags.Dead : 0) | (a.Hp < AnimalHp && !a.Dead ? Shared.AnimalFlags.Hurt : 0));
+        /// <summary>The flags as one player receives them: Noticed when the animal has noticed them.</summary>
+        public byte AnimalFlags(Animal a, Player to) => (byte)((a.Male ? Shared.AnimalFlags.Male : 0)
+            | (a.Dead ? Shared.AnimalFlags.Dead : 0) | (a.Hp < AnimalHp && !a.Dead ? Shared.AnimalFlags.Hurt : 0)
+            | (!a.Dead && a.Noticed == to.Id ? Shared.AnimalFlags.Noticed : 0));
     }
 }
