@@ -34,7 +34,11 @@ namespace GaldaLix.GameServer
                 var g = GunnerOf(s);
                 float facing = TurretRules.FacingYaw(s.Edge);
                 var stock = World.Stocks.TryGetValue(id, out var inv) ? inv : null;
-                if (!s.Open || stock == null || stock.CountOf(TurretRules.Ammo) <= 0) { g.Target = null; g.Beast = null; }
+                if (!s.Open || stock == null || stock.CountOf(TurretRules.Ammo) <= 0 || g.Target?.Dead == true || g.Beast?.Dead == true)
+                {
+                    g.Target = null;
+                    g.Beast = null;
+                }
                 else if (Time >= g.NextScan) Scan(s, g, settings, facing);
                 if (!g.Busy)
                 {
@@ -76,11 +80,14 @@ namespace GaldaLix.GameServer
                 AimPoint(g, out float x, out float y, out float z);
                 if (alive && Sees(s, facing, x, y, z)) g.SeenAt = Time;
                 else if (!alive || Time - g.SeenAt > TurretRules.LoseSeconds) { g.Target = null; g.Beast = null; }
-                float mx = (g.Target?.Motor.X ?? g.Beast?.X ?? 0f) - g.LastX, mz = (g.Target?.Motor.Z ?? g.Beast?.Z ?? 0f) - g.LastZ;
-                g.Moving = mx * mx + mz * mz > 0.01f;
-                g.LastX += mx;
-                g.LastZ += mz;
-                if (g.Busy) return;
+                if (g.Busy)
+                {
+                    // Moving is what the target did since the last scan.
+                    g.Moving = (x - g.LastX) * (x - g.LastX) + (z - g.LastZ) * (z - g.LastZ) > 0.01f;
+                    g.LastX = x;
+                    g.LastZ = z;
+                    return;
+                }
             }
             float best = TurretRules.Range * TurretRules.Range;
             foreach (var p in _players.Values)
@@ -97,10 +104,8 @@ namespace GaldaLix.GameServer
                 if (d < best && Sees(s, facing, a.X, y, a.Z)) { best = d; g.Beast = a; g.Target = null; }
             }
             if (!g.Busy) return;
-            if (g.Target != null) g.Beast = null;
             g.Since = g.SeenAt = Time;
-            g.LastX = g.Target?.Motor.X ?? g.Beast.X;
-            g.LastZ = g.Target?.Motor.Z ?? g.Beast.Z;
+            AimPoint(g, out g.LastX, out _, out g.LastZ);
             g.BurstLeft = World.Rng.Next(TurretRules.BurstMin, TurretRules.BurstMax + 1);
             TurretRules.Pivot(s, out float px, out float py, out float pz);
             Fx(FxKind.TurretAlert, px, py, pz, TurretRules.FxSourceBase + s.Id);

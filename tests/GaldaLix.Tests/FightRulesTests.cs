@@ -104,6 +104,30 @@ namespace GaldaLix.Tests
         }
 
         [Fact]
+        public void AShotIsToldAsABodyOrAHeadHit()
+        {
+            Enter(_client, "Стрелок");
+            using var bot = new GameClient { IsBot = true };
+            Enter(bot, "Мишень");
+            Assert.True(Pump(() => _client.Players.TryGetValue(bot.MyId, out var b) && b.Visible, 5, bot));
+            var target = _client.Players[bot.MyId];
+            int rifle = Given(_client, ItemId.Rifle, 1);
+            var hits = new List<FxKind>();
+            _client.Fx += (kind, x, y, z, source) => { if (source == _client.MyId && kind >= FxKind.BulletBody && kind <= FxKind.BulletHead) hits.Add(kind); };
+            _client.AimInput = true;
+            _client.SendEquip(rifle);
+            foreach (float height in new[] { 1.1f, GameConfig.PlayerHeight - Weapons.HeadZone * 0.5f })
+            {
+                AimAt(_client, target.X, target.Y + height, target.Z);
+                Pump(() => false, Items.Get(ItemId.Rifle).Cooldown + 0.1, bot);
+                _client.SendAction(rifle, ActionFlags.Aiming);
+                int before = hits.Count;
+                Assert.True(Pump(() => hits.Count > before, 3, bot));
+            }
+            Assert.Equal(new[] { FxKind.BulletBody, FxKind.BulletHead }, hits);
+        }
+
+        [Fact]
         public void ASignalFlareCallsACargoPlane()
         {
             Enter(_client, "Сигнальщик");
