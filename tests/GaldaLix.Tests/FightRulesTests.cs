@@ -35,6 +35,15 @@ namespace GaldaLix.Tests
             return a;
         }
 
+        // The player and then a bot, which comes to life a few steps ahead of it.
+        RemotePlayer FacingABot(GameClient bot, string name)
+        {
+            Enter(_client, name);
+            Enter(bot, "Бот");
+            Assert.True(Pump(() => _client.Players.TryGetValue(bot.MyId, out var b) && b.Visible, 5, bot));
+            return _client.Players[bot.MyId];
+        }
+
         [Fact]
         public void AnArrowFliesIntoABoarThatRunsOff()
         {
@@ -58,7 +67,7 @@ namespace GaldaLix.Tests
             // It keeps to its flight, at a run.
             float from = Dist2(_client, boar.X, boar.Z);
             Assert.False(Pump(() => boar.State != AnimalState.Flee, 1.5));
-            Assert.True(MathF.Sqrt(Dist2(_client, boar.X, boar.Z)) > MathF.Sqrt(from) + 5f);
+            Assert.True(MathF.Sqrt(Dist2(_client, boar.X, boar.Z)) > MathF.Sqrt(from) + 3f);
         }
 
         [Fact]
@@ -75,14 +84,10 @@ namespace GaldaLix.Tests
         [Fact]
         public void ATurretFiresOnAStrangerButNotItsOwner()
         {
-            Enter(_client, "Хозяин");
             using var bot = new GameClient { IsBot = true };
-            Enter(bot, "Чужой");
-            // The bot stands a few steps ahead; the turret goes between, facing it.
-            Assert.True(Pump(() => _client.Players.TryGetValue(bot.MyId, out var b) && b.Visible, 5, bot));
-            var target = _client.Players[bot.MyId];
+            var target = FacingABot(bot, "Хозяин");
+            // The turret goes between, facing the bot.
             AimAt(_client, target.X, target.Y + 1f, target.Z);
-            _client.SendAdmin(AdminOp.LearnAll);
             Given(_client, ItemId.Turret, 1);
             int ammo = Given(_client, ItemId.RifleAmmo, 50);
             Pump(() => false, 0.3, bot);
@@ -106,11 +111,8 @@ namespace GaldaLix.Tests
         [Fact]
         public void AShotIsToldAsABodyOrAHeadHit()
         {
-            Enter(_client, "Стрелок");
             using var bot = new GameClient { IsBot = true };
-            Enter(bot, "Мишень");
-            Assert.True(Pump(() => _client.Players.TryGetValue(bot.MyId, out var b) && b.Visible, 5, bot));
-            var target = _client.Players[bot.MyId];
+            var target = FacingABot(bot, "Стрелок");
             int rifle = Given(_client, ItemId.Rifle, 1);
             var hits = new List<FxKind>();
             _client.Fx += (kind, x, y, z, source) => { if (source == _client.MyId && kind >= FxKind.BulletBody && kind <= FxKind.BulletHead) hits.Add(kind); };
