@@ -29,6 +29,8 @@ namespace GaldaLix.GameServer
         public double NextUse;
         // Swings left on the item of fuel a fuelled tool (the chainsaw) last burnt.
         public int FuelTicks;
+        // Until when turrets in peaceful mode take the player for hostile: a while after each shot.
+        public double HostileUntil;
 
         // Crafting: recipe ids in order, the front one running.
         public readonly List<int> CraftQueue = new List<int>();
