@@ -65,30 +65,8 @@ namespace GaldaLix.Client
                 case "lookpiece": return LookAtStructure(p);   // "lookpiece <StructureKind> [tp]"
                 case "airwait": return WaitAirdrop(p[1], p.Length > 2 ? Parse(p[2]) : 90f);
                 case "console": return Once(() => Process(string.Join(" ", p, 1, p.Length - 1)));
-                case "turret": return TurretCmd(p);   // "turret load" | "turret <Power|Animals|Peaceful> <0|1>"
             }
             return null;
-        }
-
-        // What the turret window does to the nearest turret: "load" opens it and puts the rifle rounds in,
-        // the others flip its switches. Then its state as this client sees it, and the bot's health.
-        IEnumerator TurretCmd(string[] p)
-        {
-            var c = _root.Client;
-            var t = NearestStructure(c, new[] { p[0], nameof(StructureKind.Turret) });
-            if (t == null) { Log("turret: none near"); yield break; }
-            if (p[1] == "load")
-            {
-                c.SendOpenBag(t.Id);
-                if (SlotOf(c, TurretRules.Ammo) >= 0) c.SendMoveItem(0, SlotOf(c, TurretRules.Ammo), t.Id, -1);
-                yield return new WaitForSeconds(0.4f);
-                c.SendCloseContainer();
-            }
-            else c.SendTurretOp(t.Id, (TurretOp)Enum.Parse(typeof(TurretOp), p[1], true), p[2] == "1");
-            yield return new WaitForSeconds(0.4f);
-            c.Turrets.TryGetValue(t.Id, out var rt);
-            Log($"turret {p[1]}: {(t.Open ? "on" : "off")}, " + (rt == null ? "not seen" : rt.HasTarget ? "on a target" : rt.NoAmmo ? "no rounds" : "guarding")
-                + (_bot != null ? $", bot hp {_bot.Hp:0}" : ""));
         }
 
         static IEnumerator Once(Action a)

@@ -292,11 +292,6 @@ namespace GaldaLix.Client
                         yield return new WaitForSeconds(0.5f);
                         break;
 
-                    case "viewkey":  // the View key's press: third person on foot
-                        _root.SwitchView();
-                        Log($"viewkey: third person {ThirdPersonView.On}");
-                        break;
-
                     case "build":  // "build <Kind>" or "build off": force the ghost
                         _root.BuildKind = p[1] == "off"
                             ? StructureKind.None

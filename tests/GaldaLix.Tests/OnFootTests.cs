@@ -85,7 +85,7 @@ namespace GaldaLix.Tests
         public void Dispose() => _server.Dispose();
 
         [Fact]
-        public void WithTheStripOpenThePlayerWalksAndTheUseKeyTakesTheSackBack()
+        public void WithTheStripOpenThePlayerWalksSwitchesToThirdPersonAndTheUseKeyTakesTheSackBack()
         {
             var root = Game.Start(_server.Address);
             root.Connect();
@@ -106,6 +106,11 @@ namespace GaldaLix.Tests
             try { Assert.True(Game.RunUntil(() => (c.RenderX - x) * (c.RenderX - x) + (c.RenderZ - z) * (c.RenderZ - z) > 0.09f, 5)); }
             finally { ShotRunner.Move = null; }
             Assert.True(c.StripOpen);
+            // The View key's press on foot: third person and back.
+            root.SwitchView();
+            Assert.True(ThirdPersonView.On);
+            root.SwitchView();
+            Assert.False(ThirdPersonView.On);
             root.UseNow();
             Assert.True(Game.RunUntil(() => c.Inv.CountOf(ItemId.Rock) == 1 && !c.Structures.All.Values.Any(s => s.Kind == StructureKind.ItemSack), 10));
             Game.End(root);
