@@ -110,6 +110,7 @@ namespace GaldaLix.Client
             if (mag > 0 && !gun.Reloading)
             {
                 gun.Fire(HotbarSlot, Aiming, Controls.MoveX != 0f || Controls.MoveZ != 0f, Client.Motor.Crouched);
+                GameAudio.OwnShot(HeldItem, ThirdPersonView.On, gun.Mag(HotbarSlot));
                 ViewLaunch(1f);
                 return true;
             }

@@ -53,6 +53,8 @@ namespace GaldaLix.Tests
 
             _root.Attack();
             Assert.Equal(0, gun.Mag(slot));
+            // It is heard as the own round.
+            Assert.Equal(1, GameAudio.I.OwnRounds);
             // The recoil climbs the aim itself over the next frames (up is a smaller pitch).
             Game.RunUntil(() => false, 0.4);
             Assert.True(_root.Controls.Pitch < pitch - 1f, $"aim {pitch} -> {_root.Controls.Pitch}");
