@@ -10,23 +10,8 @@ using Xunit;
 namespace GaldaLix.Tests
 {
     // The game as the host runs it (GameRoot, its world view) against the server stand-in on its own thread.
-    public sealed class AvatarTests : IDisposable
+    public sealed class AvatarTests : GameHarness
     {
-        readonly ServerThread _server = new ServerThread();
-        readonly GameRoot _root;
-
-        public AvatarTests()
-        {
-            _root = Game.Start(_server.Address);
-            _root.Connect();
-            Assert.True(Game.RunUntil(() => _root.InGame && _root.View != null, 30), _root.MenuMessage);
-        }
-
-        public void Dispose()
-        {
-            Game.End(_root);
-            _server.Dispose();
-        }
 
         [Fact]
         public void ARemotePlayersBodyFollowsItsInterpolatedSamples()

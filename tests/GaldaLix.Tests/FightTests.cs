@@ -8,23 +8,12 @@ namespace GaldaLix.Tests
 {
     // The own weapon in the view, as the game runs it from the start (GameRoot and its world view) against
     // the server stand-in: what Attack and the draw's release show before the server answers.
-    public sealed class FightTests : IDisposable
+    public sealed class FightTests : GameHarness
     {
-        readonly ServerThread _server = new ServerThread();
-        readonly GameRoot _root;
-
-        public FightTests()
-        {
-            _root = Game.Start(_server.Address);
-            _root.Connect();
-            Assert.True(Game.RunUntil(() => _root.InGame && _root.View != null, 30), _root.MenuMessage);
-        }
-
-        public void Dispose()
+        public override void Dispose()
         {
             ShotRunner.FireHeld = false;
-            Game.End(_root);
-            _server.Dispose();
+            base.Dispose();
         }
 
         // Gives the item and puts it in hand; false when it never reached the hotbar.

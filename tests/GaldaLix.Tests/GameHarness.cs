@@ -44,6 +44,15 @@ namespace GaldaLix.Tests
             return new GameObject("GameRoot").AddComponent<GameRoot>();
         }
 
+        // Started on the address and connected: in the world, with its view made.
+        public static GameRoot Enter(string address)
+        {
+            var root = Start(address);
+            root.Connect();
+            Assert.True(RunUntil(() => root.InGame && root.View != null, 30), root.MenuMessage);
+            return root;
+        }
+
         // Frames run as fast as they go; the sockets get real time between them.
         public static bool RunUntil(Func<bool> done, double seconds, Action each = null)
         {
@@ -71,12 +80,7 @@ namespace GaldaLix.Tests
         protected readonly ServerThread _server = new ServerThread();
         protected readonly GameRoot _root;
 
-        protected GameHarness()
-        {
-            _root = Game.Start(_server.Address);
-            _root.Connect();
-            Assert.True(Game.RunUntil(() => _root.InGame && _root.View != null, 30), _root.MenuMessage);
-        }
+        protected GameHarness() => _root = Game.Enter(_server.Address);
 
         public virtual void Dispose()
         {

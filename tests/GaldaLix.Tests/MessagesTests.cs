@@ -16,9 +16,7 @@ namespace GaldaLix.Tests
         public void ARefusedCraftShowsItsToastInTheWorldFrame()
         {
             using var server = new ServerThread();
-            var root = Game.Start(server.Address);
-            root.Connect();
-            Assert.True(Game.RunUntil(() => root.InGame, 30), root.MenuMessage);
+            var root = Game.Enter(server.Address);
             root.Client.SendCraft(Items.Recipes.First(r => r.Result == ItemId.Spear && r.Tier <= 0).Id);
             Assert.True(Game.RunUntil(() => root.CurrentToast != "", 10));
             Assert.StartsWith("Не хватает", root.CurrentToast);
@@ -31,9 +29,7 @@ namespace GaldaLix.Tests
         {
             using var server = new ServerThread();
             using var bot = new GameClient { IsBot = true };
-            var root = Game.Start(server.Address);
-            root.Connect();
-            Assert.True(Game.RunUntil(() => root.InGame, 30), root.MenuMessage);
+            var root = Game.Enter(server.Address);
             // A second character beside the player fires a pistol once.
             bot.Connect("127.0.0.1", server.Server.Port, "", "Стрелок");
             Assert.True(Game.RunUntil(() => bot.State == ClientState.InWorld, 20, () => bot.Update(1f / 60f)), bot.Error);

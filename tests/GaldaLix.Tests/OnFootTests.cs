@@ -78,18 +78,13 @@ namespace GaldaLix.Tests
     }
 
     // The loot strip from the start: a dropped stack's sack opens it, the player still walks, the use key takes all.
-    public sealed class LootStripTests : IDisposable
+    public sealed class LootStripTests : GameHarness
     {
-        readonly ServerThread _server = new ServerThread();
-
-        public void Dispose() => _server.Dispose();
-
         [Fact]
         public void WithTheStripOpenThePlayerWalksSwitchesToThirdPersonAndTheUseKeyTakesTheSackBack()
         {
-            var root = Game.Start(_server.Address);
-            root.Connect();
-            Assert.True(Game.RunUntil(() => root.InGame && root.View != null && root.Client.Inv.CountOf(ItemId.Rock) == 1, 30), root.MenuMessage);
+            var root = _root;
+            Assert.True(Game.RunUntil(() => root.Client.Inv.CountOf(ItemId.Rock) == 1, 30));
             var c = root.Client;
             c.SendDropItem(0, Array.FindIndex(c.Inv.Slots, s => s.Item == ItemId.Rock));
             Assert.True(Game.RunUntil(() => c.StripOpen, 10), "the strip did not open on the dropped sack");
@@ -113,7 +108,6 @@ namespace GaldaLix.Tests
             Assert.False(ThirdPersonView.On);
             root.UseNow();
             Assert.True(Game.RunUntil(() => c.Inv.CountOf(ItemId.Rock) == 1 && !c.Structures.All.Values.Any(s => s.Kind == StructureKind.ItemSack), 10));
-            Game.End(root);
         }
     }
 }

@@ -60,9 +60,7 @@ namespace GaldaLix.Tests
         {
             using var server = new ServerThread();
             bool ads = Settings.Hud.AutoAds;
-            var root = Game.Start(server.Address);
-            root.Connect();
-            Assert.True(Game.RunUntil(() => root.InGame, 30), root.MenuMessage);
+            var root = Game.Enter(server.Address);
             try
             {
                 ShotRunner.FireHeld = true;

@@ -11,23 +11,8 @@ using Xunit;
 namespace GaldaLix.Tests
 {
     // The world view merging a settled base into shared meshes, and handing an area back when it changes.
-    public sealed class StructureBatcherTests : IDisposable
+    public sealed class StructureBatcherTests : GameHarness
     {
-        readonly ServerThread _server = new ServerThread();
-        readonly GameRoot _root;
-
-        public StructureBatcherTests()
-        {
-            _root = Game.Start(_server.Address);
-            _root.Connect();
-            Assert.True(Game.RunUntil(() => _root.InGame && _root.View != null, 30), _root.MenuMessage);
-        }
-
-        public void Dispose()
-        {
-            Game.End(_root);
-            _server.Dispose();
-        }
 
         Structure Mine(StructureKind k) => _root.Client.Structures.All.Values.FirstOrDefault(s => s.Kind == k && s.Owner == _root.Client.MyId);
 

@@ -15,9 +15,7 @@ namespace GaldaLix.Tests
         public void SeatedInABuggyWithTheThrottleHeldItMoves()
         {
             using var server = new ServerThread();
-            var root = Game.Start(server.Address);
-            root.Connect();
-            Assert.True(Game.RunUntil(() => root.InGame, 30), root.MenuMessage);
+            var root = Game.Enter(server.Address);
             var c = root.Client;
             c.SendAdminTeleport(FlatX, FlatZ);
             Assert.True(Game.RunUntil(() => Near(c, FlatX, FlatZ), 10));
