@@ -372,7 +372,7 @@ namespace GaldaLix.GameServer
             if (d < 0.01f) return;
             a.Yaw = MathF.Atan2(dx, dz) * 180f / MathF.PI;
             float step = Math.Min(d, speed * dt), x = a.X + dx / d * step, z = a.Z + dz / d * step;
-            if (Field.Sample(x, z) < 0.5f || Math.Abs(x) > 390f || Math.Abs(z) > 390f) return;
+            if (Field.Sample(x, z) < GameConfig.SeaLevel + 0.5f || Math.Abs(x) > GameConfig.WorldHalfSize - 10f || Math.Abs(z) > GameConfig.WorldHalfSize - 10f) return;
             a.X = x;
             a.Z = z;
             a.Y = Field.Sample(a.X, a.Z);
