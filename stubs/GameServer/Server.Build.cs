@@ -104,6 +104,8 @@ namespace GaldaLix.GameServer
             p.InvDirty = true;
             AnnounceAdd(built);
             Fx(FxKind.Build, built.X, built.Y, built.Z, p.Id);
+            // A door that takes a code opens the owner's keypad in its Set mode.
+            if (StructureDefs.HasLock(kind)) SendDoorLock(p, built.Id, DoorLocks.FlagPromptSet, 0f);
             if (kind == StructureKind.Cupboard)
             {
                 _cupboards[built.Id] = new List<int> { p.Id };

@@ -59,7 +59,10 @@ namespace GaldaLix.Tests
         public void PiecesArePlacedOneUpgradedAndTheCodeLockOpensOnlyForTheRightCode()
         {
             Enter(_client, "Строитель");
+            int prompted = 0;
+            _client.DoorLock += (id, flags, _) => { if ((flags & DoorLocks.FlagPromptSet) != 0) prompted = id; };
             var (deck, door) = DeckWithDoor(_client);
+            Assert.True(Pump(() => prompted == door.Id), "placing the door did not ask for its code");
             Give(_client, ItemId.Stone, StructureDefs.UpgradeCost(deck.Kind, BuildGrade.Stone)[0].Count);
             // Standing on the deck, the hammer aims down at it.
             _client.SendAdminTeleport(deck.X - 1f, deck.Z);
